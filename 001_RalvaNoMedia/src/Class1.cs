@@ -1,0 +1,8 @@
+namespace RalvaNo.Media;
+
+/// <summary>
+/// Empty class with no members.
+/// </summary>
+public class Class1
+{
+}

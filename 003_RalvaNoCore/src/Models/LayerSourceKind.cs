@@ -1,0 +1,18 @@
+using System.Xml.Serialization;
+using SkiaSharp;
+
+namespace RalvaNo.Core.Models;
+
+/// <summary>Source variant carried by a composition layer.</summary>
+public enum LayerSourceKind {
+    File,
+    Image,
+    Ndi,
+    Capture,
+    Color,
+    Timer,
+    Pattern,
+    Text,
+    /// <summary>Audio ao vivo; sem imagem própria. No palco aparece como preto.</summary>
+    Audio
+}

@@ -1,0 +1,7 @@
+using System.Xml.Serialization;
+using SkiaSharp;
+
+namespace RalvaNo.Core.Models;
+
+/// <summary>What an output shows while waiting.</summary>
+public enum WaitScreenMode { Black, Logo, Image }
