@@ -121,8 +121,8 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
             LicenseState.OfflineGrace => status.DaysLeft <= 1
                 ? "OFFLINE · revalidar HOJE"
                 : $"OFFLINE · {status.DaysLeft} dias para revalidar",
-            LicenseState.OfflineExpired => "LICENÇA EXPIRADA · conecte à internet",
-            LicenseState.Revoked => "LICENÇA VENCIDA",
+            LicenseState.Expired => "LICENÇA EXPIRADA · conecte à internet",
+            LicenseState.LicenseExpired => "LICENÇA VENCIDA",
             LicenseState.NotActivated => "NÃO ATIVADO",
             _ => "LICENÇA INVÁLIDA",
         };

@@ -20,5 +20,7 @@ public enum LicenseState {
     OfflineGrace,
     Expired,
     LicenseExpired,
-    Invalid
+    Invalid,
+    /// <summary>Named by the App's sync checklist; the evaluator never gives it.</summary>
+    Trial
 }

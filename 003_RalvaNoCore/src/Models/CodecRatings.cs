@@ -32,7 +32,7 @@ public enum CodecRating
 public static class CodecRatings
 {
     /// <summary>O grau de um item de mídia pelo codec que seu vídeo usa.</summary>
-    public static CodecRating Of(MediaItem m) => m.Kind != MediaKind.Video || m.Width <= 0
+    public static CodecRating Of(MediaItem m) => m.Kind != MediaKind.File || m.Width <= 0
         ? CodecRating.None
         : Of(m.Codec);
 

@@ -93,10 +93,10 @@ public sealed class CompositeLayer
     /// Só os tipos que passam pelo caminho de mídia comum aceitam a tela verde
     /// por camada.
     /// </summary>
-    public bool CanChromaKey => Kind is LayerSourceKind.Media or LayerSourceKind.Effect
-        or LayerSourceKind.Text or LayerSourceKind.Screen;
+    public bool CanChromaKey => Kind is LayerSourceKind.File
+        or LayerSourceKind.Text or LayerSourceKind.Capture;
 
-    public bool IsVideo => Kind is LayerSourceKind.Media or LayerSourceKind.Capture;
+    public bool IsVideo => Kind is LayerSourceKind.File or LayerSourceKind.Capture;
     public bool IsTimer => Kind == LayerSourceKind.Timer;
     public bool IsText => Kind == LayerSourceKind.Text;
     public bool IsTextLike => IsTimer || IsText;

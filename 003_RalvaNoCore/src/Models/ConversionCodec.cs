@@ -1,6 +1,5 @@
 using System.Net.NetworkInformation;
 using System.Xml.Serialization;
-using SkiaSharp;
 
 namespace RalvaNo.Core.Models;
 

@@ -2,10 +2,6 @@ using System.Xml.Serialization;
 
 namespace RalvaNo.Core.Models;
 
-/// <summary>GPU decode codec reported by ffmpeg: Ideal = native HAP GPU upload; Ok = NVIDIA CUDA
-/// decode, upload more costly; Heavy = CPU decode every frame.</summary>
-public enum CodecRating { None, Ideal, Ok, Heavy }
-
 /// <summary>File-playback video encoder. Auto resolves once per machine by smoke test
 /// (GPU before x264); the concrete options are for manual override.</summary>
 public enum VideoEncoder { X264, Nvenc, Amf, Qsv, Auto }

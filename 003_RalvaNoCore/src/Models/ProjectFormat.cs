@@ -8,7 +8,7 @@ namespace RalvaNo.Core.Models
     {
         /// <summary>Whether the file qualifies as a candidate at all.</summary>
         public static bool CanConvert(MediaItem m) =>
-            m.Kind == MediaKind.Video && m.Width > 0 && m.Height > 0 && m.Fps > 0;
+            m.Kind == MediaKind.File && m.Width > 0 && m.Height > 0 && m.Fps > 0;
 
         /// <summary>The bitrate used both to run H.264 and to estimate its size.</summary>
         public static int H264Kbps(int width, int height, double fps) =>

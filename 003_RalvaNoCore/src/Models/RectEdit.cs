@@ -12,8 +12,8 @@ public static class RectEdit
     public static PixelRect Resize(PixelRect rect, RectHandle handle, int dx, int dy,
         bool keepRatio, bool fromCenter, int min)
     {
-        // Inside moves the rectangle without resizing it.
-        if (handle == RectHandle.Inside)
+        // Move moves the rectangle without resizing it.
+        if (handle == RectHandle.Move)
             return rect with { X = rect.X + dx, Y = rect.Y + dy };
         min = Math.Max(1, min);
 

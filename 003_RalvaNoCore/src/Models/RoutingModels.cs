@@ -1,4 +1,3 @@
 using System.Xml.Serialization;
-using SkiaSharp;
 
 namespace RalvaNo.Core.Models;

@@ -1,5 +1,4 @@
 using System.Xml.Serialization;
-using SkiaSharp;
 
 namespace RalvaNo.Core.Models;
 

@@ -205,7 +205,7 @@ public static class ResolumeOscMap
                     }
 
                     CompositionCommandKind kind = parts[6] == "connect"
-                        ? CompositionCommandKind.TriggerCell : CompositionCommandKind.SelectClip;
+                        ? CompositionCommandKind.TriggerClip : CompositionCommandKind.SelectClip;
                     return Button(m, kind, layer: layer, column: column);
                 }
 
@@ -259,12 +259,12 @@ public static class ResolumeOscMap
             }
         }
 
-        return new OscInput.Command(new CompositionCommand(kind, layer: layer, column: column, tab: tab));
+        return new OscInput.Command(new CompositionCommand(kind, Layer: layer, Column: column, Tab: tab));
     }
 
     /// <summary>
     /// A switch needs an explicit value. The string "!" yields a null state, passed on as
-    /// switchState; any other string is rejected.
+    /// On; any other string is rejected.
     /// </summary>
     private static OscInput Switch(OscMessage m, CompositionCommandKind kind, string? layer)
     {
@@ -305,7 +305,7 @@ public static class ResolumeOscMap
                 return new OscInput.Ignored(ReasonBadValue);
         }
 
-        return new OscInput.Command(new CompositionCommand(kind, layer: layer, switchState: state));
+        return new OscInput.Command(new CompositionCommand(kind, Layer: layer, On: state));
     }
 
     /// <summary>
@@ -375,7 +375,7 @@ public static class ResolumeOscMap
             value *= scale;
         }
 
-        return new OscInput.Command(new CompositionCommand(kind, layer: layer, level: value, relative: relative));
+        return new OscInput.Command(new CompositionCommand(kind, Layer: layer, Value: value, Relative: relative));
     }
 
     /// <summary>

@@ -11,9 +11,9 @@ public readonly record struct CellShift(CellPlace From, CellPlace To, bool Marke
 public readonly record struct CellMove(CellMoveKind Kind, string? Error = null)
 {
     /// <summary>
-    /// Any kind other than NoOp counts as done, whether or not Error is set.
+    /// Any kind other than None counts as done, whether or not Error is set.
     /// </summary>
-    public bool Done => Kind != CellMoveKind.NoOp;
+    public bool Done => Kind != CellMoveKind.None;
 }
 
 public readonly record struct CellPlace(int Layer, int Column);

@@ -64,8 +64,8 @@ public static class CompositionKeys
         CompositionKeyAction.FireCell
         or CompositionKeyAction.FireColumn
         or CompositionKeyAction.FireColumnNumber
-        or CompositionKeyAction.PlayedColumn
+        or CompositionKeyAction.NextColumn
         or CompositionKeyAction.EjectAll
         or CompositionKeyAction.EjectLayer
-        or CompositionKeyAction.EjectColumn;
+        or CompositionKeyAction.PreviousColumn;
 }

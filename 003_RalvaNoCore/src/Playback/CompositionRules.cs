@@ -229,7 +229,7 @@ public static class CompositionRules
 
     /// <summary>Media with a timeline: a file, audio, or a composite with a video or audio layer.</summary>
     public static bool IsTimelineMedia(MediaItem item) => item.Kind is MediaKind.File or MediaKind.Audio
-        || item.Kind == MediaKind.Composite && item.Layers.Exists(l => l.Kind is LayerSourceKind.Video or LayerSourceKind.Audio);
+        || item.Kind == MediaKind.Composite && item.Layers.Exists(l => l.Kind is LayerSourceKind.File or LayerSourceKind.Audio);
 
     /// <summary>
     /// Repairs a file a user or an older build may have broken into something the session can run:

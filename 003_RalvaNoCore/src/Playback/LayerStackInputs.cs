@@ -1,5 +1,3 @@
-using SkiaSharp;
-using RalvaNo.Core.Geometry;
 using RalvaNo.Core.Models;
 
 namespace RalvaNo.Core.Playback;

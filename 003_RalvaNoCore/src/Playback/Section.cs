@@ -1,8 +1,5 @@
 using System;
 using System.Linq;
-using FFmpeg.AudioFilters;
-using NAudio.CoreAudioApi;
-using RalvaNo.Core.Audio;
 using RalvaNo.Core.Models;
 
 namespace RalvaNo.Core.Playback;

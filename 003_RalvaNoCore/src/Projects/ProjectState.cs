@@ -340,5 +340,5 @@ public static class ProjectHistoryText
     public static string AutoSaveFailed(string error) => "Não foi possível salvar automaticamente: " + error;
     /// <summary>A pergunta ao abrir o programa quando há uma cópia de segurança de um projeto novo.</summary>
     public static string RecoverQuestion(string when) =>
-        $"O {AppIdentity.ProductName} fechou sem salvar um projeto novo.\n\nAbrir a cópia de segurança de {when}?";
+        $"O {Branding.ProductName} fechou sem salvar um projeto novo.\n\nAbrir a cópia de segurança de {when}?";
 }

@@ -201,7 +201,7 @@ public sealed class CompositionFollower
                 if (ll.ColumnId == null)
                 {
                     // An emptied cell: the viewport follows the program to nothing.
-                    actions.Add(new(FollowKind.Reinit, ll.LayerId, null, 0));
+                    actions.Add(new(FollowKind.Eject, ll.LayerId, null, 0));
                     _reconciledAt[ll.LayerId] = now;
                     continue;
                 }

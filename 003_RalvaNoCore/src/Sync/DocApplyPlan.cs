@@ -111,7 +111,7 @@ public static class DocApplyPlanner
                 continue;
             }
             var change = ItemChangeClassifier.Classify(previous, item);
-            if (change != ItemChange.NoChange)
+            if (change != ItemChange.None)
                 plan.Changed.Add(new ItemUpdate(item, change, !remoteChangedIds.Contains(item.Id)));
         }
 

@@ -19,16 +19,3 @@ public readonly record struct LocalLayerState(
 /// O que fazer com uma camada a partir do estado que a conexão recebeu.
 /// </summary>
 public readonly record struct FollowAction(FollowKind Kind, Guid LayerId, Guid? ColumnId, double PositionMs);
-
-/// <summary>
-/// The kind of step a FollowAction asks for on its layer.
-/// </summary>
-public enum FollowKind
-{
-    Blank,
-    SelectColumn,
-    SelectItem,
-    ApplyColumn,
-    ApplyItem,
-    Timing,
-}

@@ -1,3 +1,5 @@
+using RalvaNo.Core.Models;
+
 namespace RalvaNo.Core.Sync
 {
     /// <summary>

@@ -26,8 +26,8 @@ namespace RalvaNo.Core.Sync
         {
             // An explicit yield beats every other rule; a remote yield is checked first, so if
             // both sides yield the local node becomes master.
-            if (remote.Intent == HelloIntent.YieldMaster) return RoleOutcome.LocalMaster;
-            if (local.Intent == HelloIntent.YieldMaster) return RoleOutcome.RemoteMaster;
+            if (remote.Intent == HelloIntent.LinkAsSlave) return RoleOutcome.LocalMaster;
+            if (local.Intent == HelloIntent.LinkAsSlave) return RoleOutcome.RemoteMaster;
             var lm = local.Role == SyncRole.Master;
             var rm = remote.Role == SyncRole.Master;
             if (lm && !rm) return RoleOutcome.LocalMaster;

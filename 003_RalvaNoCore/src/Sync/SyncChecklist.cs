@@ -153,7 +153,7 @@ public static class SyncChecklist
 
         // Solo and disconnected return right away, so in those cases no version, media or slave
         // items are listed.
-        if (s.Role == SyncRole.Solo)
+        if (s.Role == SyncRole.Standalone)
         {
             list.Add(Item("link", ChecklistState.Info, "Sem ligação master/slave"));
             return list;

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using RalvaNo.Core.Models;
-using RalvaNo.Core.Settings;
 
 namespace RalvaNo.Core.Sync;
 
@@ -1121,7 +1120,7 @@ public sealed class SyncEngine : IDisposable
         {
             ev.EventSeq = ++_eventSeq; // a ordem de chegada não salva um evento que demorou no envio
             if (ev.At <= 0) ev.At = _clock.NowMs;
-            if (_split && ev.Cause is SyncEventCause.User or SyncEventCause.Timed) _actedSinceSplit = true;
+            if (_split && ev.Cause is SyncEventCause.Operator or SyncEventCause.Trigger) _actedSinceSplit = true;
             if (_role != SyncRole.Master || _control is not { IsClosed: false } c ||
                 _phase == SyncPhase.DualMaster || _lastSentDoc is null) return;
             c.Send("Event", ev);
@@ -1135,7 +1134,7 @@ public sealed class SyncEngine : IDisposable
         {
             ev.Seq = ++_compositionSeq; // a ordem de chegada não salva um evento que demorou no envio
             if (ev.At <= 0) ev.At = _clock.NowMs;
-            if (_split && ev.Cause is SyncEventCause.User or SyncEventCause.Timed) _actedSinceSplit = true;
+            if (_split && ev.Cause is SyncEventCause.Operator or SyncEventCause.Trigger) _actedSinceSplit = true;
             if (_role != SyncRole.Master || _control is not { IsClosed: false } c ||
                 _phase == SyncPhase.DualMaster || _lastSentDoc is null) return;
             c.Send("CompositionEvent", ev);
@@ -1362,7 +1361,7 @@ public sealed class SyncEngine : IDisposable
         UpdateTransfers(result);
         if (partner is not null) { partner.Projections = _memory.Entries(); SaveStoreSoon(); }
         _phase = result.PendingFiles.Count > 0 || result.Conflicts.Any(c => c.Blocking)
-            ? SyncPhase.WaitingResources : SyncPhase.Ready;
+            ? SyncPhase.Syncing : SyncPhase.Ready;
         MarkStatus(true);
     }
 

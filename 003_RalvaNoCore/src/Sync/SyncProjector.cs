@@ -73,7 +73,7 @@ public static class SyncProjector
             {
                 item.Path = Locate(item.Id, null, source.Path);
             }
-            else if ((source.Kind == MediaKind.Ndi || source.Kind == MediaKind.CaptureDevice) && !SyncSlate.IsSlate(source.Path))
+            else if ((source.Kind == MediaKind.Ndi || source.Kind == MediaKind.Capture) && !SyncSlate.IsSlate(source.Path))
             {
                 // Items already holding a slate are skipped so a slate is never treated as a
                 // device address.
@@ -90,7 +90,7 @@ public static class SyncProjector
             {
                 // File-backed layers go through the same binding as items, keyed by both item and
                 // layer id.
-                if (layer.Kind is LayerSourceKind.Image or LayerSourceKind.Video or LayerSourceKind.Audio)
+                if (layer.Kind is LayerSourceKind.Image or LayerSourceKind.File or LayerSourceKind.Audio)
                 {
                     layer.Source = Locate(item.Id, layer.Id, layer.Source);
                     continue;

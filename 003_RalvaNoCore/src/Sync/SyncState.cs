@@ -1,26 +1,5 @@
 namespace RalvaNo.Core.Sync;
 
-/// <summary>
-/// The sync event messages (§7.4, §8.2).
-/// </summary>
-public enum SyncEventKind
-{
-    Take,
-    FadeBlack,
-    OverlayOn,
-    OverlayOff,
-    OverlayFade,
-    Transport,
-    ListState,
-    MasterMute,
-    MasterVolume,
-    Timer,
-    Select,
-    RequestFile,
-}
-
-public enum TakeEffect { Cut, Fade, Stop }
-
 public sealed class SyncEvent
 {
     public SyncEventKind Kind { get; set; }

@@ -9,21 +9,6 @@ public interface IMonotonicClock
     double NowMs { get; }
 }
 
-/// <summary>
-/// Převádí lokální cesty a jména na hodnoty, které jdou poslat partnerovi.
-/// </summary>
-public interface IOutboundMap
-{
-    /// <summary>Hodnota textové položky pro drát.</summary>
-    string ItemValue(Guid itemId, Guid? layerId, string localValue);
-
-    /// <summary>Cesta wait screenu pro drát.</summary>
-    string WaitScreen(string localPath);
-
-    /// <summary>Zařízení audio vstupu pro drát.</summary>
-    string AudioInput(Guid inputId, string localDevice);
-}
-
 /// <summary>Jeden lidsky čitelný řádek provozního logu synchronizace.</summary>
 public interface ISyncLog
 {
