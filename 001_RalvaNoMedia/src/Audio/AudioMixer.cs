@@ -178,7 +178,7 @@ public sealed partial class AudioMixer : IDisposable
    public void ApplyBusOutput(AudioBusId id)
    {
       var name = Settings.Bus(id).OutputDevice;
-      if (string.IsNullOrWhiteSpace(name)) name = id == AudioBusId.Pgm ? BusOutput.DefaultDevice : null;
+      if (string.IsNullOrWhiteSpace(name)) name = id == AudioBusId.Master ? BusOutput.DefaultDevice : null;
       var current = _outputs[(int)id];
       // The same device, compared case-insensitively, keeps the running output; only a real change
       // reopens it.
@@ -370,6 +370,21 @@ public sealed partial class AudioMixer : IDisposable
    /// <summary>Non-overlap guard for <see cref="RecoverDevices"/>: closing a stalled
    /// render client blocks, and the next timer tick must not run over it.</summary>
    private int _recovering;
+
+   private void RecoverDevices()
+   {
+      if (Interlocked.Exchange(ref _recovering, 1) != 0) return;
+      try
+      {
+         foreach (var o in _outputs) o?.Recover();
+         _soloOutput?.Recover();
+      }
+      catch
+      {
+         // the next tick tries again
+      }
+      finally { Volatile.Write(ref _recovering, 0); }
+   }
 
    public void Dispose()
    {

@@ -2,7 +2,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
-using FlyleafLib;
 
 namespace RalvaNo.Media.Capture;
 
@@ -117,12 +116,12 @@ public static class CaptureDevices
         try
         {
             // dispositivos que o FlyleafLib enxerga pelo Media Foundation:
-            if (Engine.IsLoaded)
+            if (FlyleafLib.Engine.IsLoaded)
             {
                 // The list is refreshed before it is read, so each call reflects the devices
                 // present now.
-                Engine.Video.RefreshCapDevices();
-                foreach (var device in Engine.Video.CapDevices)
+                FlyleafLib.Engine.Video.RefreshCapDevices();
+                foreach (var device in FlyleafLib.Engine.Video.CapDevices)
                 {
                     var formats = Sorted(device.Streams.OfType<FlyleafLib.MediaFramework.MediaDevice.VideoDeviceStream>()
                         .Select(s => new CaptureFormat(s.Url, s.FrameSizeWidth, s.FrameSizeHeight, s.FrameRate, ReadableSubType(s.SubType))));

@@ -4,6 +4,7 @@ using RalvaNo.Core.Models;
 using RalvaNo.Media.Gpu;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
+using MapFlags = Vortice.Direct3D11.MapFlags;
 using Vortice.Mathematics;
 
 namespace RalvaNo.Media.Compose;
@@ -309,7 +310,7 @@ public sealed class D3DFrameCompositor : IFrameCompositor, IDisposable
 
         switch (LayerGroup.Route(in g, layers, out var side, out var other, out var q, out var opacity))
         {
-            case GroupPath.Skip:
+            case GroupPath.None:
                 return;
             case GroupPath.DirectA:
                 // On a direct route only one side is drawn. Its gain carries the group opacity
@@ -331,7 +332,7 @@ public sealed class D3DFrameCompositor : IFrameCompositor, IDisposable
         var context = _gpu.Context;
         context.OMSetRenderTargets(_targetView!);
         context.OMSetBlendState(_gpu.BlendFor(blend));
-        DrawSide(side, gainScale, lumaKey: blend == BlendMode.Luma);
+        DrawSide(side, gainScale, lumaKey: blend == BlendMode.LumaKey);
     }
 
     /// <summary>
@@ -394,7 +395,7 @@ public sealed class D3DFrameCompositor : IFrameCompositor, IDisposable
             Clamp = new System.Numerics.Vector4(0f, 0f, 1f, 1f),
             Mix = (float)q,
             Opacity = (float)opacity,
-            LumaKey = blend == BlendMode.Luma ? 1 : 0,
+            LumaKey = blend == BlendMode.LumaKey ? 1 : 0,
         });
         context.Draw(4, 0);
         GpuPainter.End(_gpu);

@@ -12,9 +12,9 @@ namespace RalvaNo.Media.Compose;
 public readonly record struct LayerInput(
     CompositeLayer Definition,
     FrameSlot? Frame,
-    bool AutoFit,
+    bool AutoFit = false,
     double Gain = 1.0,
-    BlendMode Blend = BlendMode.Normal);
+    BlendMode Blend = BlendMode.Alpha);
 
 /// <summary>
 /// Paints the composite by z-order (ordered back → front) into a premultiplied-BGRA canvas,
@@ -284,9 +284,9 @@ public sealed partial class FrameCompositor : IFrameCompositor, IDisposable
         fixed (byte* cp = _canvasC)
         {
             new Span<byte>(bp, size).Clear(); // base black, side A accumulates on it
-            DrawSide(bp, a, 1.0, BlendMode.Normal, accumulate: true);
+            DrawSide(bp, a, 1.0, BlendMode.Alpha, accumulate: true);
             new Span<byte>(cp, size).Clear();
-            DrawSide(cp, b, 1.0, BlendMode.Normal, accumulate: true);
+            DrawSide(cp, b, 1.0, BlendMode.Alpha, accumulate: true);
 
             // Restore the canvas's own pending clear so the mix below lands on black when nothing
             // was drawn to the canvas yet.
@@ -343,7 +343,7 @@ public sealed partial class FrameCompositor : IFrameCompositor, IDisposable
 
     private unsafe void DrawLayer(byte* canvas, CompositeLayer d, bool autoFit, double gain,
         nint data, int srcW, int srcH, int srcStride, bool hasAlpha,
-        BlendMode blend = BlendMode.Normal, bool accumulate = false)
+        BlendMode blend = BlendMode.Alpha, bool accumulate = false)
     {
         DrawContent(canvas, d, autoFit, gain, data, srcW, srcH, srcStride, hasAlpha, blend, accumulate);
         // AutoFit layers never get a border.
@@ -352,7 +352,7 @@ public sealed partial class FrameCompositor : IFrameCompositor, IDisposable
     }
 
     private unsafe void DrawBorder(byte* canvas, CompositeLayer d, double gain,
-        BlendMode blend = BlendMode.Normal, bool accumulate = false)
+        BlendMode blend = BlendMode.Alpha, bool accumulate = false)
     {
         // An unparsable or fully transparent border color draws nothing.
         if (!HexColor.TryParse(d.BorderColor, out byte alpha, out byte r, out byte g, out byte b) || alpha == 0) return;
@@ -378,20 +378,20 @@ public sealed partial class FrameCompositor : IFrameCompositor, IDisposable
     }
 
     private unsafe void FillRect(byte* canvas, int x0, int y0, int x1, int y1, byte r, byte g, byte b, int o,
-        BlendMode blend = BlendMode.Normal, bool accumulate = false)
+        BlendMode blend = BlendMode.Alpha, bool accumulate = false)
     {
         // Clip to the canvas; an empty rect after clipping is a no-op.
         x0 = Math.Max(0, x0); y0 = Math.Max(0, y0); x1 = Math.Min(Width, x1); y1 = Math.Min(Height, y1);
         if (x1 <= x0 || y1 <= y0) return;
 
         // Blended/accumulating fills skip the in-place premultiplied-over fast path below.
-        if (blend != BlendMode.Normal || accumulate)
+        if (blend != BlendMode.Alpha || accumulate)
         {
             // The color is premultiplied with rounding, for example b = 200 at o = 128 gives 100.
             // Add fills are passed on as Normal.
             PixelBlend.Fill(canvas, Stride, x0, y0, x1, y1,
                 b * o + 128 >> 8, g * o + 128 >> 8, r * o + 128 >> 8, Math.Min(255, (255 * o + 128) >> 8),
-                blend == BlendMode.Add ? BlendMode.Normal : blend,
+                blend == BlendMode.Add ? BlendMode.Alpha : blend,
                 accumulate);
             return;
         }
@@ -414,7 +414,7 @@ public sealed partial class FrameCompositor : IFrameCompositor, IDisposable
 
     private unsafe void DrawContent(byte* canvas, CompositeLayer d, bool autoFit, double gain,
         nint data, int srcW, int srcH, int srcStride, bool hasAlpha,
-        BlendMode blend = BlendMode.Normal, bool accumulate = false)
+        BlendMode blend = BlendMode.Alpha, bool accumulate = false)
     {
         if (srcW <= 0 || srcH <= 0) return;
 
@@ -500,7 +500,7 @@ public sealed partial class FrameCompositor : IFrameCompositor, IDisposable
 
         // The direct path applies only to an opaque, fully visible, unkeyed, normally blended
         // layer. Every other case goes through scratch and per-pixel blending.
-        if (!hasAlpha && opacity >= 0.999 && !chroma && blend == BlendMode.Normal)
+        if (!hasAlpha && opacity >= 0.999 && !chroma && blend == BlendMode.Alpha)
         {
             // Write straight into the canvas. Unless the layer covers the whole canvas,
             // clear first so the unpainted gutter is black.
@@ -535,7 +535,7 @@ public sealed partial class FrameCompositor : IFrameCompositor, IDisposable
                 // This runs after the scale into scratch, so a still-pending clear is applied to
                 // the canvas just before blending.
                 EnsureCleared(canvas); // blending must see the black base, not stale pixels
-                if (blend == BlendMode.Normal && !accumulate)
+                if (blend == BlendMode.Alpha && !accumulate)
                     Blend(canvas, cx, cy, sPtr, cw, ch, scratchStride, hasAlpha, (float)opacity);
                 else
                 {
@@ -635,6 +635,17 @@ public sealed partial class FrameCompositor : IFrameCompositor, IDisposable
     }
 
     private sealed class SwsEntry { public IntPtr Context; public long LastUsed; }
+
+    /// <summary>The layer's BGRA→BGRA scaler for this size pair: reused while the sizes hold,
+    /// replaced (the old one freed by sws_getCachedContext) when they change. Null when sws refuses.</summary>
+    private unsafe IntPtr GetSws(Guid layerId, int srcW, int srcH, int dstW, int dstH)
+    {
+        if (!_sws.TryGetValue(layerId, out var e)) _sws[layerId] = e = new SwsEntry();
+        e.Context = (IntPtr)sws_getCachedContext((SwsContext*)e.Context, srcW, srcH, AVPixelFormat.Bgra,
+            dstW, dstH, AVPixelFormat.Bgra, SwsFlags.Bilinear, null, null, null);
+        e.LastUsed = _composes;
+        return e.Context;
+    }
 
     /// <summary>Alpha-blend the processed (premultiplied) source into the canvas at a uniform opacity.</summary>
     private unsafe void Blend(byte* canvas, int outX, int outY, byte* src, int w, int h, int srcStride, bool hasAlpha, float opacity)

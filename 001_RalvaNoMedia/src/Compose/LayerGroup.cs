@@ -81,7 +81,7 @@ public readonly record struct LayerGroup(
         // With only one side drawable, a single drawable member, or a Normal,
         // full-opacity group whose factor selects that side entirely, renders
         // directly onto the canvas.
-        bool plain = g.Blend == BlendMode.Normal && opacity >= 0.999;
+        bool plain = g.Blend == BlendMode.Alpha && opacity >= 0.999;
         // Only one side is left here, so no crossfade is needed.
         if (nb == 0)
         {

@@ -3,6 +3,7 @@ using RalvaNo.Core.Models;
 using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
+using MapFlags = Vortice.Direct3D11.MapFlags;
 
 namespace RalvaNo.Media.Gpu;
 

@@ -113,13 +113,13 @@ public sealed class GpuFrame : IDisposable
 	/// <summary>the frame kind of a HAP picture by its texture formats, null for an unsupported
 	/// layout</summary>
 	public static GpuFrameKind? HapKind(IReadOnlyList<HapFormat>? formats)
-		=> formats is [HapFormat.Dxt1]
+		=> formats is [HapFormat.Bc1]
 			? GpuFrameKind.HapRgb
-			: formats is [HapFormat.Bptc] or [HapFormat.Dxt5]
+			: formats is [HapFormat.Bc7] or [HapFormat.Bc3]
 				? GpuFrameKind.HapRgba
-				: formats is [HapFormat.YCoCgDxt5]
+				: formats is [HapFormat.YCoCg]
 					? GpuFrameKind.HapQ
-					: formats is [HapFormat.YCoCgDxt5, HapFormat.Rgtc1]
+					: formats is [HapFormat.YCoCg, HapFormat.Bc4]
 						? GpuFrameKind.HapQAlpha
 						: null;
 
@@ -141,9 +141,9 @@ public sealed class GpuFrame : IDisposable
 			// Anything not listed, YCoCgDxt5 and Dxt5, lands on BC3.
 			var format = formats[plane] switch
 			{
-				HapFormat.Dxt1 => Format.BC1_UNorm,
-				HapFormat.Rgtc1 => Format.BC4_UNorm,
-				HapFormat.Bptc => Format.BC7_UNorm,
+				HapFormat.Bc1 => Format.BC1_UNorm,
+				HapFormat.Bc4 => Format.BC4_UNorm,
+				HapFormat.Bc7 => Format.BC7_UNorm,
 				_ => Format.BC3_UNorm
 			};
 			textures[plane] = device.Device.CreateTexture2D(format, (uint)textureWidth,

@@ -75,7 +75,7 @@ public static void DrawPicture(GpuDevice gpu, SlotTexture tex, int cropX, int cr
 	{
 		case SlotKind.I420:
 		case SlotKind.Nv12:
-		case SlotKind.P010:
+		case SlotKind.Packed:
 			u.Kind = tex.Kind == SlotKind.I420 ? 1 : tex.Kind == SlotKind.Nv12 ? 2 : 3;
 			context.PSSetShader(gpu.Shaders.LayerYuv);
 			break;

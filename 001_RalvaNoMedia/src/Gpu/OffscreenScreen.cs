@@ -1,6 +1,7 @@
 using System.Windows;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
+using MapFlags = Vortice.Direct3D11.MapFlags;
 
 namespace RalvaNo.Media.Gpu;
 

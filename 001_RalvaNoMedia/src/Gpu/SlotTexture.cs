@@ -40,7 +40,7 @@ internal sealed class SlotTexture : IDisposable
         {
             case FramePixels.Bgra: Make(device, 0, Format.B8G8R8A8_UNorm, w, h); break;
             case FramePixels.Uyvy: Make(device, 0, Format.R8G8_B8G8_UNorm, w, h); break;          // YCbCr 4:2:2
-            case FramePixels.Yuy2: Make(device, 0, Format.G8R8_G8B8_UNorm, w, h); break;          // YCbCr 4:2:2
+            case FramePixels.Yuyv: Make(device, 0, Format.G8R8_G8B8_UNorm, w, h); break;          // YCbCr 4:2:2
             // I420 keeps three separate planes; NV12 below keeps interleaved chroma in one
             // two-channel plane.
             case FramePixels.I420: Make(device, 0, Format.R8_UNorm, w, h); Make(device, 1, Format.R8_UNorm, cw, ch); Make(device, 2, Format.R8_UNorm, cw, ch); break;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using RalvaNo.Core.Models;
 using RalvaNo.Media.Video;
 using Vortice.Direct3D11;
 using Vortice.Mathematics;
@@ -49,7 +50,7 @@ internal sealed class SlotTextures
         {
             // Views from another device cannot be bound here, so the frame is not shown.
             if (!ReferenceEquals(gpu.Device, _gpu)) return null; // a frame on another device
-            st.Kind = gpu.IsYuv ? SlotKind.I420 : gpu.Kind == GpuFrameKind.Bgra ? SlotKind.Bgra : SlotKind.Nv12;
+            st.Kind = gpu.IsYuv ? SlotKind.Nv12 : gpu.Kind == GpuFrameKind.Bgra ? SlotKind.Bgra : SlotKind.Gpu;
             st.GpuKind = gpu.Kind;
             st.Color = gpu.Color;
             // Views beyond those the frame supplies are cleared, so a previous frame's planes are
@@ -109,7 +110,7 @@ internal sealed class SlotTextures
                 st.Kind = SlotKind.Nv12;
                 break;
             case FramePixels.Uyvy:
-            case FramePixels.Yuy2:
+            case FramePixels.Yuyv:
                 ctx.UpdateSubresource(st.Owned(0), 0, null, data, (uint)stride, 0);
                 st.Kind = SlotKind.Packed;
                 break;

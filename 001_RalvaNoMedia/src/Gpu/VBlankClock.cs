@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Threading;
+using RalvaNo.Core.Models;
 using Vortice.DXGI;
 using VDXGI = Vortice.DXGI;
 

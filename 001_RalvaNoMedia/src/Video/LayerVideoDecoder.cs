@@ -68,7 +68,7 @@ public sealed partial class LayerVideoDecoder : IFrameSource, IDisposable
     /// </summary>
     public bool HasVideoStream { get; private set; } = true;
 
-    public LayerVideoDecoder(string source, Dispatcher dispatcher, bool loop, int maxWidth = 0)
+    public LayerVideoDecoder(string source, Dispatcher dispatcher, bool loop = false, int maxWidth = 0)
     {
         _source = SourceUrl.Parse(source);
         _dispatcher = dispatcher;

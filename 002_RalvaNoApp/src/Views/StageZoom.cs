@@ -10,26 +10,6 @@ namespace RalvaNo.App.Views;
 /// ou o botão do meio puxa o arrasto, e o estado fica na interface do palco, que o
 /// <see cref="StageZoomBar"/> mostra e comanda.
 /// </summary>
-public interface IZoomStage
-{
-	/// <summary>Multiplica o zoom pelo fator.</summary>
-	void ZoomBy(double factor);
-
-	/// <summary>Encaixa o espaço inteiro na janela.</summary>
-	void ZoomToFit();
-
-	/// <summary>100%: um pixel do espaço por pixel da tela.</summary>
-	void ZoomActualPixels();
-
-	/// <summary>
-	/// Percent of the canvas-pixel-per-screen-pixel scale, shown by the zoom bar as "{0}%".
-	/// </summary>
-	double ZoomPercent { get; }
-
-	/// <summary>Se há zoom além do encaixe — a barra deixa <c>Encaixar</c> disponível.</summary>
-	bool IsZoomed { get; }
-}
-
 public static class StageZoom
 {
 	/// <summary>Encolher até metade do encaixe é o mais que faz sentido.</summary>

@@ -59,15 +59,15 @@ public partial class AdvancedOutputWindow : Window
             _vm.Frames = new FramePresenter(program, Dispatcher, ProgramPreviewWidth);
     }
 
-    // Stage edits: the Input stage's edits are not committed, the Output stage's are.
+    // Stage edits: the Input stage moves the slice's input area, the Output stage its window.
     private void OnInputRectEdited(object sender, StageRectEventArgs e) =>
-        _vm.SetSliceRect(e.Index, e.Rect, committed: false);
+        _vm.SetSliceRect(e.Index, e.Rect, output: false);
 
     /// <summary>
-    /// Output-stage edits commit at once, unlike Input-stage edits.
+    /// Output-stage edits set the slice's output window.
     /// </summary>
     private void OnOutputRectEdited(object sender, StageRectEventArgs e) =>
-        _vm.SetSliceRect(e.Index, e.Rect, committed: true);
+        _vm.SetSliceRect(e.Index, e.Rect, output: true);
 
     private void OnStageSelection(object sender, int index) => _vm.SelectSliceAt(index);
 
