@@ -56,7 +56,7 @@ public sealed partial class CompositeRenderer : ObservableObject, IDisposable
     /// </summary>
     public bool RelinkTimers { get; init; } = true;
 
-    public CompositeRenderer(MediaItem item, Dispatcher dispatcher, bool publishBitmaps)
+    public CompositeRenderer(MediaItem item, Dispatcher dispatcher, bool publishBitmaps = false)
     {
         Item = item;
         _dispatcher = dispatcher;
@@ -101,7 +101,7 @@ public sealed partial class CompositeRenderer : ObservableObject, IDisposable
             // A composition with a timing layer counts as timed playback, not live, even if it
             // also holds NDI or screen layers.
             if (_timing != null) return false;
-            return Layers.Any(l => l.Definition.Kind is LayerSourceKind.Ndi or LayerSourceKind.Screen);
+            return Layers.Any(l => l.Definition.Kind is LayerSourceKind.Ndi or LayerSourceKind.Capture);
         }
     }
 
@@ -340,7 +340,7 @@ public sealed partial class CompositeRenderer : ObservableObject, IDisposable
             rt.Painter.Invalidate();
             return;
         }
-        if (rt.Definition.Kind == LayerSourceKind.SolidColor)
+        if (rt.Definition.Kind == LayerSourceKind.Color)
         {
             rt.ColorBrush = ParseBrush(rt.Definition.Source);
             rt.StaticFrame = StaticFrames.SolidColor(((SolidColorBrush)rt.ColorBrush).Color);
@@ -369,19 +369,19 @@ public sealed partial class CompositeRenderer : ObservableObject, IDisposable
         {
             // Captura de tela com endereço que não é de tela é tratada como vídeo.
             LayerSourceKind kind = def.Kind;
-            if (kind == LayerSourceKind.Screen && !ScreenCaptureSource.IsScreenUrl(def.Source))
-                kind = LayerSourceKind.Video;
+            if (kind == LayerSourceKind.Capture && !ScreenCaptureSource.IsScreenUrl(def.Source))
+                kind = LayerSourceKind.File;
 
             switch (kind)
             {
                 case LayerSourceKind.Image:
                     LoadImage(rt, def.Source);
                     break;
-                case LayerSourceKind.SolidColor:
+                case LayerSourceKind.Color:
                     rt.ColorBrush = ParseBrush(def.Source);
                     rt.StaticFrame = StaticFrames.SolidColor(((SolidColorBrush)rt.ColorBrush).Color);
                     break;
-                case LayerSourceKind.TestPattern:
+                case LayerSourceKind.Pattern:
                     if (TestCard.IsCard(def))
                     {
                         rt.TestCard = new TestCardFrames(
@@ -404,7 +404,7 @@ public sealed partial class CompositeRenderer : ObservableObject, IDisposable
                     rt.Painter = new TimerLayerPainter(def, rt.Timer, _dispatcher);
                     rt.StaticFrame = rt.Painter.Frame;
                     break;
-                case LayerSourceKind.IntervalTimer:
+                case LayerSourceKind.Text:
                     rt.Painter = new TimerLayerPainter(def, null, _dispatcher);
                     rt.StaticFrame = rt.Painter.Frame;
                     break;
@@ -425,7 +425,7 @@ public sealed partial class CompositeRenderer : ObservableObject, IDisposable
                         rt.Error = rt.Ndi.Status;
                     }
                     break;
-                case LayerSourceKind.Screen:
+                case LayerSourceKind.Capture:
                     rt.Screen = ScreenCaptureSource.Parse(def.Source, _dispatcher);
                     rt.Screen.PublishBitmap = _publishBitmaps;
                     rt.Screen.BitmapChanged += b =>
@@ -445,11 +445,11 @@ public sealed partial class CompositeRenderer : ObservableObject, IDisposable
                     // runs.
                     rt.Audio.Ended += () => _dispatcher.BeginInvoke(() => { if (ReferenceEquals(_timing, rt)) OnTimingEnded(); });
                     break;
-                case LayerSourceKind.Video:
+                case LayerSourceKind.File:
                     // A Screen layer whose address is not a screen was turned into Video above; if
                     // that address can be shared, one decoder is acquired for every holder and
                     // this layer must not pause it on retire.
-                    if (def.Kind == LayerSourceKind.Screen && LiveSources.IsShareable(def.Source))
+                    if (def.Kind == LayerSourceKind.Capture && LiveSources.IsShareable(def.Source))
                     {
                         rt.Decoder = LiveSources.Acquire(def.Source, _dispatcher, _publishBitmaps);
                         rt.SharedDecoder = true;
@@ -477,7 +477,7 @@ public sealed partial class CompositeRenderer : ObservableObject, IDisposable
                     // Handlers are kept so they can be detached from a shared decoder that
                     // outlives this layer.
                     rt.Unhook = () => { dec.BitmapChanged -= onBitmap; dec.Error -= onError; };
-                    if (def.Kind == LayerSourceKind.Video)
+                    if (def.Kind == LayerSourceKind.File)
                     {
                         rt.Audio = new ClipAudioDecoder(def.Source, def.Loop || _loop)
                         {
@@ -530,9 +530,9 @@ public sealed partial class CompositeRenderer : ObservableObject, IDisposable
         // decoder, then any video layer with a decoder, then any audio layer. Position, duration,
         // trim and Ended all follow the chosen layer; with none, HasTiming is false and the clock
         // reads zero.
-        _timing = Layers.FirstOrDefault(l => (l.Definition.Kind is LayerSourceKind.Video or LayerSourceKind.Audio)
+        _timing = Layers.FirstOrDefault(l => (l.Definition.Kind is LayerSourceKind.File or LayerSourceKind.Audio)
                                              && l.Definition.IsAudioSource && l.Audio != null)
-                  ?? Layers.FirstOrDefault(l => l.Definition.Kind == LayerSourceKind.Video && l.Decoder != null)
+                  ?? Layers.FirstOrDefault(l => l.Definition.Kind == LayerSourceKind.File && l.Decoder != null)
                   ?? Layers.FirstOrDefault(l => l.Definition.Kind == LayerSourceKind.Audio && l.Audio != null);
         OnPropertyChanged(nameof(HasTiming));
     }

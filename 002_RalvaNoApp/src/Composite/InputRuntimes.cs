@@ -45,9 +45,9 @@ public static class InputRuntimes
         {
             MediaKind.Image    => LayerSourceKind.Image,
             MediaKind.Ndi      => LayerSourceKind.Ndi,
-            MediaKind.Animated => LayerSourceKind.Animated,
-            MediaKind.Screen   => LayerSourceKind.Screen,
-            _ => LayerSourceKind.Video
+            MediaKind.File     => LayerSourceKind.File,
+            MediaKind.Capture  => LayerSourceKind.Capture,
+            _ => LayerSourceKind.File
         };
 
         var wrap = MediaItem.FromComposite(m.Name);
@@ -57,7 +57,7 @@ public static class InputRuntimes
             Source = m.Path,
             Name = m.Name,
             Loop = false,
-            IsAudioSource = kind is LayerSourceKind.Video or LayerSourceKind.Ndi or LayerSourceKind.Screen
+            IsAudioSource = kind is LayerSourceKind.File or LayerSourceKind.Ndi or LayerSourceKind.Capture
         };
         // Applied after the layer defaults, so stored geometry wins.
         m.Geometry?.ApplyTo(layer);

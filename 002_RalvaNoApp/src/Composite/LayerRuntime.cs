@@ -27,9 +27,9 @@ public sealed partial class LayerRuntime(CompositeLayer definition) : Observable
     public ClipAudioDecoder? Audio { get; set; }
 
     /// <summary>
-    /// With no decoder, a non-screen layer counts as having video.
+    /// With no decoder, a non-audio layer counts as having video.
     /// </summary>
-    public bool HasVideo => Definition.Kind != LayerSourceKind.Screen && (Decoder?.HasVideoStream ?? true);
+    public bool HasVideo => Definition.Kind != LayerSourceKind.Audio && (Decoder?.HasVideoStream ?? true);
 
     /// <summary>The audio for mixing: the layer's decoded audio, else the NDI receiver's.</summary>
     public IClipAudio? AudioFeed => (IClipAudio?)Audio ?? Ndi?.Audio;

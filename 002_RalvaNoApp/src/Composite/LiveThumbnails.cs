@@ -85,7 +85,7 @@ public sealed class LiveThumbnails : IDisposable
             foreach (var layer in runtime.LayerSnapshot)
             {
                 _layers.Add(new LayerInput(layer.Definition, layer.Frame, layer.AutoFit,
-                                           1, BlendMode.Normal));
+                                           1, BlendMode.Alpha));
                 sig = ProgramCompositor.LayerSig(sig, _layers[^1]);
             }
             // An unchanged signature means the existing bitmap still shows this layer stack, so

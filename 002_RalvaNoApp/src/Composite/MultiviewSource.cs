@@ -82,8 +82,8 @@ public sealed class MultiviewSource
             PlaceFitted(_programDef, ProgramCell, Inset, ProgramTap);
             // The deck layers are sized before being appended, so their rectangles follow the
             // taps' current frame sizes.
-            list.Add(new LayerInput(_previewDef, PreviewTap, false, 1, BlendMode.Normal));
-            list.Add(new LayerInput(_programDef, ProgramTap, false, 1, BlendMode.Normal));
+            list.Add(new LayerInput(_previewDef, PreviewTap, false, 1, BlendMode.Alpha));
+            list.Add(new LayerInput(_programDef, ProgramTap, false, 1, BlendMode.Alpha));
         }
         // Tiles is read once so the cell count and the loop use the same array even if the editor
         // swaps it meanwhile.
@@ -102,7 +102,7 @@ public sealed class MultiviewSource
         // The overlay is only added once it has rendered a frame, so an unrendered overlay draws
         // nothing.
         if (ShowLabels && Overlay.HasFrame)
-            list.Add(new LayerInput(_overlayDef, Overlay, false, 1, BlendMode.Normal));
+            list.Add(new LayerInput(_overlayDef, Overlay, false, 1, BlendMode.Alpha));
         return 0;
     }
 
@@ -117,11 +117,11 @@ public sealed class MultiviewSource
     public volatile bool ShowLabels = true;
 
     private readonly CompositeLayer _previewDef = new()
-    { Id = PreviewId, Kind = LayerSourceKind.Video };
+    { Id = PreviewId, Kind = LayerSourceKind.File };
     private readonly CompositeLayer _programDef = new()
-    { Id = ProgramId, Kind = LayerSourceKind.Video };
+    { Id = ProgramId, Kind = LayerSourceKind.File };
     private readonly CompositeLayer _overlayDef = new()
-    { Id = OverlayId, Kind = LayerSourceKind.MotionLogo, X = 0, Y = 0, Width = 1920, Height = 1080 };
+    { Id = OverlayId, Kind = LayerSourceKind.Image, X = 0, Y = 0, Width = 1920, Height = 1080 };
 
     /// <summary>Composite one node's layers into its cell rectangle, honouring EACH
     /// layer's own Fit (a camera previews in full even in a 16:9 grid cell).</summary>
@@ -161,7 +161,7 @@ public sealed class MultiviewSource
                 // Border width scales with the layer so borders stay proportional in small cells.
                 d.BorderWidth *= scale;
             }
-            list.Add(new LayerInput(d, l.Frame, false, 1, BlendMode.Normal));
+            list.Add(new LayerInput(d, l.Frame, false, 1, BlendMode.Alpha));
         }
     }
 

@@ -352,7 +352,7 @@ public sealed class NdiOutputScreen : IDisposable
         {
             _cpuFrameSlot = slot;
             _cpuFrameVersion = slot.Version;
-            if (!slot.CopyTo(ref _cpuFrame, ref _cpuW, ref _cpuH, ref _cpuStride))
+            if (!slot.CopyTo(ref _cpuFrame, out _cpuW, out _cpuH, out _cpuStride))
                 _cpuW = _cpuH = 0;
         }
 

@@ -79,6 +79,22 @@ public sealed class ScreenTestCard
         return text;
     }
 
+    /// <summary>Desenha o cartão no tamanho do spec: com <c>Number</c>, o de identificação.</summary>
+    public static ScreenTestCard Render(TestCardSpec spec)
+    {
+        int w = Math.Max(2, spec.Width), h = Math.Max(2, spec.Height);
+        var visual = new DrawingVisual();
+        using (var dc = visual.RenderOpen())
+        {
+            if (spec.Number is { } number) DrawIdentify(dc, w, h, number, spec.Label);
+            else DrawCard(dc, w, h, spec);
+        }
+        var bitmap = new System.Windows.Media.Imaging.RenderTargetBitmap(w, h, 96, 96, PixelFormats.Pbgra32);
+        bitmap.Render(visual);
+        bitmap.Freeze();
+        return new ScreenTestCard(w, h, StaticFrames.FromBitmap(bitmap), bitmap, spec.Number is not null);
+    }
+
     /// <summary>
     /// Drawing order matters: grid, then bars, then slice outlines and labels, then border and
     /// corners, then the screen name last so it sits on top.

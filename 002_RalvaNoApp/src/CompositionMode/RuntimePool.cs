@@ -277,7 +277,7 @@ public sealed class RuntimePool : IDisposable
     /// <summary>Single-layer music members share the music deck's prepared runtime and retain it for preview reuse.</summary>
     private Clip Share(MediaItemViewModel item)
     {
-        item.EnsureRuntime(_dispatcher, shared: true);
+        item.EnsureRuntime(_dispatcher, force: true);
         var runtime = item.Runtime;
         // Callers receive null here despite the non-null return type.
         if (runtime is null) return null!;

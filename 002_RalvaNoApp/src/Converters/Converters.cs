@@ -77,13 +77,13 @@ public sealed class EnumToLabelConverter : IValueConverter
 {
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture) => value switch
     {
-        WaitScreenMode.Preto => "Preto",
+        WaitScreenMode.Black => "Preto",
         WaitScreenMode.Logo => "Logo Peldetec",
-        WaitScreenMode.Custom => "Imagem personalizada",
+        WaitScreenMode.Image => "Imagem personalizada",
         TransitionKind.Cut => "Corte (CUT)",
         TransitionKind.Fade => "Fade",
         TimerMode.Countdown => "Regressivo",
-        TimerMode.Up => "Progressivo",
+        TimerMode.CountUp => "Progressivo",
         TimerMode.Clock => "Relógio",
         TimeSpan ts => ts.TotalMinutes >= 1 ? $"{(int)ts.TotalMinutes} min" : $"{ts.Seconds} s",
         null => "",

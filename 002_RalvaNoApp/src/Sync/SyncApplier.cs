@@ -149,7 +149,7 @@ public sealed class SyncApplier
             // Só o que difere entre a cópia e a projeção se mexe: inputs já
             // carregados (vídeo ao vivo) e o resto da interface sobrevivem.
             var plan = DocApplyPlanner.Plan(
-                _appliedItems, _appliedSettings, proj, u.Name, isMaster: false,
+                _appliedItems, _appliedSettings, proj, u.Name, replaceAll: false,
                 u.RemoteChangedIds, u.SettingsSections);
             // The baseline is replaced by the new projection only after Plan has compared the old
             // one against it.
@@ -236,7 +236,7 @@ public sealed class SyncApplier
                 break;
             }
             case SyncEventKind.Stop:
-                sw.ApplyStop(ev.Effect == TakeEffect.Fade ? ev.DurationMs : 0, late);
+                sw.ApplyStop(ev.Effect == TakeEffect.Dissolve ? ev.DurationMs : 0, late);
                 break;
             case SyncEventKind.FadeToBlack:
                 sw.ApplyFadeToBlack(ev.ToBlack ?? !sw.IsFadedToBlack, ev.DurationMs, late);
@@ -257,7 +257,7 @@ public sealed class SyncApplier
                 _main.ApplyOverlay(item, ev.On ?? !item.IsOverlay, late);
                 break;
             }
-            case SyncEventKind.TransportPlayPause:
+            case SyncEventKind.PlayPause:
             {
                 var slot = (ev.Deck ?? SyncDeck.Program) == SyncDeck.Preview ? sw.Preview : sw.Program;
                 // O estado firme (Playing no evento) é o que vale: dois cliques
@@ -275,14 +275,14 @@ public sealed class SyncApplier
                 }
                 break;
             }
-            case SyncEventKind.TransportSeek:
+            case SyncEventKind.Seek:
             {
                 var slot = (ev.Deck ?? SyncDeck.Program) == SyncDeck.Preview ? sw.Preview : sw.Program;
                 if (ev.PositionMs is { } pos && slot.CanSeek)
                     slot.Seek((long)Math.Max(0, pos + (slot.IsPlaying ? late : 0)));
                 break;
             }
-            case SyncEventKind.SetLoop:
+            case SyncEventKind.Loop:
                 sw.ApplyLoop(ev.Loop ?? !sw.Loop);
                 break;
         }
@@ -485,11 +485,11 @@ public sealed class SyncApplier
             var num = c.Layers.FindIndex(l => l.LayerId == a.LayerId) + 1;
             switch (a.Kind)
             {
-                case FollowKind.Install:
+                case FollowKind.Start:
                     // Hold da mesma camada logo em seguida: vai junto com esta
                     // instalação, que entra em espera.
                     var held = n + 1 < actions.Count
-                        && actions[n + 1].Kind == FollowKind.Hold
+                        && actions[n + 1].Kind == FollowKind.Pause
                         && actions[n + 1].LayerId == a.LayerId;
                     // The Hold that is consumed is skipped in the loop; the installation goes in
                     // paused (!held) instead of starting and then pausing.
@@ -506,10 +506,10 @@ public sealed class SyncApplier
                     _sync.Log($"camada {num} {(_follower.Errors.TryGetValue(a.LayerId, out var e0) ? e0 : 0):0} ms fora do master: corrigindo");
                     engine.SeekRemote(a.LayerId, a.PositionMs);
                     break;
-                case FollowKind.Resume:
+                case FollowKind.Play:
                     engine.SetPlayingRemote(a.LayerId, true);
                     break;
-                case FollowKind.Hold:
+                case FollowKind.Pause:
                     // Camada que precisa esperar: fica em pausa até a Resume.
                     engine.SetPlayingRemote(a.LayerId, false);
                     break;

@@ -108,8 +108,8 @@ public sealed partial class SyncViewModel : ObservableObject, ISyncHost
         get
         {
             var all = LinkChecklist.Concat(LocalChecklist);
-            // `PlannedNotOk` and `Verify` rows block readiness. Any other state counts as ready.
-            return !all.Any(r => r.Item.State is ChecklistState.PlannedNotOk or ChecklistState.Verify);
+            // `Error` and `Warning` rows block readiness. Any other state counts as ready.
+            return !all.Any(r => r.Item.State is ChecklistState.Error or ChecklistState.Warning);
         }
     }
 
@@ -122,7 +122,7 @@ public sealed partial class SyncViewModel : ObservableObject, ISyncHost
     /// A computer that is still looking for its partner counts as linked, so the link controls stay
     /// visible.
     /// </summary>
-    public bool IsLinked => Status.Role != SyncRole.Independent || Status.AutoRejoinPending;
+    public bool IsLinked => Status.Role != SyncRole.Standalone || Status.AutoRejoinPending;
 
     public string PartnerName => string.IsNullOrEmpty(Status.PartnerName) ? "outro computador" : Status.PartnerName;
     /// Só o endereço, sem porta.
@@ -183,7 +183,7 @@ public sealed partial class SyncViewModel : ObservableObject, ISyncHost
     }
 
     /// Transmissão (SYNC-3): pode assumir quando o outro computador transmite ou transmitia.
-    public bool CanTakeStream => Status.Role != SyncRole.Independent
+    public bool CanTakeStream => Status.Role != SyncRole.Standalone
         && !_main.Encoding.IsStreaming
         && (Status.PartnerStreaming || (Status.Promoted && _masterStreams.Count > 0));
 
@@ -220,7 +220,7 @@ public sealed partial class SyncViewModel : ObservableObject, ISyncHost
                 default:
                     // An independent computer shows a badge only while connecting, or while
                     // waiting to rejoin a known partner. Otherwise `HasBadge` is false.
-                    return st.Phase is SyncPhase.Connecting or SyncPhase.WaitingConsent
+                    return st.Phase is SyncPhase.Linking or SyncPhase.AwaitingConsent
                         ? "… conectando"
                         : st.AutoRejoinPending && st.PartnerName.Length > 0
                             ? "… procurando " + st.PartnerName
@@ -245,8 +245,8 @@ public sealed partial class SyncViewModel : ObservableObject, ISyncHost
         SyncRole.Slave => "SLAVE de " + PartnerName,
         _ => Status.Phase switch
         {
-            SyncPhase.Connecting => "Conectando…",
-            SyncPhase.WaitingConsent => "Aguardando permissão no master…",
+            SyncPhase.Linking => "Conectando…",
+            SyncPhase.AwaitingConsent => "Aguardando permissão no master…",
             _ => Status.AutoRejoinPending ? "Independente · procurando " + PartnerName + "…" : "Independente (sem ligação)",
         },
     };
@@ -278,9 +278,9 @@ public sealed partial class SyncViewModel : ObservableObject, ISyncHost
 
             var parts = new List<string>
             {
-                p.Phase == SyncPhase.Transferring && p.FilesPending > 0
+                p.Phase == SyncPhase.Syncing && p.FilesPending > 0
                     ? "Sincronizando…"
-                    : p.Phase == SyncPhase.Promoting
+                    : p.Phase == SyncPhase.Swapping
                         ? "Pedindo para assumir…"
                         : p.BlockingConflicts > 0 ? "Sincronizado (com conflitos)" : "Sincronizado ✓"
             };
@@ -585,15 +585,15 @@ public sealed partial class SyncViewModel : ObservableObject, ISyncHost
         _reportTimer.Start();
         switch (reason)
         {
-            case RoleChangeReason.PartnerGone:
-            case RoleChangeReason.QuitElsewhere:
-                var why = reason == RoleChangeReason.QuitElsewhere ? "foi fechado" : "parou de responder";
+            case RoleChangeReason.Failover:
+            case RoleChangeReason.PartnerClosed:
+                var why = reason == RoleChangeReason.PartnerClosed ? "foi fechado" : "parou de responder";
                 TakeoverNotice = $"O MASTER {PartnerName} {why} às {DateTime.Now:HH:mm:ss} — este computador assumiu como MASTER. Troque a entrada no switcher de vídeo.";
                 _main.StatusText = "Este computador assumiu como MASTER.";
                 if (Application.Current?.MainWindow is { } win) FlashWindow.Flash(win);
                 break;
-            case RoleChangeReason.YouQuit:
-            case RoleChangeReason.Asked:
+            case RoleChangeReason.Forced:
+            case RoleChangeReason.Swap:
                 TakeoverNotice = null;
                 _main.StatusText = "Este computador agora é o MASTER. Troque a entrada no switcher de vídeo.";
                 break;
@@ -677,7 +677,7 @@ public sealed partial class SyncViewModel : ObservableObject, ISyncHost
             StreamsConfigured = _main.Encoding.Streams.Count(s => s.Config.Enabled && s.Config.IsConfigured),
             EncodeWidth = enc.Width,
             EncodeHeight = enc.Height,
-            HardwareEncoder = enc.Encoder != VideoEncoder.Software,
+            HardwareEncoder = enc.Encoder != VideoEncoder.X264,
             LedLayout = _main.LedNdi ? null : _main.LedLayout,   // saída só por NDI não conta contra o LED
             LedNdi = _main.LedNdi,
             Outputs = _main.ChecklistOutputs()
@@ -704,7 +704,7 @@ public sealed partial class SyncViewModel : ObservableObject, ISyncHost
         OnPropertyChanged(nameof(CanTakeStream));
         // While linked, the checklist is rebuilt every second. The slave report below then carries
         // the latest local items.
-        if (Role != SyncRole.Independent)
+        if (Role != SyncRole.Standalone)
             RefreshChecklist();
         // The report to the master is built only on the slave.
         if (Role != SyncRole.Slave || Engine is not { } engine) return;

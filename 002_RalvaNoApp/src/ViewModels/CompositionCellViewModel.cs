@@ -270,9 +270,9 @@ public sealed partial class CompositionCellViewModel : ObservableObject
         var rawCodec = (vm.Model.Codec ?? string.Empty).ToUpperInvariant();
         (CodecTag, CodecLevel) = vm.CodecRating switch
         {
-            CodecRating.LightlyCompressed => (rawCodec, 1),
-            CodecRating.Transcode => ($"⚠ {rawCodec}", 2),
-            CodecRating.Compressed => (rawCodec, 0),
+            CodecRating.Ok => (rawCodec, 1),
+            CodecRating.Heavy => ($"⚠ {rawCodec}", 2),
+            CodecRating.Ideal => (rawCodec, 0),
             _ => (string.Empty, 0),
         };
         // Only a generator whose first layer is a colour source gets a fill brush. The source

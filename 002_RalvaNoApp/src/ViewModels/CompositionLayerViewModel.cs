@@ -171,7 +171,7 @@ public sealed partial class CompositionLayerViewModel : ObservableObject
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(BlendLabel), nameof(BlendButtonText))]
-    private string _blend = CompositionOptions.Alpha;
+    private string _blend = CompositionOptions.BlendAlpha;
 
     public string BlendLabel => CompositionOptions.BlendLabel(Blend);
 
@@ -179,7 +179,7 @@ public sealed partial class CompositionLayerViewModel : ObservableObject
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(TransitionLabel), nameof(TransitionButtonText))]
-    private string _transition = CompositionOptions.Fade;
+    private string _transition = CompositionOptions.TransitionFade;
 
     /// <summary>0–10 000 ms (§12.7): the cross-fade to the next media in this layer.</summary>
     [ObservableProperty]
@@ -254,13 +254,13 @@ public sealed partial class CompositionLayerViewModel : ObservableObject
         {
             // Either a Cut transition or a zero duration reads as a cut, so a Fade of 0 ms never
             // shows as "Fade 0 s".
-            if (CompositionOptions.ParseTransition(Transition) == CompositionOptions.Cut
+            if (CompositionOptions.ParseTransition(Transition) == CompositionOptions.TransitionCut
                 || TransitionMs <= 0)
             {
-                return CompositionOptions.TransitionLabel(CompositionOptions.Cut);
+                return CompositionOptions.TransitionLabel(CompositionOptions.TransitionCut);
             }
 
-            return CompositionOptions.TransitionLabel(CompositionOptions.Fade)
+            return CompositionOptions.TransitionLabel(CompositionOptions.TransitionFade)
                 + " " + Seconds(TransitionMs) + " s";
         }
     }
@@ -369,7 +369,7 @@ public sealed partial class CompositionLayerViewModel : ObservableObject
         // as a Cut, anything above as a Fade, so the duration slider also picks the transition
         // kind.
         var ms = (int)Math.Round(Math.Clamp(value, 0, 10_000));
-        Owner.SetTransition(this, ms <= 0 ? CompositionOptions.Cut : CompositionOptions.Fade, ms);
+        Owner.SetTransition(this, ms <= 0 ? CompositionOptions.TransitionCut : CompositionOptions.TransitionFade, ms);
     }
 
     partial void OnAutopilotChanged(string value)

@@ -1,9 +1,10 @@
-using System.Text.Json;
+using System.Collections.ObjectModel;
+using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
 using RalvaNo.Core.Models;
+using RalvaNo.App.CompositionMode;
 using RalvaNo.Core.Playback;
-using RalvaNo.Media;
+using RalvaNo.Core.Sync;
 using Clipboard = System.Windows.Clipboard;
 using DataObject = System.Windows.DataObject;
 using DragDropEffects = System.Windows.DragDropEffects;
@@ -117,3 +118,519 @@ public sealed record CompositionDialogRequest(
     CompositionLayerViewModel? Layer = null,
     CompositionColumnViewModel? Column = null,
     CompositionTabViewModel? Tab = null);
+
+/// <summary>
+/// A aba Composição (Modo ProLume): espelha a grade do motor em camadas, colunas, células e abas,
+/// e leva cada gesto ao motor (disparos, níveis ao vivo) ou ao modelo (edições).
+/// </summary>
+public sealed partial class CompositionViewModel : ObservableObject
+{
+    private const string SlaveText = "SLAVE: a grade acompanha o master.";
+
+    private readonly ICompositionHost _host;
+    private readonly Dispatcher _dispatcher;
+    private readonly DispatcherTimer _tick;
+    private readonly Dictionary<Guid, CompositionLayerViewModel> _layers = new();
+    private readonly Dictionary<Guid, CompositionColumnViewModel> _columns = new();
+    private readonly Dictionary<Guid, CompositionTabViewModel> _tabs = new();
+
+    // Faders moved without commit: the last value of each is committed on release.
+    private readonly Dictionary<(int Kind, Guid A, Guid B), Func<string?>> _faders = new();
+
+    private bool _isEnabled;
+    private bool _queued;
+    private long _version = -1;
+    private double _master = -1;
+
+    public CompositionViewModel(ICompositionHost host)
+    {
+        _host = host;
+        _dispatcher = Dispatcher.CurrentDispatcher;
+        Engine.StateChanged += QueueRefresh;
+        host.Items.CollectionChanged += (_, _) => QueueRefresh();
+        // Progress, countdowns and tallies move between state changes.
+        _tick = new DispatcherTimer(TimeSpan.FromMilliseconds(100), DispatcherPriority.Background, (_, _) => Tick(), _dispatcher);
+        Refresh();
+    }
+
+    private ICompositionEngine Engine => _host.Engine;
+
+    public ObservableCollection<CompositionLayerViewModel> Layers { get; } = new();
+
+    /// <summary>As colunas da aba mostrada.</summary>
+    public ObservableCollection<CompositionColumnViewModel> Columns { get; } = new();
+
+    public ObservableCollection<CompositionTabViewModel> Tabs { get; } = new();
+
+    /// <summary>True while the model is pushed into the rows: their setters only mirror it then.</summary>
+    public bool IsRefreshing { get; private set; }
+
+    public bool IsEnabled
+    {
+        get => _isEnabled;
+        private set => SetProperty(ref _isEnabled, value);
+    }
+
+    [ObservableProperty]
+    private CompositionLayerViewModel? _selectedLayer;
+
+    [ObservableProperty]
+    private CompositionCellViewModel? _selectedCell;
+
+    /// <summary>A célula selecionada quando tem clipe.</summary>
+    [ObservableProperty]
+    private CompositionCellViewModel? _selectedClip;
+
+    /// <summary>A View abre o diálogo pedido.</summary>
+    public event Action<CompositionDialogRequest>? DialogRequested;
+
+    /// <summary>Clique simples dispara a célula (preferência deste computador).</summary>
+    public bool ClickFires
+    {
+        get => _host.AppSettings.CompositionClickFires;
+        set
+        {
+            if (value == ClickFires) return;
+            _host.AppSettings.CompositionClickFires = value;
+            _host.SaveAppSettings();
+            OnPropertyChanged();
+        }
+    }
+
+    /// <summary>Tamanho das células (preferência deste computador); vazio é o padrão.</summary>
+    public string CellSize
+    {
+        get => _host.AppSettings.CompositionCellSize ?? string.Empty;
+        set
+        {
+            if (value == CellSize) return;
+            _host.AppSettings.CompositionCellSize = value;
+            _host.SaveAppSettings();
+            OnPropertyChanged();
+        }
+    }
+
+    /// <summary>Mestre de saída da grade, 0–100 %.</summary>
+    public double Master
+    {
+        get => Engine.Master * 100;
+        set
+        {
+            var v = double.IsNaN(value) ? 1 : Math.Clamp(value, 0, 100) / 100;
+            Fader((0, default, default), commit => Engine.SetMaster(v, commit));
+            OnPropertyChanged();
+        }
+    }
+
+    partial void OnSelectedLayerChanged(CompositionLayerViewModel? value)
+    {
+        if (!IsRefreshing && value is not null) Report(Engine.Select(value.Id, Engine.SelectedColumnId));
+    }
+
+    partial void OnSelectedCellChanged(CompositionCellViewModel? value)
+    {
+        if (!IsRefreshing && value is not null) Report(Engine.Select(value.Layer.Id, value.Column.Id));
+    }
+
+    // ---- disparos
+
+    public void Fire(CompositionCellViewModel cell)
+        => Report(cell.Layer.Locked ? CompositionText.LayerLocked
+            : Engine.TriggerCell(cell.Layer.Id, cell.Column.Id, SyncEventCause.Operator));
+
+    public void FireColumn(CompositionColumnViewModel column)
+        => Report(Engine.TriggerColumn(column.Id, SyncEventCause.Operator));
+
+    public void Eject(CompositionLayerViewModel layer)
+        => Report(layer.Locked ? CompositionText.LayerLocked : Engine.EjectLayer(layer.Id, SyncEventCause.Operator));
+
+    public void ShowTab(CompositionTabViewModel tab) => Report(Engine.SelectTab(tab.Id));
+
+    public void RequestDialog(CompositionDialogKind kind, CompositionCellViewModel? cell)
+    {
+        // Clip, fit and conversion need media in the cell.
+        if (cell is { IsEmpty: true } && kind is CompositionDialogKind.EditClip or CompositionDialogKind.Adjust or CompositionDialogKind.Convert)
+            return;
+        if (cell is not null) SelectedCell = cell;
+        DialogRequested?.Invoke(new CompositionDialogRequest(kind, cell));
+    }
+
+    // ---- níveis ao vivo (o motor aplica; a soltura do fader grava)
+
+    public void SetOpacity(CompositionLayerViewModel layer, double percent)
+        => Fader((1, layer.Id, default), commit => Engine.SetOpacity(layer.Id, percent / 100, commit));
+
+    public void SetVolume(CompositionLayerViewModel layer, double percent)
+        => Fader((2, layer.Id, default), commit => Engine.SetVolume(layer.Id, percent / 100, commit));
+
+    public void SetCellVolume(CompositionCellViewModel cell, double value, bool commit)
+    {
+        var v = double.IsNaN(value) ? 1 : Math.Clamp(value, 0, CompositionRules.MaxCellVolume);
+        cell.SetAudio(v, cell.Muted);
+        if (commit) Report(Engine.SetCellAudio(cell.Layer.Id, cell.Column.Id, v, cell.Muted, true));
+        else Fader((3, cell.Layer.Id, cell.Column.Id), c => Engine.SetCellAudio(cell.Layer.Id, cell.Column.Id, v, cell.Muted, c));
+    }
+
+    public void ToggleCellMute(CompositionCellViewModel cell)
+    {
+        if (cell.IsEmpty) return;
+        cell.SetAudio(cell.Volume, !cell.Muted);
+        Report(Engine.SetCellAudio(cell.Layer.Id, cell.Column.Id, cell.Volume, cell.Muted, true));
+    }
+
+    /// <summary>Mute da camada: guarda o volume e volta a ele.</summary>
+    public void ToggleAudio(CompositionLayerViewModel layer)
+    {
+        double percent = 0;
+        if (layer.AudioOff) percent = layer.VolumeBeforeMute > 0 ? layer.VolumeBeforeMute : 100;
+        else layer.VolumeBeforeMute = layer.Volume;
+        Report(Engine.SetVolume(layer.Id, percent / 100, true));
+        QueueRefresh();
+    }
+
+    public void ToggleBypass(CompositionLayerViewModel layer)
+    {
+        Report(Engine.SetBypass(layer.Id, !layer.Bypass));
+        QueueRefresh();
+    }
+
+    public void ToggleSolo(CompositionLayerViewModel layer)
+    {
+        Report(Engine.SetSolo(layer.Id, !layer.Solo));
+        QueueRefresh();
+    }
+
+    public void SetBlend(CompositionLayerViewModel layer, string blend)
+        => Report(Engine.SetBlend(layer.Id, CompositionOptions.ParseBlend(blend)));
+
+    public void SetTransition(CompositionLayerViewModel layer, string kind, int ms)
+        => Report(Engine.SetTransition(layer.Id, Math.Clamp(ms, 0, CompositionRules.MaxTransitionMs), CompositionOptions.ParseTransition(kind)));
+
+    /// <summary>Grava os faders mexidos desde a última soltura.</summary>
+    public void CommitFaders()
+    {
+        var commits = _faders.Values.ToList();
+        _faders.Clear();
+        foreach (var commit in commits) Report(commit());
+        if (commits.Count > 0) QueueRefresh();
+    }
+
+    // ---- edições do modelo
+
+    public void ToggleLock(CompositionLayerViewModel layer) => EditLayer(layer, l => l.Locked = !l.Locked);
+
+    public void ToggleIgnoreColumn(CompositionLayerViewModel layer)
+        => EditLayer(layer, l => l.IgnoreColumnTrigger = !l.IgnoreColumnTrigger);
+
+    public void RenameLayer(CompositionLayerViewModel layer, string? name)
+        => EditLayer(layer, l => l.Name = name?.Trim() ?? string.Empty);
+
+    /// <summary>Only the parts given change; null keeps the rest.</summary>
+    public void SetAutopilot(CompositionLayerViewModel layer, string? mode = null, string? when = null, int? after = null)
+        => EditLayer(layer, l =>
+        {
+            if (mode is not null) l.Autopilot = CompositionOptions.ParseAutopilot(mode);
+            if (when is not null) l.AutopilotWhen = CompositionOptions.ParseAutopilotWhen(when);
+            if (after is { } n) l.AutopilotAfter = Math.Max(1, n);
+        });
+
+    public void RenameCell(CompositionCellViewModel cell, string? name)
+        => EditCell(cell, c => c.Name = string.IsNullOrWhiteSpace(name) ? null : name.Trim());
+
+    public void SetColor(CompositionCellViewModel cell, string? hex)
+        => EditCell(cell, c => c.Color = string.IsNullOrWhiteSpace(hex) ? null : hex);
+
+    public void SetPlayMode(CompositionCellViewModel cell, string mode)
+        => EditCell(cell, c => c.PlayMode = CompositionOptions.ParsePlayMode(mode));
+
+    public void SetTrigger(CompositionCellViewModel cell, string trigger)
+        => EditCell(cell, c => c.Trigger = CompositionOptions.ParseTrigger(trigger));
+
+    /// <summary>Empty follows the layer's autopilot.</summary>
+    public void SetCellAutopilot(CompositionCellViewModel cell, string mode)
+        => EditCell(cell, c => c.Autopilot = string.IsNullOrEmpty(mode) ? null : CompositionOptions.ParseAutopilot(mode));
+
+    /// <summary>
+    /// Esvazia a célula; no ar, a camada é ejetada antes. O input que não sobra em nenhuma célula
+    /// nem fora da grade sai do projeto (a lista de inputs fica escondida no Modo ProLume).
+    /// </summary>
+    public void ClearCell(CompositionCellViewModel cell)
+    {
+        if (cell.IsEmpty) return;
+        var item = cell.Item;
+        var onAir = cell.IsOnLayer;
+        Edit(s =>
+        {
+            var error = CompositionEdits.ClearCell(s, cell.Layer.Id, cell.Column.Id);
+            if (error is null && onAir)
+            {
+                Engine.EjectLayer(cell.Layer.Id, SyncEventCause.Operator);
+                _host.StatusText = CompositionText.RemoveOnAir;
+            }
+            return error;
+        });
+        if (item is not null && Engine.Model is { } model && CompositionEdits.CellsUsing(model, item.Model.Id).Count == 0
+            && !_host.ItemUsedOutsideGrid(item))
+            _host.RemoveItemFromProject(item);
+    }
+
+    /// <summary>
+    /// Inputs recém-abertos entram na grade: na camada e coluna selecionadas (senão na primeira),
+    /// sem sobrescrever, criando colunas no fim da aba quando faltar.
+    /// </summary>
+    public void PlaceNewItems(IReadOnlyList<MediaItemViewModel> items)
+    {
+        if (Engine.Model is not { } model || items.Count == 0 || model.Layers.Count == 0) return;
+        var tab = Engine.TabId;
+        var columns = CompositionTabs.Columns(model, tab);
+        if (columns.Count == 0) return;
+        var layerId = Engine.SelectedLayerId is { } l && CompositionRules.LayerIndex(model, l) >= 0 ? l : model.Layers[0].Id;
+        var start = Engine.SelectedColumnId is { } c && columns.Exists(x => x.Id == c) ? c : columns[0].Id;
+        List<Guid> placed = [];
+        Edit(s =>
+        {
+            placed = CompositionEdits.PlaceItems(s, layerId, start, items.Select(i => i.Model.Id).ToList(), replaceTarget: false);
+            return placed.Count > 0 ? null
+                : CompositionRules.Layer(s, layerId) is { Locked: true } ? CompositionText.LayerLocked : CompositionText.NotPlaced(items.Count);
+        });
+        if (placed.Count == 0) return;
+        columns = CompositionTabs.Columns(model, tab);
+        var text = CompositionText.Placed(placed.Count, CompositionRules.LayerIndex(model, layerId) + 1,
+            columns.FindIndex(x => x.Id == placed[0]) + 1, columns.FindIndex(x => x.Id == placed[^1]) + 1);
+        if (placed.Count < items.Count) text += " · " + CompositionText.NotPlaced(items.Count - placed.Count);
+        Report(Engine.Select(layerId, placed[0]));
+        _host.StatusText = text;
+    }
+
+    private void EditLayer(CompositionLayerViewModel layer, Action<CompositionLayer> change)
+        => Edit(s =>
+        {
+            if (CompositionRules.Layer(s, layer.Id) is not { } l) return CompositionText.NoLayer;
+            change(l);
+            return null;
+        });
+
+    /// <summary>Célula de camada travada não se altera.</summary>
+    private void EditCell(CompositionCellViewModel cell, Action<CompositionCell> change)
+        => Edit(s =>
+        {
+            if (CompositionRules.Layer(s, cell.Layer.Id) is not { } l) return CompositionText.NoLayer;
+            if (l.Locked) return CompositionText.LayerLocked;
+            if (CompositionRules.Cell(l, cell.Column.Id) is not { } c) return CompositionText.EmptyCell;
+            change(c);
+            return null;
+        });
+
+    /// <summary>
+    /// Runs one edit on the model; a refused one shows why. Either way the view is rebuilt from the
+    /// model, so a refused edit springs back.
+    /// </summary>
+    private void Edit(Func<CompositionSettings, string?> change)
+    {
+        if (Engine.Model is not { } model) return;
+        var error = _host.IsSlave ? SlaveText : change(model);
+        if (error is null) _host.CompositionEdited();
+        else Report(error);
+        QueueRefresh();
+    }
+
+    private void Fader((int, Guid, Guid) key, Func<bool, string?> set)
+    {
+        Report(set(false));
+        _faders[key] = () => set(true);
+    }
+
+    private void Report(string? error)
+    {
+        if (!string.IsNullOrEmpty(error)) _host.StatusText = error;
+    }
+
+    // ---- espelho do motor
+
+    private void QueueRefresh()
+    {
+        if (_queued) return;
+        _queued = true;
+        _dispatcher.BeginInvoke(() =>
+        {
+            _queued = false;
+            Refresh();
+        });
+    }
+
+    private void Tick()
+    {
+        if (Engine.StateVersion != _version || Engine.Enabled != IsEnabled)
+        {
+            Refresh();
+            return;
+        }
+
+        if (!IsEnabled) return;
+        var master = Engine.Master;
+        foreach (var layer in Layers)
+            if (Engine.TryGetLayer(layer.Id, out var status)) layer.ApplyLive(status, false, master);
+    }
+
+    /// <summary>Reconciles the rows, columns, cells and tabs with the engine in place.</summary>
+    private void Refresh()
+    {
+        if (IsRefreshing) return;
+        IsRefreshing = true;
+        try
+        {
+            _version = Engine.StateVersion;
+            IsEnabled = Engine.Enabled;
+            if (_master != Engine.Master)
+            {
+                _master = Engine.Master;
+                OnPropertyChanged(nameof(Master));
+            }
+
+            if (Engine.Model is not { } model)
+            {
+                Layers.Clear();
+                Columns.Clear();
+                Tabs.Clear();
+                _layers.Clear();
+                _columns.Clear();
+                _tabs.Clear();
+                SelectedLayer = null;
+                SelectedCell = null;
+                SelectedClip = null;
+                return;
+            }
+
+            var tabId = CompositionTabs.Resolve(model, Engine.TabId);
+            var statuses = new Dictionary<Guid, LayerStatus>();
+            var onAirTabs = new HashSet<Guid>();
+            foreach (var l in model.Layers)
+            {
+                var status = Engine.TryGetLayer(l.Id, out var st) ? st : LayerStatus.EmptyOf(l.Id, true);
+                statuses[l.Id] = status;
+                if (status.ColumnId is { } c && CompositionTabs.OfColumn(model, c) is { } t) onAirTabs.Add(t);
+            }
+
+            var tabCount = CompositionTabs.Count(model);
+            var tabs = new List<CompositionTabViewModel>(tabCount);
+            for (var i = 0; i < tabCount; i++)
+            {
+                var id = CompositionTabs.IdAt(model, i);
+                var vm = Reuse(_tabs, id, () => new CompositionTabViewModel(this, id));
+                vm.Update(model.Tabs is { Count: > 0 } named ? named[i].Name : string.Empty,
+                    CompositionTabs.Title(model, id), i, id == tabId, onAirTabs.Contains(id));
+                tabs.Add(vm);
+            }
+
+            Prune(_tabs, tabs.Select(t => t.Id));
+            SyncCollection(Tabs, tabs);
+
+            var columns = new List<CompositionColumnViewModel>();
+            foreach (var c in CompositionTabs.Columns(model, tabId))
+            {
+                var vm = Reuse(_columns, c.Id, () => new CompositionColumnViewModel(this, c.Id));
+                vm.Update(c, columns.Count, CompositionRules.IsColumnEmpty(model, c.Id));
+                vm.IsSelected = Engine.SelectedColumnId == c.Id && Engine.SelectedLayerId is null;
+                vm.IsCurrent = Engine.CurrentColumnId == c.Id;
+                columns.Add(vm);
+            }
+
+            Prune(_columns, columns.Select(c => c.Id));
+            SyncCollection(Columns, columns);
+
+            var items = new Dictionary<Guid, MediaItemViewModel>();
+            foreach (var item in _host.Items) items.TryAdd(item.Model.Id, item);
+            var cellsByItem = new Dictionary<Guid, List<CompositionCellViewModel>>();
+            var anySolo = CompositionRules.AnySolo(model);
+            var layers = new List<CompositionLayerViewModel>(model.Layers.Count);
+            for (var i = 0; i < model.Layers.Count; i++)
+            {
+                var l = model.Layers[i];
+                var vm = Reuse(_layers, l.Id, () => new CompositionLayerViewModel(this, l.Id));
+                vm.Update(l, i + 1, CompositionNavigation.DisplayRow(i, model.Layers.Count), Engine.Layer(l.Id), anySolo);
+                vm.SyncCells(l, columns, items, cellsByItem);
+                layers.Add(vm);
+            }
+
+            Prune(_layers, layers.Select(l => l.Id));
+            SyncCollection(Layers, layers);
+
+            var selectedLayer = Engine.SelectedLayerId is { } sl && _layers.TryGetValue(sl, out var found) ? found : null;
+            var selectedCell = selectedLayer is not null && Engine.SelectedColumnId is { } sc ? selectedLayer.CellAt(sc) : null;
+            SelectedLayer = selectedLayer;
+            SelectedCell = selectedCell;
+            SelectedClip = selectedCell is { IsEmpty: false } ? selectedCell : null;
+
+            foreach (var layer in layers)
+                ApplyStatus(model, layer, statuses[layer.Id]);
+        }
+        finally
+        {
+            IsRefreshing = false;
+        }
+    }
+
+    private void ApplyStatus(CompositionSettings model, CompositionLayerViewModel layer, LayerStatus status)
+    {
+        var playing = status.ColumnId is { } c ? layer.CellAt(c) : null;
+        layer.IsSelected = ReferenceEquals(layer, SelectedLayer);
+        layer.HasClip = status.ColumnId is not null;
+        layer.IsTransitioning = status.Transitioning;
+        layer.IsPending = status.Pending;
+        layer.IsLoading = status.Phase == LayerPhase.Arming;
+        layer.IsVisible = status.Visible;
+        foreach (var cell in layer.Cells)
+        {
+            cell.IsSelected = ReferenceEquals(cell, SelectedCell);
+            cell.IsLoading = layer.IsLoading && ReferenceEquals(cell, playing);
+            if (!ReferenceEquals(cell, playing)) cell.SetOnLayer(false, false);
+        }
+
+        layer.PlayingCell = playing;
+
+        // On air from a column of another tab: the row says where.
+        var tab = playing is null && status.ColumnId is { } other ? CompositionTabs.OfColumn(model, other) : null;
+        layer.ElsewhereTab = tab;
+        if (tab is { } t && model.Columns.Find(x => x.Id == status.ColumnId) is { } column)
+        {
+            var tabTitle = CompositionTabs.Title(model, t);
+            var number = CompositionTabs.Columns(model, t).IndexOf(column) + 1;
+            layer.ElsewhereName = tabTitle;
+            layer.ElsewhereBadge = tabTitle;
+            layer.ElsewhereTip = CompositionText.OnAirInTab(tabTitle, CompositionText.ColumnTitle(column.Name, number));
+        }
+        else
+        {
+            layer.ElsewhereName = layer.ElsewhereBadge = layer.ElsewhereTip = null;
+        }
+
+        layer.ApplyLive(status, false, Engine.Master);
+    }
+
+    private static T Reuse<T>(Dictionary<Guid, T> map, Guid id, Func<T> create)
+    {
+        if (!map.TryGetValue(id, out var vm)) map[id] = vm = create();
+        return vm;
+    }
+
+    private static void Prune<T>(Dictionary<Guid, T> map, IEnumerable<Guid> keep)
+    {
+        var live = keep.ToHashSet();
+        foreach (var id in map.Keys.Where(id => !live.Contains(id)).ToList()) map.Remove(id);
+    }
+
+    /// <summary>Puts <paramref name="wanted"/> into <paramref name="target"/> in place: moves, inserts, trims.</summary>
+    internal static void SyncCollection<T>(ObservableCollection<T> target, IReadOnlyList<T> wanted)
+        where T : class
+    {
+        for (var i = 0; i < wanted.Count; i++)
+        {
+            if (i < target.Count && ReferenceEquals(target[i], wanted[i])) continue;
+            var at = target.IndexOf(wanted[i]);
+            if (at > i) target.Move(at, i);
+            else target.Insert(i, wanted[i]);
+        }
+
+        while (target.Count > wanted.Count) target.RemoveAt(target.Count - 1);
+    }
+}

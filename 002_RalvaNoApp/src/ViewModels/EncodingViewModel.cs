@@ -174,10 +174,10 @@ public sealed partial class EncodingViewModel : ObservableObject
             var file = RecordFile;
             var accepted = ConfirmStopWindow.Ask(
                 title: "PARAR A GRAVAÇÃO?",
-                body: $"Gravando há {Fmt(_recordElapsed)}" + (file != null ? $" · {Path.GetFileName(file)}" : ""),
-                warning: "O arquivo é fechado e salvo. Se gravar de novo, começa um arquivo novo.",
-                acceptText: "PARAR GRAVAÇÃO",
-                rejectText: "Continuar gravando");
+                detail: $"Gravando há {Fmt(_recordElapsed)}" + (file != null ? $" · {Path.GetFileName(file)}" : ""),
+                note: "O arquivo é fechado e salvo. Se gravar de novo, começa um arquivo novo.",
+                stopLabel: "PARAR GRAVAÇÃO",
+                keepLabel: "Continuar gravando");
             if (!accepted) return;
         }
         await ToggleRecordNow();
@@ -331,10 +331,10 @@ public sealed partial class EncodingViewModel : ObservableObject
         {
             var accepted = ConfirmStopWindow.Ask(
                 title: "PARAR A TRANSMISSÃO?",
-                body: "No ar: " + string.Join(" · ", live.Select(s => s.LiveSummary)),
-                warning: "Quem está assistindo deixa de receber o vídeo.",
-                acceptText: "PARAR TRANSMISSÃO",
-                rejectText: "Continuar transmitindo");
+                detail: "No ar: " + string.Join(" · ", live.Select(s => s.LiveSummary)),
+                note: "Quem está assistindo deixa de receber o vídeo.",
+                stopLabel: "PARAR TRANSMISSÃO",
+                keepLabel: "Continuar transmitindo");
             if (!accepted) return;
         }
         await ToggleStreamNow();
@@ -516,7 +516,7 @@ public sealed partial class EncodingViewModel : ObservableObject
         VideoEncoder.Nvenc => "NVENC",
         VideoEncoder.Amf => "AMF",
         VideoEncoder.Qsv => "QuickSync",
-        VideoEncoder.Hardware => "hardware (automático)",
+        VideoEncoder.Auto => "hardware (automático)",
         _ => "x264",
     };
 

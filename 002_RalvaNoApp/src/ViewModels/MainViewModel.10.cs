@@ -5,14 +5,9 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using RalvaNo.App.Composite;
-using RalvaNo.App.Dialogs;
-using RalvaNo.App.Live;
 using RalvaNo.App.Services;
 using RalvaNo.Core.Licensing;
-using RalvaNo.Core.Media;
 using RalvaNo.Core.Models;
-using RalvaNo.Core.State;
-using RalvaNo.Core.Undo;
 using WpfBrushes = System.Windows.Media.Brushes;
 
 namespace RalvaNo.App.ViewModels;
@@ -22,86 +17,6 @@ namespace RalvaNo.App.ViewModels;
 /// </summary>
 public sealed partial class MainViewModel : ObservableObject, ICompositionHost, ILed3DSource, IAdvancedOutputHost
 {
-    [ObservableProperty]
-    private LicenseState _licenseState;
-
-    [ObservableProperty]
-    private bool _licenseWarning;
-
-    [ObservableProperty]
-    private bool _licenseCritical;
-
-    [ObservableProperty]
-    private string _engineInfo = "";
-
-    [ObservableProperty]
-    private bool _updateAvailable;
-
-    [ObservableProperty]
-    private string _updateText = "";
-
-    [ObservableProperty]
-    private string _updateNotes = "";
-
-    [ObservableProperty]
-    private bool _updateBusy;
-
-    [ObservableProperty]
-    private double _updateProgress;
-
-    [ObservableProperty]
-    private string _updateStatusText = "";
-
-    [ObservableProperty]
-    private string _videoHardwareText = "";
-
-    [ObservableProperty]
-    private string _videoHardwareToolTip = "";
-
-    [ObservableProperty]
-    private bool _videoHardwareWarning;
-
-    [ObservableProperty]
-    private FrameRateChoice _outputFrameRate;
-
-    [ObservableProperty]
-    private string _inputRateSummary = "";
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(SuggestedFrameRateText))]
-    [NotifyPropertyChangedFor(nameof(SuggestedFrameRateToolTip))]
-    private FrameRateChoice? _suggestedFrameRate;
-
-    [ObservableProperty]
-    private string _cpuText = "";
-
-    [ObservableProperty]
-    private string _gpuText = "";
-
-    [ObservableProperty]
-    private int _cpuLevel;
-
-    [ObservableProperty]
-    private int _gpuLevel;
-
-    [ObservableProperty]
-    private string? _usageToolTip;
-
-    [ObservableProperty]
-    private bool _preview3D;
-
-    [ObservableProperty]
-    private bool _program3D;
-
-    [ObservableProperty]
-    private ScreenLayout _ledLayout;
-
-    [ObservableProperty]
-    private ScreenTestCard _ledTestCard;
-
-    [ObservableProperty]
-    private bool _testCardOnAir;
-
     /// <summary>
     /// Combo selection handler: ignored while the choice list is being rebuilt (_canvasUiUpdating)
     /// so a refill does not resize the canvas, and ignored for null when the selection is cleared.

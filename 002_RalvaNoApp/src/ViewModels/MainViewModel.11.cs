@@ -5,9 +5,7 @@ using System.Windows.Data;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
-using RalvaNo.App.Compose;
 using RalvaNo.App.Composite;
-using RalvaNo.App.Led;
 using RalvaNo.App.Services;
 using RalvaNo.Core.Models;
 using RalvaNo.Media.Compose;
@@ -15,7 +13,7 @@ using RalvaNo.Media.Ndi;
 
 namespace RalvaNo.App.ViewModels;
 
-public sealed partial class MainViewModel : ObservableObject, ICompositionHost, Led.ILed3DSource, IAdvancedOutputHost
+public sealed partial class MainViewModel : ObservableObject, ICompositionHost, ILed3DSource, IAdvancedOutputHost
 {
     /// <summary>Tamanhos de canvas oferecidos no combo (rótulo, largura, altura).</summary>
     private static readonly (string Label, int Width, int Height)[] StandardCanvases =

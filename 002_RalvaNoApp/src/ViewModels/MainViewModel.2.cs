@@ -6,22 +6,12 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
-using RalvaNo.Core.Devices;
 using RalvaNo.App.CompositionMode;
-using RalvaNo.Core.Discovery;
 using RalvaNo.Core.Models;
-using RalvaNo.Core.Operations;
-using RalvaNo.Core.Output;
 using RalvaNo.Core.Playback;
-using RalvaNo.Core.Transport.Ndi;
-using RalvaNo.Core.Transport.Dante;
-using RalvaNo.Media.Playback;
-using RalvaNo.Media.Playback.Analysis;
 using RalvaNo.Media.Probe;
 using RalvaNo.Media.Streaming;
 using RalvaNo.Media.Video;
-using RalvaNo.Media.Audio.Routing;
-using RalvaNo.Media.Audio.Normalization;
 using RalvaNo.App.Services;
 using RalvaNo.App.Composite;
 
@@ -31,7 +21,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
 {
     // ICompositionHost: a modelo reaches the app only through these.
     List<MediaItemViewModel> ICompositionHost.AddPathsReturning(IEnumerable<string> paths)
-        => AddPathsReturning(paths, select: true);
+        => AddPathsReturning(paths, intoGrid: true);
     MediaItemViewModel? ICompositionHost.CopyInputForGrid(Guid itemId)
     {
         var source = Items.FirstOrDefault(i => i.Model.Id == itemId);
@@ -63,7 +53,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
         MarkDirty();
         StatusText = "Input removido do projeto: " + item.Name;
     }
-    MediaItemViewModel? ICompositionHost.AddGenerator(MediaItem item) => AddLiveInput(item, select: false);
+    MediaItemViewModel? ICompositionHost.AddGenerator(MediaItem item) => AddLiveInput(item, place: false);
     bool ICompositionHost.ItemUsedOutsideGrid(MediaItemViewModel item)
     {
         // Any of these roles needs a running player outside the grid. So does being another item's

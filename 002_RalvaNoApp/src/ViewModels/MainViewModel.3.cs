@@ -214,7 +214,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
             var text = next is null ? "→ (input removido)" : "→ " + next.Name;
             if (model.NextAfterSeconds > 0)
                 text += $" · após {model.NextAfterSeconds}s";
-            else if (model.Kind is not (MediaKind.Video or MediaKind.Audio))
+            else if (model.Kind is not (MediaKind.File or MediaKind.Audio))
                 text += " · sem tempo definido";
             if (model.NextTransition == TransitionKind.Fade)
                 text += " · fade";
@@ -468,7 +468,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
         Encoding = new EncodingViewModel(this);
         GridView = Project.Settings.GridView;
         RefreshMonitors();
-        Aux = NewAuxOutput();
+        Aux = NewAuxOutput(null);
         Aux.LoadFrom(Project.Settings.Aux);
         LoadExtraAuxOutputs(Project.Settings.ExtraAux);
         RebuildLayouts();

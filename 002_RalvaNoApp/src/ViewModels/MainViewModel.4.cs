@@ -17,7 +17,6 @@ using RalvaNo.Media.Probe;
 using Application = System.Windows.Application;
 using Brushes = System.Windows.Media.Brushes;
 using MessageBox = System.Windows.MessageBox;
-using Screen = System.Windows.Forms.Screen;
 
 namespace RalvaNo.App.ViewModels;
 

@@ -26,28 +26,14 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using RalvaNo.App.Composite;
 using RalvaNo.App.Services;
-using RalvaNo.Core.Csii;
-using RalvaNo.Core.DeckLink;
 using RalvaNo.Core.Licensing;
-using RalvaNo.Core.Mapping;
-using RalvaNo.Core.Media;
 using RalvaNo.Core.Models;
-using RalvaNo.Core.Ndi;
-using RalvaNo.Core.Output;
 using RalvaNo.Core.Projects;
-using RalvaNo.Core.StreamDeck;
 using RalvaNo.Core.Sync;
-using RalvaNo.Core.Updates;
 using RalvaNo.Media.Audio;
 using RalvaNo.Media.Compose;
-using RalvaNo.Media.Encode;
-using RalvaNo.Media.Format;
 using RalvaNo.Media.Probe;
-using RalvaNo.Media.Rtmp;
-using RalvaNo.Media.Srt;
 using RalvaNo.Media.Video;
-using RalvaNo.Media.Vimeo;
-using RalvaNo.Media.Youtube;
 
 namespace RalvaNo.App.ViewModels;
 
@@ -63,15 +49,15 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
         {
             switch (WaitScreenMode)
             {
-                case WaitScreenMode.Off:
+                case WaitScreenMode.Black:
                     Switcher.WaitScreenLayer = null;
                     return;
-                case WaitScreenMode.Custom:
+                case WaitScreenMode.Image:
                     if (!string.IsNullOrEmpty(WaitScreenImagePath) && System.IO.File.Exists(WaitScreenImagePath))
                     {
                         Switcher.WaitScreenLayer = new LayerInput(
-                            new CompositeLayer { Kind = LayerSourceKind.Video, Name = "Espera" },
-                            StaticFrames.FromFile(WaitScreenImagePath), true, 1, BlendMode.Normal);
+                            new CompositeLayer { Kind = LayerSourceKind.Image, Name = "Espera" },
+                            StaticFrames.FromFile(WaitScreenImagePath), true, 1, BlendMode.Alpha);
                         return;
                     }
                     // Falling out of the switch here sends Custom with a missing or unset image to
@@ -91,7 +77,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
             if (h > maxH) { h = maxH; w = h * aspect; }
             var layer = new CompositeLayer
             {
-                Kind = LayerSourceKind.Video, Name = "Logo",
+                Kind = LayerSourceKind.Image, Name = "Logo",
                 Width = Math.Round(w), Height = Math.Round(h),
             };
             // The logo is centred on the canvas. For example, a 520-wide logo on a 1920 canvas
@@ -100,7 +86,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
             layer.Y = Math.Round((CompositeCanvas.Height - layer.Height) / 2);
             // Unlike the custom image, the logo layer is passed false instead of true, with its
             // own explicit size and position.
-            Switcher.WaitScreenLayer = new LayerInput(layer, slot, false, 1, BlendMode.Normal);
+            Switcher.WaitScreenLayer = new LayerInput(layer, slot, false, 1, BlendMode.Alpha);
         }
         catch { Switcher.WaitScreenLayer = null; }
     }
@@ -155,7 +141,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
         _usage.Dispose();                // grava o medidor de armazenamento e interrompe o cálculo
         _thumbnails.Dispose();
         ShutdownStep("Modo ProLume", Composition.Shutdown);   // interrompe a grade nas TVs e zera as contenções
-        foreach (var it in Items) it.ResetRuntime();
+        foreach (var it in Items) it.ResetRuntime(null);
         _virtualCamera?.Dispose();      // "Sair" da câmera virtual antes de desligar o pipeline
         // This blocks the UI thread until the encoders finish, and any error is swallowed so the
         // shutdown continues.
@@ -362,7 +348,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
             // Um projeto falho (ex.: o Modo LED lança exceção) retorna false: avança o
             // carimbo para o auto-save não tentar de novo A CADA 15 s, e a aba segue falando
             // em "*" (não foi gravado de verdade) e com a dialog de erro.
-            if (SaveTo(path, auto: true)) StatusText = ProjectHistoryText.AutoSaved(when);
+            if (SaveTo(path, quiet: true)) StatusText = ProjectHistoryText.AutoSaved(when);
             else _lastSaveUtc = DateTime.UtcNow;
             return;
         }
@@ -413,10 +399,8 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
 
     // ============ SAÍDAS DE IDENTIFICAÇÃO (LOGO E TEXTO) ============
 
-    private bool _identifying;
     public bool Identifying { get => _identifying; private set => SetProperty(ref _identifying, value); }
 
-    private bool _programTestCard;
     public bool ProgramTestCard { get => _programTestCard; private set => SetProperty(ref _programTestCard, value); }
 
     public event Action? OutputsChanged;
@@ -457,9 +441,9 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
             OutputsChanged?.Invoke();
         }
     }
-    public string LedNdiDefaultName => OutputScreenKeys.DefaultNdiName();
+    public string LedNdiDefaultName => OutputScreenKeys.DefaultNdiName(null);
     /// <summary>Nome que a Saída do LED está usando de FATO agora.</summary>
-    public string LedNdiNameInUse => OutputScreenKeys.Of(Project.Settings.Output).NdiNameOrDefault();
+    public string LedNdiNameInUse => OutputScreenKeys.Of(Project.Settings.Output).NdiNameOrDefault(null);
     /// <summary>Resolução da Saída do LED por NDI: a da TELA SOBERANA (medida do FISICO — provas
     /// para baixo), com a tela da janela como guarda. Igual às auxiliares e ao cálculo do
     /// detalhe da Configurações.</summary>
@@ -468,7 +452,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
         get
         {
             var o = Project.Settings.Output; var c = CompositeCanvas.Current;
-            return OutputScreenKeys.NdiSize(o.ScreenWidth, o.ScreenHeight, c.Width, c.Height);
+            return OutputScreenKeys.NdiSize(o.ScreenWidth, o.ScreenHeight, c.Width, c.Height, program: true);
         }
     }
 
@@ -511,7 +495,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
         {
             // Only turning NDI on is checked against the feature rights. Switching back to the
             // monitor is always allowed unless the machine is a slave.
-            if (on) refusal = RefuseOutputFeature(nameof(SyncState.NdiOutput));   // SÓ a transmissão NDI — a saída local fica liberada
+            if (on) refusal = RefuseOutputFeature(nameof(SyncFeatures.NdiOutput));   // SÓ a transmissão NDI — a saída local fica liberada
             // The runtime check applies only while the output is lit. When it is off, the
             // destination can be chosen now and is checked when it goes on.
             if (refusal == null && on && IsOutputActive && !NdiRuntimeAvailable())
@@ -669,7 +653,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
         if (_ledNdiScreen != null && _ledNdiScreen.Name != name) { _ledNdiScreen.Dispose(); _ledNdiScreen = null; }
         if (_ledNdiScreen == null)
         {
-            try { _ledNdiScreen = new NdiOutputScreen(name, Switcher.ProgramCompositor, ndi: true, w, h, LedLayout) { TestCard = LedTestCard }; }
+            try { _ledNdiScreen = new NdiOutputScreen(name, Switcher.ProgramCompositor, program: true, w, h, LedLayout) { TestCard = LedTestCard }; }
             catch (Exception ex)
             {
                 // Falha NDI na INICIALIZAÇÃO (biblioteca ausente, nome inválido…): aborta a

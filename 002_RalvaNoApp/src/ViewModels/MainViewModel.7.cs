@@ -6,12 +6,9 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using RalvaNo.App.Composite;
-using RalvaNo.App.Outputs;
 using RalvaNo.App.Services;
 using RalvaNo.App.Sync;
-using RalvaNo.Core.Io;
 using RalvaNo.Core.Models;
-using RalvaNo.Core.Settings;
 using RalvaNo.Core.Sync;
 using RalvaNo.Media.Compose;
 using RalvaNo.Media.Gpu;
@@ -75,7 +72,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
         {
             // Extra outputs look up their own settings by Id; a missing entry or a null ExtraAux
             // list skips that output rather than loading defaults.
-            var settings = aux.IsExtra
+            var settings = aux.Id is not null
                 ? Project.Settings.ExtraAux?.FirstOrDefault(x => x?.Id == aux.Id)
                 : Project.Settings.Aux;
             if (settings is not null)
@@ -473,7 +470,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
         if (_programCard is { } c && c.Card.Width == width && c.Card.Height == height)
             return;
         var card = new TestCardFrames(width, height);
-        var layer = new CompositeLayer { Name = "Cartão de teste", Kind = LayerSourceKind.TestCard, Source = "card", Width = width, Height = height };
+        var layer = new CompositeLayer { Name = "Cartão de teste", Kind = LayerSourceKind.Pattern, Source = "card", Width = width, Height = height };
         var old = _programCard;
         _programCard = card;
         // The new card is installed as the cover before the old one is disposed, so the compositor
@@ -564,12 +561,12 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
 
     // Thread: UI
     bool IAdvancedOutputHost.CanRemoveScreen(OutputScreenId screen)
-        => AuxOutputs.FirstOrDefault(a => OutputScreenId.Aux(a.Id) == screen) is { IsExtra: true };
+        => AuxOutputs.FirstOrDefault(a => OutputScreenId.Aux(a.Id) == screen) is { Id: not null };
     // Thread: UI
     string? IAdvancedOutputHost.RemoveScreen(OutputScreenId screen)
     {
         var target = AuxOutputs.FirstOrDefault(a => OutputScreenId.Aux(a.Id) == screen);
-        if (target is not { IsExtra: true })
+        if (target is not { Id: not null })
             return "A Saída (LED) e a Saída 2 ficam sempre: só saem as saídas criadas a mais.";
         RemoveAuxOutputCommand.Execute(target);
         return null;

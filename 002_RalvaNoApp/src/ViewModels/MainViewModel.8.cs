@@ -3,18 +3,14 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using RalvaNo.App.Composite;
-using RalvaNo.App.Player;
 using RalvaNo.App.Services;
 using RalvaNo.App.Sync;
-using RalvaNo.Core.IO;
-using RalvaNo.Core.Led3D;
 using RalvaNo.Core.Models;
 using RalvaNo.Core.Playback;
 using RalvaNo.Core.Projects;
 using RalvaNo.Core.Sync;
 using RalvaNo.Media.Audio;
 using RalvaNo.Media.Compose;
-using RalvaNo.Media.Encoding;
 using RalvaNo.Media.Gpu;
 using RalvaNo.Media.Streaming;
 
@@ -22,12 +18,6 @@ namespace RalvaNo.App.ViewModels;
 
 public sealed partial class MainViewModel : ObservableObject, ICompositionHost, ILed3DSource, IAdvancedOutputHost
 {
-    [ObservableProperty]
-    private CanvasChoice _selectedCanvasChoice;
-
-    [ObservableProperty]
-    private bool _isCustomCanvas;
-
     /// <summary>Multi-Output da aba NDI/Saídas: aplica assinaturas/formatos/origens já normalizados
     /// e refaz o que a troca exige (telas, saídas). Devolve a recusa, ou null se aplicou.</summary>
     string? IAdvancedOutputHost.ApplyScreens(IReadOnlyList<OutputScreenModel> screens)
@@ -145,11 +135,6 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
     /// <summary>Um documento vindo do par está sendo aplicado.</summary>
     public bool ApplyingSync { get; set; }
 
-    /// <summary>
-    /// A plain field, read by the tick threads through OnAirFlag without going through the property
-    /// system.
-    /// </summary>
-    private bool _onAirFlag;
     /// <summary>Leitura rápida do estado "no ar" para as threads de tick.</summary>
     public bool OnAirFlag => _onAirFlag;
     private void UpdateOnAirFlag()
@@ -192,10 +177,10 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
             var (pw, ph) = project.Settings.Output.CanvasSize;
             LoadProjectIntoUi(project, path, LoadMode.SyncJoin);
             SyncDocId = docId;
-            // The canvas is rebuilt only when the size differs, with remember: false so the
-            // partner's size is not kept as the local choice.
+            // The canvas is rebuilt only when the size differs, with rescale: false because the
+            // partner's document already holds positions for its size.
             if ((int)CompositeCanvas.Width != pw || (int)CompositeCanvas.Height != ph)
-                ApplyCanvas(pw, ph, remember: false);
+                ApplyCanvas(pw, ph, rescale: false);
         }
         finally { ApplyingSync = false; }
         // Runs after ApplyingSync is cleared, so the reset is not itself seen as part of the sync.
@@ -271,7 +256,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
         if (plan.Name.Length > 0 && plan.Name != Project.Name) { Project.Name = plan.Name; OnPropertyChanged(nameof(WindowTitle)); }
         RefreshNextTexts(); SyncTimers(); RefreshOverlays(); Switcher.RefreshDeckAudio(); RefreshInputFormats();
         // The canvas is applied last, after items and settings are settled.
-        if (newCanvas is { } c) ApplyCanvas(c.w, c.h, remember: false);
+        if (newCanvas is { } c) ApplyCanvas(c.w, c.h, rescale: false);
     }
 
     private int IndexOfItem(Guid id)
@@ -292,7 +277,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
         // RefreshFromModel.
         var m = item.Model;
         var ch = u.Item;
-        if (u.Change.HasFlag(ItemChange.Source))
+        if (u.Change.HasFlag(ItemChange.Structure))
         {
             // 1) adota kind/path/Layers + metadados e clip do outro lado
             m.Kind = ch.Kind; m.Path = ch.Path; m.Layers = ch.Layers;
@@ -326,7 +311,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
         }
         else
         {
-            if (u.Change.HasFlag(ItemChange.Layers))
+            if (u.Change.HasFlag(ItemChange.LayerProps))
             {
                 // Diff campo a campo das camadas em comum.
                 for (int i = 0; i < Math.Min(m.Layers.Count, ch.Layers.Count); i++)
@@ -345,7 +330,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
                 if (item.Runtime is { } gr) InputRuntimes.ApplyGeometry(gr, m);   // na hora, sem resetar conteúdo
                 Composition.ItemGeometryChanged(item.Model.Id);
             }
-            if (u.Change.HasFlag(ItemChange.Trim))
+            if (u.Change.HasFlag(ItemChange.Clip))
             {
                 CopyClip(ch, m);
                 item.Loop = m.Loop; ApplyTrim(item);
@@ -354,7 +339,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
                 if (Switcher.Program.Item == item) Switcher.Program.ResetCycle();
                 if (Switcher.Preview.Item == item) Switcher.Preview.ResetCycle();
             }
-            if (u.Change.HasFlag(ItemChange.Name))
+            if (u.Change.HasFlag(ItemChange.Meta))
             {
                 CopyMeta(ch, m);
                 item.IsCollapsed = m.Collapsed;

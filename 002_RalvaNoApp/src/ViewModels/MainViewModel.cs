@@ -1,18 +1,16 @@
-using System.ComponentModel;
 using System.Windows;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using RalvaNo.App.Composite;
 using RalvaNo.App.Services;
-using RalvaNo.App.ViewModels.Compositions;
 using RalvaNo.Core.Licensing;
 using RalvaNo.Core.Models;
 using RalvaNo.Media.Probe;
 
 namespace RalvaNo.App.ViewModels;
 
-public sealed partial class MainViewModel : ObservableObject, CompositionMode.ICompositionHost, Composite.ILed3DSource, IAdvancedOutputHost
+public sealed partial class MainViewModel : ObservableObject, ICompositionHost, ILed3DSource, IAdvancedOutputHost
 {
     private bool _canvasUiUpdating;
 
@@ -465,6 +463,6 @@ public sealed partial class MainViewModel : ObservableObject, CompositionMode.IC
         StatusText = "Grade do Modo ProLume apagada.";
     }
 
-    CompositionMode.ICompositionEngine CompositionMode.ICompositionHost.Engine => Composition;
-    bool CompositionMode.ICompositionHost.IsSlave => Sync?.IsSlave ?? false;
+    CompositionMode.ICompositionEngine ICompositionHost.Engine => Composition;
+    bool ICompositionHost.IsSlave => Sync?.IsSlave ?? false;
 }

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
@@ -213,12 +214,12 @@ public sealed partial class MediaItemViewModel : ObservableObject
         CodecRating = CodecRatings.Of(Model);
         KindText = Model.Kind switch
         {
-            MediaKind.Screen => Model.IsScreen ? "TELA" : "CAPTURA",
+            MediaKind.Capture => Model.IsScreen ? "TELA" : "CAPTURA",
             MediaKind.Ndi => "NDI",
             MediaKind.Image => "IMAGEM",
             MediaKind.Audio => "♪ ÁUDIO",
             MediaKind.Composite => Model.IsGenerator
-                ? (Model.Layers[0].Kind == LayerSourceKind.TestPattern ? "TESTE" : "COR")
+                ? (Model.Layers[0].Kind == LayerSourceKind.Pattern ? "TESTE" : "COR")
                 : "COMPOSTO",
             _ => "",
         };
@@ -439,7 +440,7 @@ public sealed partial class MediaItemViewModel : ObservableObject
         VideoFormat format;
         switch (item.Kind)
         {
-            case MediaKind.Video:
+            case MediaKind.File:
                 format = new VideoFormat(item.Width, item.Height, item.Fps);
                 break;
             case MediaKind.Ndi:
@@ -452,7 +453,7 @@ public sealed partial class MediaItemViewModel : ObservableObject
                 format = new VideoFormat(r.SourceWidth, r.SourceHeight, r.FrameRate);
                 break;
             }
-            case MediaKind.Screen:
+            case MediaKind.Capture:
             {
                 if (item.IsScreen)
                 {

@@ -240,7 +240,7 @@ public sealed partial class PlayerSlot : ObservableObject, IDisposable
     /// </summary>
     public void SetLoop(bool loop) { _loop = loop; Composite?.SetLoop(loop); if (Item is not null) Item.Loop = loop; }
     public void SetPlayerLoop(bool loop) { _loop = loop; Composite?.SetLoop(loop); }
-    public void SetVolume(int volume, bool mute) { _volume = volume; _mute = mute; Composite?.SetVolume(volume, mute); }
+    public void SetVolume(int volume, bool mute = false) { _volume = volume; _mute = mute; Composite?.SetVolume(volume, mute); }
 
     public void Unload()
     {

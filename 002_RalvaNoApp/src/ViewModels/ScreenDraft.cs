@@ -47,8 +47,8 @@ public sealed partial class ScreenDraft : ObservableObject
         foreach (var s in model.Keys.Slices ?? new List<OutputSlice>())
             Slices.Add(new SliceDraft(s));
         Renumber();
-        ScreenWidth  = model.Keys.DesignSize?.W;
-        ScreenHeight = model.Keys.DesignSize?.H;
+        ScreenWidth  = model.Keys.DesignSize?.Width;
+        ScreenHeight = model.Keys.DesignSize?.Height;
         Ndi          = model.Keys.IsNdi;
         NdiName      = model.Keys.NdiName;
         // The LED output is always treated as a program, whatever the stored flag says; ToModel

@@ -284,7 +284,7 @@ public sealed partial class SwitcherViewModel : ObservableObject
         AddOverlays(list);
         // Overlays are grouped at full gain with normal blend, so the column's blend and gain
         // never apply to them.
-        if (list.Count > overlayStart) groups.Add(LayerGroup.Plain(overlayStart, list.Count - overlayStart, BlendMode.Normal, 1));
+        if (list.Count > overlayStart) groups.Add(LayerGroup.Plain(overlayStart, list.Count - overlayStart, BlendMode.Alpha, 1));
         return BlackNow();
     }
 
@@ -424,11 +424,11 @@ public sealed partial class SwitcherViewModel : ObservableObject
         ev.StartPositionMs = SwapDecks();
         if (IsFadedToBlack)
         {
-            ev.Effect = TakeEffect.Swap;      // under a black output the swap is the whole effect
+            ev.Effect = TakeEffect.CutUnderBlack;      // under a black output the swap is the whole effect
         }
         else if (fadeInAfter > 0)
         {
-            ev.Effect = TakeEffect.DissolveFromBlack;
+            ev.Effect = TakeEffect.CutFadeIn;
             ev.DurationMs = fadeInAfter;
             // A fade from black starts fully black and clears over the item's own fade-in time.
             BlackOpacity = 1.0;
@@ -641,7 +641,7 @@ public sealed partial class SwitcherViewModel : ObservableObject
         if (!ReferenceEquals(Program.Item, item) || IsProgramIdle || IsTransitioning) return;
         if (NextOf(item) is not { } next) return;
         LoadPreview(next);
-        Take(item.Model.NextTransition, SyncEventCause.TimedTrigger);
+        Take(item.Model.NextTransition, SyncEventCause.Trigger);
     }
 
     // Drives a running transition to its end state at once.
@@ -706,7 +706,7 @@ public sealed partial class SwitcherViewModel : ObservableObject
                 // the resulting state, never the verb.
                 Cue(new SyncEvent
                 {
-                    Kind = SyncEventKind.SetLoop,
+                    Kind = SyncEventKind.Loop,
                     Cause = CueCause,
                     Loop = item.Loop
                 });
@@ -814,7 +814,7 @@ public sealed partial class SwitcherViewModel : ObservableObject
             LoopCycle(fadeOutMs, fadeInMs);
             Cue(new SyncEvent
             {
-                Kind = SyncEventKind.LoopRestart,
+                Kind = SyncEventKind.LoopCycle,
                 Cause = SyncEventCause.NearEnd,
                 ItemId = item.Model.Id,
                 DurationMs = fadeOutMs,
@@ -897,15 +897,15 @@ public sealed partial class SwitcherViewModel : ObservableObject
             LoadPreview(next);
             // Confirmation of a play-out that already ran: the fallback shares the take path
             // but carries its own cause on the wire.
-            Take(transitionKind, SyncEventCause.Playout);
+            Take(transitionKind, SyncEventCause.Chain);
             return;
         }
         EndProgram();
         // Reported after the local end.
         Cue(new SyncEvent
         {
-            Kind = SyncEventKind.ProgramEnd,
-            Cause = SyncEventCause.ProgramEnd,
+            Kind = SyncEventKind.ProgramEnded,
+            Cause = SyncEventCause.Auto,
             ItemId = item?.Model.Id
         });
     }
@@ -1016,7 +1016,7 @@ public sealed partial class SwitcherViewModel : ObservableObject
                                  : StartPosition.Keep;
         switch (effect)
         {
-            case TakeEffect.DissolveFromBlack:
+            case TakeEffect.CutFadeIn:
                 SwapDecks(start: start, lateMs: lateMs);
                 BlackOpacity = 1.0;
                 StartFade(toBlack: false, durationMs, lateMs: lateMs);

@@ -338,7 +338,7 @@ public sealed partial class TimerViewModel : ObservableObject
     [RelayCommand]
     public void ApplyPreset(TimeSpan preset)
     {
-        Mode = TimerMode.CountDown;
+        Mode = TimerMode.Countdown;
         // TotalMinutes is truncated, so the 1 h preset becomes Minutes = 60, Seconds = 0. Each
         // assignment applies the countdown on its own, and the reset afterwards starts the timer
         // from the new value even if it was running.

@@ -107,7 +107,7 @@ public partial class CompositeEditorWindow : Window
         RebuildPlacePresets();
 
         // renderer de trabalho ao vivo no preview do editor
-        _renderer = new CompositeRenderer(_work, Dispatcher, live: true) { RelinkTimers = false };
+        _renderer = new CompositeRenderer(_work, Dispatcher, publishBitmaps: true) { RelinkTimers = false };
         Stage.Renderer = _renderer;
         if (_column != null)   // célula que está sendo ajustada fica ágil; as outras, paradas (referência)
             Stage.OnlyLayer = _renderer.Layers.ElementAtOrDefault(_firstSelection);
@@ -215,7 +215,7 @@ public partial class CompositeEditorWindow : Window
         public string Label => Plain ? Runtime.Definition.Name : Kind(Runtime.Definition.Kind) + " · " + Runtime.Definition.Name;
         static string Kind(LayerSourceKind k) => k switch
         {
-            LayerSourceKind.Video => "VÍDEO",
+            LayerSourceKind.File => "VÍDEO",
             LayerSourceKind.Image => "IMAGEM",
             LayerSourceKind.Ndi => "NDI",
             LayerSourceKind.Capture => "CAPTURA",
@@ -335,9 +335,9 @@ public partial class CompositeEditorWindow : Window
             ChromaSmoothText.Text = $"{d.ChromaSmoothness:0.00}";
             VisibleBox.IsChecked = d.Visible;
             LoopBox.IsChecked = d.Loop;
-            LoopBox.IsEnabled = d.Kind is LayerSourceKind.Video or LayerSourceKind.Audio;  // loop: vídeo/áudio (imagem/cor/timer/texto: a fonte é estática)
+            LoopBox.IsEnabled = d.Kind is LayerSourceKind.File or LayerSourceKind.Audio;  // loop: vídeo/áudio (imagem/cor/timer/texto: a fonte é estática)
             AudioBox.IsChecked = d.IsAudioSource;
-            AudioBox.IsEnabled = d.Kind is LayerSourceKind.Video or LayerSourceKind.Ndi or LayerSourceKind.Audio;
+            AudioBox.IsEnabled = d.Kind is LayerSourceKind.File or LayerSourceKind.Ndi or LayerSourceKind.Audio;
             TimerProps.Visibility = d.IsTextLike ? Visibility.Visible : Visibility.Collapsed;
             bool linked = LoadTimerLink(d);                          // camada ligada: tempo e modo são os da própria fonte
             TimerOnly.Visibility = d.IsTimer && !linked ? Visibility.Visible : Visibility.Collapsed;
@@ -935,13 +935,13 @@ public partial class CompositeEditorWindow : Window
             MediaKind.Ndi => LayerSourceKind.Ndi,
             MediaKind.Capture => LayerSourceKind.Capture,
             MediaKind.Image => LayerSourceKind.Image,
-            _ => LayerSourceKind.Video
+            _ => LayerSourceKind.File
         };
         // Videos from the project always loop; other kinds loop only if the project item does.
-        var def = new CompositeLayer { Kind = kind, Source = it.Path, Name = it.Name, Loop = it.Model.Loop || kind == LayerSourceKind.Video };
+        var def = new CompositeLayer { Kind = kind, Source = it.Path, Name = it.Name, Loop = it.Model.Loop || kind == LayerSourceKind.File };
         // An unknown source size (0 or less) leaves the default box.
         FitAspect(def, it.Model.Width, it.Model.Height);      // mantém a proporção da fonte
-        if (kind == LayerSourceKind.Video && !_renderer.Layers.Any(l => l.Definition.IsAudioSource))
+        if (kind == LayerSourceKind.File && !_renderer.Layers.Any(l => l.Definition.IsAudioSource))
             def.IsAudioSource = true;                          // primeiro vídeo da edição assume o áudio
         AddLayer(def);
     }
@@ -968,7 +968,7 @@ public partial class CompositeEditorWindow : Window
     {
         var dlg = new OpenFileDialog { Filter = "Vídeos|*.mp4;*.mov;*.mkv;*.avi;*.m4v;*.webm;*.wmv;*.mxf;*.ts;*.mpg;*.gif|Todos|*.*", Title = "Vídeo para a camada" };
         if (dlg.ShowDialog() != true) return;
-        var def = new CompositeLayer { Kind = LayerSourceKind.Video, Source = dlg.FileName, Name = System.IO.Path.GetFileNameWithoutExtension(dlg.FileName), Loop = true };
+        var def = new CompositeLayer { Kind = LayerSourceKind.File, Source = dlg.FileName, Name = System.IO.Path.GetFileNameWithoutExtension(dlg.FileName), Loop = true };
         if (!_renderer.Layers.Any(l => l.Definition.IsAudioSource))
             def.IsAudioSource = true;
         AddLayer(def);

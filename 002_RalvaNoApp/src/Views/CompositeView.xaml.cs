@@ -493,7 +493,7 @@ public partial class CompositeView : UserControl, IZoomStage
         {
             // inputLink layers get no visual and no entry in _visuals, so they are never
             // hit-tested, selected or snapped to.
-            if (rt.Definition.Kind == LayerSourceKind.inputLink)
+            if (rt.Definition.Kind == LayerSourceKind.InputLink)
                 continue;
 
             // ClipToBounds on the host is what applies the crop. The transparent background makes
@@ -504,17 +504,17 @@ public partial class CompositeView : UserControl, IZoomStage
                 VerticalAlignment = VerticalAlignment.Top };
             switch (rt.Definition.Kind)
             {
-                case LayerSourceKind.solidColor:
+                case LayerSourceKind.Color:
                     visual.Children.Add(new Rectangle { Fill = rt.ColorBrush ?? Brushes.Black });
                     break;
-                case LayerSourceKind.testPattern when !TestCard.IsCard(rt.Definition):
+                case LayerSourceKind.Pattern when !TestCard.IsCard(rt.Definition):
                     // O padrão de teste desenhado em código, escalável em vez de
                     // esticar um PNG. Os cartões continuam imagem.
                     visual.Children.Add(new Viewbox { Stretch = Stretch.Fill,
                         Child = TestPattern.Create() });
                     break;
-                case LayerSourceKind.timer:
-                case LayerSourceKind.time:
+                case LayerSourceKind.Timer:
+                case LayerSourceKind.Text:
                     visual.Children.Add(BuildTimerVisual(rt));
                     break;
                 default:
@@ -633,12 +633,12 @@ public partial class CompositeView : UserControl, IZoomStage
         // Timer/clock and a layer without a Source yield null, which leaves no ghost.
         FrameworkElement visual = rt.Definition.Kind switch
         {
-            LayerSourceKind.solidColor => new Rectangle { Fill = rt.ColorBrush ?? Brushes.Black },
-            LayerSourceKind.testPattern when !TestCard.IsCard(rt.Definition) =>
+            LayerSourceKind.Color => new Rectangle { Fill = rt.ColorBrush ?? Brushes.Black },
+            LayerSourceKind.Pattern when !TestCard.IsCard(rt.Definition) =>
                 new Viewbox { Stretch = Stretch.Fill, Child = TestPattern.Create() },
             // Timer e relógio têm fonte em runtime: o fantasma seria o próprio
             // texto, e duplicá-lo não mostraria área nenhuma escondida.
-            LayerSourceKind.timer or LayerSourceKind.time => null!,
+            LayerSourceKind.Timer or LayerSourceKind.Text => null!,
             _ when rt.Source is { } src => new Image { Source = src, Stretch = Stretch.Fill },
             _ => null!,
         };

@@ -213,7 +213,7 @@ public partial class EncodingSettingsWindow : Window
         _s.Normalize();
         // The tabs edit copies; Cancel drops them and only OnOk assigns them back to _s.
         _streams = _s.Streams.Select(Clone).ToList();
-        ServiceBox.ItemsSource = EncodingSettings.Services.Select(s => s.Name).ToList();
+        ServiceBox.ItemsSource = EncodingSettings.Services.Select(s => s.Service).ToList();
         StreamBusBox.ItemsSource = BusNames;
         StreamBitrateBox.ItemsSource = new[] { 2500, 3500, 4500, 6000, 8000, 9000, 12000 };
         StreamBitrateBox.IsEditable = true;
@@ -232,7 +232,7 @@ public partial class EncodingSettingsWindow : Window
     private void OnServiceChanged(object sender, SelectionChangedEventArgs e)
     {
         if (_loading || ServiceBox.SelectedItem is not string name) return;
-        var svc = EncodingSettings.Services.FirstOrDefault(s => s.Name == name);
+        var svc = EncodingSettings.Services.FirstOrDefault(s => s.Service == name);
         // Services with no preset URL leave whatever the user typed in place.
         if (!string.IsNullOrEmpty(svc.Url)) UrlBox.Text = svc.Url; // escolher o serviço preenche a URL
     }

@@ -99,9 +99,9 @@ public partial class ShortcutsWindow : Window
 
             // Teclas reservadas do Windows: a atribuição não acontece, a entrada fica como estava
             // e o diálogo diz o que aconteceu.
-            if (ShortcutMap.Reserved(chord))
+            if (ShortcutMap.Reserved(chord, Shortcuts.Current.Mac))
             {
-                StatusLine.Text = chord.Display() + " é do Windows. Aperte outra (Esc cancela).";
+                StatusLine.Text = chord.Display(Shortcuts.Current.Mac) + " é do Windows. Aperte outra (Esc cancela).";
                 return;
             }
 

@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using RalvaNo.App.Sync;
+using RalvaNo.Core.Models;
 using RalvaNo.Core.Sync;
 
 namespace RalvaNo.App.Views;
@@ -79,16 +80,16 @@ public partial class SyncConflictsWindow : Window
 
             // Compatible local resources come first, each rebinding to its id.
             foreach (var (id, label) in ResourceMatcher.Options(r, local))
-                Options.Add(new ConflictOption(label, BindingChoice.Rebind, id));
+                Options.Add(new ConflictOption(label, BindingChoice.Map, id));
 
             // Keeping the master binding is only offered for NDI inputs.
-            if (r.Kind == ResourceKind.NdiInput)
+            if (r.Kind == ResourceKind.Ndi)
             {
-                Options.Add(new ConflictOption("Manter como no master (aparece depois)", BindingChoice.Replaced, null));
+                Options.Add(new ConflictOption("Manter como no master (aparece depois)", BindingChoice.Keep, null));
             }
 
             // Leaving the input empty is always available, so every row has at least one option.
-            Options.Add(new ConflictOption("Ficar sem input (SEM INPUT DEFINIDO)", BindingChoice.Empty, null));
+            Options.Add(new ConflictOption("Ficar sem input (SEM INPUT DEFINIDO)", BindingChoice.NoInput, null));
         }
 
         public SyncConflict Conflict { get; }
@@ -109,9 +110,9 @@ public partial class SyncConflictsWindow : Window
 
         public string KindText => Conflict.Ref.Kind switch
         {
-            ResourceKind.VideoInput => "CAPTURA",
-            ResourceKind.ScreenInput => "TELA",
-            ResourceKind.NdiInput => "NDI",
+            ResourceKind.Capture => "CAPTURA",
+            ResourceKind.Screen => "TELA",
+            ResourceKind.Ndi => "NDI",
             _ => "ÁUDIO",
         };
 
@@ -126,9 +127,9 @@ public partial class SyncConflictsWindow : Window
             {
                 // Capture devices show the device name parsed from the remote URL, falling back to
                 // the label; screens show the label; others show the raw remote value.
-                var name = Conflict.Ref.Kind == ResourceKind.VideoInput
+                var name = Conflict.Ref.Kind == ResourceKind.Capture
                     ? DeviceUrl.Parse(Conflict.Ref.Remote).DeviceName(Conflict.Ref.Label) ?? Conflict.Ref.Label
-                    : Conflict.Ref.Kind == ResourceKind.ScreenInput ? Conflict.Ref.Label : Conflict.Ref.Remote;
+                    : Conflict.Ref.Kind == ResourceKind.Screen ? Conflict.Ref.Label : Conflict.Ref.Remote;
                 return "No master: " + name;
             }
         }

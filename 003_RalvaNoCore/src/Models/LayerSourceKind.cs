@@ -13,5 +13,7 @@ public enum LayerSourceKind {
     Pattern,
     Text,
     /// <summary>Audio ao vivo; sem imagem própria. No palco aparece como preto.</summary>
-    Audio
+    Audio,
+    /// <summary>Ligação a uma entrada; o palco do editor não a desenha, seleciona nem alinha.</summary>
+    InputLink
 }

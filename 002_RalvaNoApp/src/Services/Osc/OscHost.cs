@@ -373,15 +373,15 @@ public sealed class OscHost : IDisposable
         }
         foreach (var (command, address) in commands)
         {
-            bool fader = command.Kind is CompositionCommandKind.SetLayerOpacity
-                or CompositionCommandKind.SetLayerSpeed or CompositionCommandKind.SetLayerScale
-                or CompositionCommandKind.SetLayerBlackout;
+            bool fader = command.Kind is CompositionCommandKind.SetOpacity
+                or CompositionCommandKind.SetVolume or CompositionCommandKind.SetMaster
+                or CompositionCommandKind.SetAudioMaster;
             string result;
             try
             {
                 // Fader commands run with commit off and are saved later by the tick, so a burst
                 // of fader messages produces one commit instead of one per message.
-                result = CompositionCommandRunner.Run(_app.Control, command, SyncEventCause.Applied, commit: !fader);
+                result = CompositionCommandRunner.Run(_app.Control, command, SyncEventCause.Api, commit: !fader);
             }
             catch (Exception ex)
             {

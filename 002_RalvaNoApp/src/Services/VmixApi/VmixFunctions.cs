@@ -63,7 +63,7 @@ public static class VmixFunctions
 
             return Run(vm, function, args);
         }
-        finally { sw.CueCause = SyncEventCause.Manual; }
+        finally { sw.CueCause = SyncEventCause.Operator; }
     }
 
     static string? Run(MainViewModel vm,

@@ -262,7 +262,7 @@ public static class VmixState
         MediaKind.Audio     => "Audio",
         MediaKind.Capture   => "Capture",
         MediaKind.Ndi       => "NDI",
-        MediaKind.Generator => m.IsGenerator ? "Colour" : "Video",
+        MediaKind.Composite => m.IsGenerator ? "Colour" : "Video",
         _                   => "Video",
     };
 

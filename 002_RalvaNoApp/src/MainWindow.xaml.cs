@@ -1,0 +1,466 @@
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using Microsoft.Win32;
+using RalvaNo.App.CompositionMode;
+using RalvaNo.App.Services;
+using RalvaNo.App.ViewModels;
+using RalvaNo.App.Views;
+using RalvaNo.App.Views.AdvancedOutput;
+using RalvaNo.Core.Api;
+using RalvaNo.Core.Models;
+using RalvaNo.Core.Playback;
+using RalvaNo.Core.Sync;
+
+namespace RalvaNo.App;
+
+/// <summary>
+/// A janela principal: decks e switcher em cima, inputs (e a grade) embaixo, um painel com uma aba
+/// por área. Abre as janelas que o view model pede e passa os atalhos para <see cref="RunShortcut"/>.
+/// </summary>
+public partial class MainWindow : Window
+{
+    private readonly MainViewModel _vm;
+    private AdvancedOutputWindow? _advanced;
+    private Led3DWindow? _led3D;
+    private SyncConflictsWindow? _conflicts;
+    /// <summary>Fechamento já confirmado (instalação, licença removida): sem novas perguntas.</summary>
+    private bool _quitting;
+
+    public MainWindow(MainViewModel vm)
+    {
+        InitializeComponent();
+        _vm = vm;
+        DataContext = vm;
+
+        vm.CaptureLayout = CaptureLayout;
+        vm.ApplyLayout = ApplyLayout;
+        vm.IdentifyRequested += monitor => new IdentifyWindow(monitor).Show();
+        vm.Led3DEditorRequested += OpenLed3D;
+        // The view model already confirmed and launched the installer: close without asking.
+        vm.InstallRequested += () => { _quitting = true; Close(); };
+        vm.Encoding.SettingsRequested += OpenEncodingSettings;
+        vm.Sync.ShowTabRequested += () => SyncTab.IsSelected = true;
+        vm.Sync.ConflictsRequested += OpenConflicts;
+        if (vm.CompositionUi is { } grid) grid.DialogRequested += OnCompositionDialog;
+        PreviewKeyDown += OnPreviewKeyDown;
+    }
+
+    // ===== atalhos
+
+    private void OnPreviewKeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Handled) return;
+        var key = e.Key == Key.System ? e.SystemKey : e.Key;
+        // A text field or combo box keeps its keys, except F1 - F24.
+        if (Keyboard.FocusedElement is TextBox or PasswordBox or ComboBox && key is not (>= Key.F1 and <= Key.F24))
+            return;
+        if (Shortcuts.ChordOf(e) is not { } chord || Shortcuts.Current.Command(chord) is not { } command)
+            return;
+        e.Handled = RunShortcut(command, e.IsRepeat);
+    }
+
+    /// <summary>
+    /// Runs one shortcut command (a <see cref="ShortcutCommands"/> id); false leaves the key to the
+    /// focused control. The advanced output editor runs its shortcuts through here too.
+    /// </summary>
+    internal bool RunShortcut(string command, bool repeat)
+    {
+        // Held keys only step through the list; every other command runs once per press.
+        if (repeat && command is not (ShortcutCommands.SelectNext or ShortcutCommands.SelectPrevious))
+            return true;
+        ICompositionEngine engine = _vm.Composition;
+        var grid = _vm.CompositionEnabled;
+        var sw = _vm.Switcher;
+        switch (command)
+        {
+            case ShortcutCommands.Take:
+                if (grid) Report(engine.TriggerSelected(SyncEventCause.Operator));
+                else sw.TakeDefault();
+                break;
+            case ShortcutCommands.Cut: sw.Cut(); break;
+            case ShortcutCommands.Stop: sw.Stop(); break;
+            case ShortcutCommands.Pause: sw.TogglePause(); break;
+            case ShortcutCommands.FadeToBlack: sw.ToggleFadeToBlack(); break;
+            case ShortcutCommands.Loop: sw.ToggleLoop(); break;
+            case ShortcutCommands.Mute: _vm.Mute = !_vm.Mute; break;
+            case ShortcutCommands.TestTone: _vm.TestToneCommand.Execute(null); break;
+            case ShortcutCommands.ToggleOutput: _vm.ToggleOutput(); break;
+            case ShortcutCommands.SelectPrevious: _vm.SelectPrevious(); break;
+            case ShortcutCommands.SelectNext: _vm.SelectNext(); break;
+            case ShortcutCommands.Remove: _vm.RemoveSelected(); break;
+            case ShortcutCommands.Rename: Rename(_vm.SelectedItem); break;
+            case ShortcutCommands.EditClip:
+                if (grid && _vm.CompositionUi?.SelectedCell is { } clipCell) clipCell.EditClipCommand.Execute(null);
+                else EditComposite(_vm.SelectedItem);
+                break;
+            case ShortcutCommands.Adjust:
+                if (grid && _vm.CompositionUi?.SelectedCell is { } adjustCell) adjustCell.AdjustCommand.Execute(null);
+                else Adjust(_vm.SelectedItem);
+                break;
+            case ShortcutCommands.GridView: _vm.ToggleGridView(); break;
+            case ShortcutCommands.TimerToggle: _vm.ActiveTimer?.Toggle(); break;
+            case ShortcutCommands.TimerReset: _vm.ActiveTimer?.Reset(); break;
+            case ShortcutCommands.TimerVisible: _vm.ActiveTimer?.ToggleVisible(); break;
+            case ShortcutCommands.Record: _vm.Encoding.ToggleRecordCommand.Execute(null); break;
+            case ShortcutCommands.Stream: _vm.Encoding.ToggleStreamCommand.Execute(null); break;
+            case ShortcutCommands.NewProject: _vm.NewProject(); break;
+            case ShortcutCommands.OpenProject: _vm.OpenProject(); break;
+            case ShortcutCommands.Save: _vm.SaveProject(); break;
+            case ShortcutCommands.SaveAs: _vm.SaveProjectAs(); break;
+            case ShortcutCommands.Help: OnShortcuts(this, new RoutedEventArgs()); break;
+            case ShortcutCommands.Undo: _vm.Undo(); break;
+            case ShortcutCommands.Redo: _vm.Redo(); break;
+            case ShortcutCommands.CompositionColumn1 or ShortcutCommands.CompositionColumn2 or ShortcutCommands.CompositionColumn3
+                or ShortcutCommands.CompositionColumn4 or ShortcutCommands.CompositionColumn5 or ShortcutCommands.CompositionColumn6
+                or ShortcutCommands.CompositionColumn7 or ShortcutCommands.CompositionColumn8 or ShortcutCommands.CompositionColumn9:
+                if (!grid) return false;
+                // The id ends in the column's number, which the command runner reads as the 1-based column.
+                Report(CompositionCommandRunner.Run(engine,
+                    new CompositionCommand(CompositionCommandKind.TriggerColumn, Column: command[^1..]), SyncEventCause.Operator));
+                break;
+            case ShortcutCommands.CompositionNextColumn when grid: Report(engine.NextColumn(SyncEventCause.Operator)); break;
+            case ShortcutCommands.CompositionPreviousColumn when grid: Report(engine.PreviousColumn(SyncEventCause.Operator)); break;
+            case ShortcutCommands.CompositionSelectLeft when grid: Report(SelectBeside(engine, -1)); break;
+            case ShortcutCommands.CompositionSelectRight when grid: Report(SelectBeside(engine, 1)); break;
+            case ShortcutCommands.CompositionEjectLayer when grid:
+                if (engine.SelectedLayerId is { } layer)
+                    Report(CompositionCommandRunner.Run(engine,
+                        new CompositionCommand(CompositionCommandKind.EjectLayer, Layer: layer.ToString()), SyncEventCause.Operator));
+                break;
+            default:
+                return false;
+        }
+        return true;
+    }
+
+    /// <summary>Selects the cell beside the selected one on the same layer, in the tab shown.</summary>
+    private static string? SelectBeside(ICompositionEngine engine, int step)
+    {
+        if (engine.Model is not { } model) return null;
+        var columns = CompositionTabs.Columns(model, engine.TabId);
+        if (columns.Count == 0) return null;
+        var at = columns.FindIndex(c => c.Id == engine.SelectedColumnId);
+        var next = at < 0 ? 0 : Math.Clamp(at + step, 0, columns.Count - 1);
+        return engine.Select(engine.SelectedLayerId ?? model.Layers.FirstOrDefault()?.Id, columns[next].Id);
+    }
+
+    private void Report(string? text)
+    {
+        if (!string.IsNullOrEmpty(text)) _vm.StatusText = text;
+    }
+
+    // ===== layout
+
+    private LayoutState CaptureLayout()
+    {
+        var dock = DockPanel.GetDock(Panel);
+        var bounds = RestoreBounds.IsEmpty ? new Rect(0, 0, ActualWidth, ActualHeight) : RestoreBounds;
+        return new LayoutState
+        {
+            PanelDock = dock.ToString(),
+            PanelHeight = dock is Dock.Top or Dock.Bottom ? Panel.ActualHeight : Panel.Height is > 0 and var h ? h : 250,
+            PanelWidth = dock is Dock.Left or Dock.Right ? Panel.ActualWidth : Panel.Width is > 0 and var w ? w : 420,
+            DecksRowStar = DecksRow.Height.Value,
+            ListRowStar = ListRow.Height.Value,
+            WindowMaximized = WindowState == WindowState.Maximized,
+            WindowWidth = bounds.Width,
+            WindowHeight = bounds.Height,
+            ShowDeckBars = _vm.ShowDeckBars,
+        };
+    }
+
+    private void ApplyLayout(LayoutState layout)
+    {
+        DockPanelAt(Enum.TryParse<Dock>(layout.PanelDock, out var dock) ? dock : Dock.Bottom, layout.PanelWidth, layout.PanelHeight);
+        DecksRow.Height = new GridLength(Math.Max(0.1, layout.DecksRowStar), GridUnitType.Star);
+        ListRow.Height = new GridLength(Math.Max(0.1, layout.ListRowStar), GridUnitType.Star);
+        if (layout.WindowWidth > 0 && layout.WindowHeight > 0)
+        {
+            Width = layout.WindowWidth;
+            Height = layout.WindowHeight;
+        }
+        WindowState = layout.WindowMaximized ? WindowState.Maximized : WindowState.Normal;
+        _vm.ShowDeckBars = layout.ShowDeckBars;
+    }
+
+    private void DockPanelAt(Dock dock, double width, double height)
+    {
+        DockPanel.SetDock(Panel, dock);
+        var side = dock is Dock.Left or Dock.Right;
+        Panel.Width = side ? width : double.NaN;
+        Panel.Height = side ? double.NaN : height;
+    }
+
+    private void OnPanelDock(object sender, RoutedEventArgs e) =>
+        DockPanelAt(sender is MenuItem { Header: string h } && h.EndsWith("direita") ? Dock.Right : Dock.Bottom, 420, 250);
+
+    // ===== inputs
+
+    /// <summary>The item a context menu was opened on, else the selected one.</summary>
+    private MediaItemViewModel? ItemOf(object sender) =>
+        (sender as FrameworkElement)?.DataContext as MediaItemViewModel ?? _vm.SelectedItem;
+
+    private void OnAddLiveInput(object sender, RoutedEventArgs e)
+    {
+        var dlg = new AddInputDialog { Owner = this, ProgramFps = _vm.OutputFrameRate.Fps };
+        if (dlg.ShowDialog() == true && dlg.Result is { } item) _vm.AddLiveInput(item);
+    }
+
+    private void OnAddComposite(object sender, RoutedEventArgs e) =>
+        EditComposite(_vm.AddLiveInput(MediaItem.FromComposite("Composição")));
+
+    private void OnRename(object sender, RoutedEventArgs e) => Rename(ItemOf(sender));
+
+    private void Rename(MediaItemViewModel? item)
+    {
+        if (item is null) return;
+        var dlg = new InputDialog("Renomear input", "Nome", item.Name) { Owner = this };
+        if (dlg.ShowDialog() == true) _vm.RenameItem(item, dlg.Value);
+    }
+
+    private void OnEditComposite(object sender, RoutedEventArgs e) => EditComposite(ItemOf(sender));
+
+    /// <summary>The layer editor exists for composite inputs only.</summary>
+    private void EditComposite(MediaItemViewModel? item)
+    {
+        if (item is null || item.Kind != MediaKind.Composite) return;
+        var editor = new CompositeEditorWindow(item, _vm) { Owner = this };
+        if (editor.ShowDialog() == true && editor.Changed) _vm.ApplyCompositeEdit(item);
+    }
+
+    private void OnAdjust(object sender, RoutedEventArgs e) => Adjust(ItemOf(sender));
+
+    private void Adjust(MediaItemViewModel? item)
+    {
+        if (item is null) return;
+        var editor = new CompositeEditorWindow(item, _vm, adjustOnly: true) { Owner = this };
+        if (editor.ShowDialog() == true && editor.Changed) _vm.ApplyGeometryEdit(item);
+    }
+
+    private void OnConvert(object sender, RoutedEventArgs e) => Convert(ItemOf(sender));
+
+    private void Convert(MediaItemViewModel? item)
+    {
+        if (item is null || !item.IsFile) return;
+        var dlg = new ConvertWindow(item, _vm) { Owner = this };
+        if (dlg.ShowDialog() == true) _vm.StartConversion(item, dlg.Codec);
+    }
+
+    private void OnCancelConversion(object sender, RoutedEventArgs e)
+    {
+        if (ItemOf(sender) is { } item && _vm.IsConverting(item)) _vm.CancelConversion(item);
+    }
+
+    private void OnCreateImage(object sender, RoutedEventArgs e)
+    {
+        if (ItemOf(sender) is { } item) _vm.CreateImageFrom(item);
+    }
+
+    private void OnItemDoubleClick(object sender, MouseButtonEventArgs e)
+    {
+        if (ItemsControl.ContainerFromElement(InputsList, (DependencyObject)e.OriginalSource) is ListBoxItem { DataContext: MediaItemViewModel item })
+            _vm.DirectTake(item);
+    }
+
+    private void OnDropFiles(object sender, DragEventArgs e)
+    {
+        if (e.Data.GetData(DataFormats.FileDrop) is string[] paths) _vm.AddPaths(paths);
+    }
+
+    private void OnPreviewPlayPause(object sender, RoutedEventArgs e) => _vm.Switcher.TogglePlayPause(_vm.Switcher.Preview);
+
+    // ===== grade
+
+    private void OnCompositionDialog(CompositionDialogRequest request)
+    {
+        var grid = _vm.CompositionUi;
+        var cell = request.Cell;
+        var item = cell?.Item;
+        switch (request.Kind)
+        {
+            case CompositionDialogKind.EditClip: EditComposite(item); break;
+            case CompositionDialogKind.Adjust when cell is not null: AdjustColumn(cell); break;
+            case CompositionDialogKind.Convert: Convert(item); break;
+            case CompositionDialogKind.PickInput or CompositionDialogKind.ReplaceInput when cell is not null:
+                var picker = new PickItemDialog(_vm.Items) { Owner = this };
+                if (picker.ShowDialog() == true && picker.Selected is { } chosen)
+                    EditGrid(model => CompositionEdits.SetCell(model, cell.Layer.Id, cell.Column.Id, chosen.Model.Id));
+                break;
+            case CompositionDialogKind.AddFiles:
+                if (_vm.PickMediaFiles() is { } files) _vm.AddPaths(files);
+                break;
+            case CompositionDialogKind.RenameCell when cell is not null && grid is not null:
+                if (Ask("Renomear célula", cell.DisplayName) is { } cellName) grid.RenameCell(cell, cellName);
+                break;
+            case CompositionDialogKind.RenameLayer when request.Layer is { } layer && grid is not null:
+                if (Ask("Renomear camada", layer.Name) is { } layerName) grid.RenameLayer(layer, layerName);
+                break;
+            case CompositionDialogKind.TransitionMs when request.Layer is { } layer && grid is not null:
+                if (int.TryParse(Ask("Transição (ms)", layer.TransitionMs.ToString()), out var ms))
+                    grid.SetTransition(layer, ms <= 0 ? CompositionOptions.Cut : CompositionOptions.Fade, ms);
+                break;
+            case CompositionDialogKind.AutopilotAfter when request.Layer is { } layer && grid is not null:
+                if (int.TryParse(Ask("Piloto automático: depois de", layer.AutopilotAfter.ToString()), out var after))
+                    grid.SetAutopilot(layer, after: Math.Max(1, after));
+                break;
+        }
+    }
+
+    private string? Ask(string title, string? initial)
+    {
+        var dlg = new InputDialog(title, title, initial) { Owner = this, AllowEmpty = true };
+        return dlg.ShowDialog() == true ? dlg.Value : null;
+    }
+
+    /// <summary>Runs one edit on the grid model (not on a slave), then lets the app follow it.</summary>
+    private void EditGrid(Func<CompositionSettings, string?> change)
+    {
+        ICompositionEngine engine = _vm.Composition;
+        if (engine.Model is not { } model) return;
+        var error = _vm.Sync.IsSlave ? "SLAVE: a grade acompanha o master." : change(model);
+        if (error is null) _vm.CompositionEdited();
+        else _vm.StatusText = error;
+    }
+
+    /// <summary>
+    /// The fit of one cell, edited beside the other cells of its column; each changed cell keeps
+    /// its own geometry.
+    /// </summary>
+    private void AdjustColumn(CompositionCellViewModel cell)
+    {
+        ICompositionEngine engine = _vm.Composition;
+        if (engine.Model is not { } model) return;
+        var column = new List<CompositionColumnCell>();
+        var selected = 0;
+        foreach (var layer in model.Layers)
+        {
+            if (CompositionRules.Cell(layer, cell.Column.Id) is not { } own || _vm.ItemWithId(own.ItemId) is not { } input) continue;
+            if (layer.Id == cell.Layer.Id) selected = column.Count;
+            column.Add(new CompositionColumnCell(new CellRef(layer.Id, own.ColumnId), input, own.Name ?? input.Name, own.Geometry!));
+        }
+        if (column.Count == 0) return;
+        var editor = new CompositeEditorWindow(column, selected, "Ajustar · " + cell.Column.Title, _vm) { Owner = this };
+        if (editor.ShowDialog() != true || !editor.Changed) return;
+        EditGrid(s =>
+        {
+            foreach (var (at, geometry) in editor.CellEdits)
+                if (CompositionRules.Layer(s, at.LayerId) is { Locked: false } layer && CompositionRules.Cell(layer, at.ColumnId) is { } target)
+                    target.Geometry = geometry;
+            return null;
+        });
+    }
+
+    // ===== áudio
+
+    private void OnAddAudioInput(object sender, RoutedEventArgs e)
+    {
+        var dlg = new AddAudioInputDialog { Owner = this };
+        if (dlg.ShowDialog() == true && dlg.Selected is { } endpoint) _vm.Mixer.AddInput(endpoint);
+    }
+
+    private void OnAudioPatch(object sender, RoutedEventArgs e)
+    {
+        if ((sender as FrameworkElement)?.DataContext is InputViewModel input)
+            new AudioPatchWindow(input) { Owner = this }.ShowDialog();
+    }
+
+    // ===== saídas
+
+    private void OnAuxHover(object sender, MouseEventArgs e)
+    {
+        if ((sender as FrameworkElement)?.DataContext is AuxOutputViewModel aux) aux.SetHover(e.RoutedEvent == MouseEnterEvent);
+    }
+
+    private void OnAdvancedOutput(object sender, RoutedEventArgs e)
+    {
+        if (_advanced is not null) { _advanced.Activate(); return; }
+        _advanced = new AdvancedOutputWindow(new AdvancedOutputViewModel(_vm), RunShortcut) { Owner = this };
+        _advanced.Closed += (_, _) => _advanced = null;
+        _advanced.Show();
+    }
+
+    private void OnLed3D(object sender, RoutedEventArgs e) => _vm.OpenLed3DEditor();
+
+    private void OpenLed3D()
+    {
+        if (_led3D is not null) { _led3D.Activate(); return; }
+        _led3D = new Led3DWindow(_vm) { Owner = this };
+        _led3D.Closed += (_, _) => _led3D = null;
+        _led3D.Show();
+    }
+
+    // ===== gravação, sincronia, licença, ajuda
+
+    private void OnEncodingSettings(object sender, RoutedEventArgs e) => OpenEncodingSettings();
+
+    private void OpenEncodingSettings()
+    {
+        // The dialog edits the project's settings in place: the project changed.
+        if (new EncodingSettingsWindow(_vm.Encoding.Settings) { Owner = this }.ShowDialog() != true) return;
+        _vm.Encoding.OnProjectChanged();
+        _vm.MarkDirty();
+    }
+
+    private void OpenConflicts()
+    {
+        if (_conflicts is not null) { _conflicts.Activate(); return; }
+        _conflicts = new SyncConflictsWindow(_vm.Sync) { Owner = this };
+        _conflicts.Closed += (_, _) => _conflicts = null;
+        _conflicts.Show();
+    }
+
+    private void OnSyncMediaFolder(object sender, RoutedEventArgs e)
+    {
+        if (PickFolder("Pasta de mídia da sincronia") is { } folder) _vm.Sync.SetMediaFolder(folder);
+    }
+
+    private void OnSyncRecordFolder(object sender, RoutedEventArgs e)
+    {
+        if (PickFolder("Pasta de gravação da sincronia") is { } folder) _vm.Sync.SetRecordFolder(folder);
+    }
+
+    private void OnSyncSearchFolder(object sender, RoutedEventArgs e)
+    {
+        if (PickFolder("Pasta onde procurar mídia") is { } folder) _vm.Sync.AddSearchFolder(folder);
+    }
+
+    private string? PickFolder(string title)
+    {
+        var dlg = new OpenFolderDialog { Title = title };
+        return dlg.ShowDialog(this) == true ? dlg.FolderName : null;
+    }
+
+    private void OnLicense(object sender, RoutedEventArgs e)
+    {
+        var license = App.License!;
+        var dlg = new ActivationWindow(license) { Owner = this, BeforeDeactivate = _vm.ConfirmDiscard };
+        dlg.ShowDialog();
+        // Removed here and not replaced: the app closes and asks for a key on the next start.
+        if (dlg.Deactivated && !license.Current.AllowsUse)
+        {
+            _quitting = true;
+            Close();
+        }
+    }
+
+    private void OnShortcuts(object sender, RoutedEventArgs e) => new ShortcutsWindow { Owner = this }.ShowDialog();
+
+    private void OnFeedback(object sender, RoutedEventArgs e) => new FeedbackWindow { Owner = this }.Show();
+
+    private void OnExit(object sender, RoutedEventArgs e) => Close();
+
+    protected override void OnClosing(CancelEventArgs e)
+    {
+        if (!_quitting && (!_vm.Sync.ConfirmQuit() || !_vm.ConfirmDiscard()))
+        {
+            e.Cancel = true;
+            return;
+        }
+        // The session and layout are written into the project file only when it holds no unsaved
+        // change that would go along.
+        if (!_vm.IsDirty) _vm.SaveSessionQuietly();
+        base.OnClosing(e);
+    }
+}
