@@ -261,8 +261,7 @@ public partial class App : Application
             client = new LicenseClient(ServerConnection.CreateClient(TimeSpan.FromSeconds(15)), serverUrl);
         // Tokens are checked against this embedded key, so it has to match the key that signs
         // them.
-        var publicKey = Core.Licensing.LicenseTokenCodec.LoadPublicKey(
-            "-----BEGIN PUBLIC KEY-----\r\nMFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEC+CjJHeSw+DFGiXiOkPUdRbSUVzB\r\nt+ZBEylS+VYnpZYXcBo4zdLWPb3iIprUXxXtBsiARoO96A18tIiYOYrbvw==\r\n-----END PUBLIC KEY-----");
+        var publicKey = Core.Licensing.LicenseTokenCodec.LoadPublicKey(LicensePublicKey.Pem);
         return new LicenseManager(new LicenseStore(AppPaths.LicensePath), client, new WindowsMachineId(),
             publicKey, AppPaths.AppVersion);
     }

@@ -155,13 +155,13 @@ public partial class MainWindow : Window
 
     private LayoutState CaptureLayout()
     {
-        var dock = DockPanel.GetDock(Panel);
+        var dock = DockPanel.GetDock(SidePanel);
         var bounds = RestoreBounds.IsEmpty ? new Rect(0, 0, ActualWidth, ActualHeight) : RestoreBounds;
         return new LayoutState
         {
             PanelDock = dock.ToString(),
-            PanelHeight = dock is Dock.Top or Dock.Bottom ? Panel.ActualHeight : Panel.Height is > 0 and var h ? h : 250,
-            PanelWidth = dock is Dock.Left or Dock.Right ? Panel.ActualWidth : Panel.Width is > 0 and var w ? w : 420,
+            PanelHeight = dock is Dock.Top or Dock.Bottom ? SidePanel.ActualHeight : SidePanel.Height is > 0 and var h ? h : 250,
+            PanelWidth = dock is Dock.Left or Dock.Right ? SidePanel.ActualWidth : SidePanel.Width is > 0 and var w ? w : 420,
             DecksRowStar = DecksRow.Height.Value,
             ListRowStar = ListRow.Height.Value,
             WindowMaximized = WindowState == WindowState.Maximized,
@@ -187,10 +187,10 @@ public partial class MainWindow : Window
 
     private void DockPanelAt(Dock dock, double width, double height)
     {
-        DockPanel.SetDock(Panel, dock);
+        DockPanel.SetDock(SidePanel, dock);
         var side = dock is Dock.Left or Dock.Right;
-        Panel.Width = side ? width : double.NaN;
-        Panel.Height = side ? double.NaN : height;
+        SidePanel.Width = side ? width : double.NaN;
+        SidePanel.Height = side ? double.NaN : height;
     }
 
     private void OnPanelDock(object sender, RoutedEventArgs e) =>
@@ -243,7 +243,7 @@ public partial class MainWindow : Window
 
     private void Convert(MediaItemViewModel? item)
     {
-        if (item is null || !item.IsFile) return;
+        if (item is null) return;
         var dlg = new ConvertWindow(item, _vm) { Owner = this };
         if (dlg.ShowDialog() == true) _vm.StartConversion(item, dlg.Codec);
     }
@@ -297,9 +297,8 @@ public partial class MainWindow : Window
             case CompositionDialogKind.RenameLayer when request.Layer is { } layer && grid is not null:
                 if (Ask("Renomear camada", layer.Name) is { } layerName) grid.RenameLayer(layer, layerName);
                 break;
-            case CompositionDialogKind.TransitionMs when request.Layer is { } layer && grid is not null:
-                if (int.TryParse(Ask("Transição (ms)", layer.TransitionMs.ToString()), out var ms))
-                    grid.SetTransition(layer, ms <= 0 ? CompositionOptions.Cut : CompositionOptions.Fade, ms);
+            case CompositionDialogKind.TransitionMs when request.Layer is { } layer:
+                if (double.TryParse(Ask("Transição (ms)", layer.TransitionMs.ToString()), out var ms)) layer.TransitionMs = ms;
                 break;
             case CompositionDialogKind.AutopilotAfter when request.Layer is { } layer && grid is not null:
                 if (int.TryParse(Ask("Piloto automático: depois de", layer.AutopilotAfter.ToString()), out var after))

@@ -33,6 +33,7 @@ public sealed class CompositionEngine : ICompositionEngine
     private readonly List<LayerPlayer> _order = [];
     private readonly List<StartBatch> _batches = [];
     private readonly Dictionary<(Guid Layer, Guid Column), (double Volume, bool Mute)> _cellAudio = new();
+    private readonly Dictionary<Guid, CompositionCell> _onAirCells = new();
     private readonly CompositionFollower _follower = new();
     private readonly Random _rnd = new();
     private CompositionSettings? _model;
@@ -107,6 +108,7 @@ public sealed class CompositionEngine : ICompositionEngine
         _order.Clear();
         _pool.Clear(now);
         _cellAudio.Clear();
+        _onAirCells.Clear();
         _follower.Reset();
         _model = s;
         SelectedLayerId = SelectedColumnId = CurrentColumnId = null;
@@ -154,7 +156,11 @@ public sealed class CompositionEngine : ICompositionEngine
                 if (!p.Dirty) p.AdoptValues();
                 p.Clock.Follower = _followerMode;
                 _order.Add(p);
-                if (p.Current is { } c && (p.NextColumnId is not { } col || CompositionRules.Cell(layer, col)?.ItemId != c.Item.Model.Id))
+                // A cell dragged to another column of its layer takes what it plays along; one that left stops it.
+                if (p.Current is { } c && p.NextColumnId is { } col && CompositionRules.Cell(layer, col)?.ItemId != c.Item.Model.Id
+                    && _onAirCells.GetValueOrDefault(p.LayerId) is { } moved && layer.Cells.Contains(moved) && moved.ItemId == c.Item.Model.Id)
+                    RemapCell(p.LayerId, col, moved.ColumnId);
+                if (p.Current is { } on && (p.NextColumnId is not { } at || CompositionRules.Cell(layer, at)?.ItemId != on.Item.Model.Id))
                     EjectNow(p, CompositionRules.EffectiveTransitionMs(p.Live), now);
                 if (p.Pending is { Kind: not MemberKind.Eject, ColumnId: { } pc } m && CompositionRules.Cell(layer, pc)?.ItemId != m.ItemId)
                     Drop(m, now);
@@ -878,6 +884,7 @@ public sealed class CompositionEngine : ICompositionEngine
     private void Play(LayerPlayer p, Clip clip, BatchMember m, double now)
     {
         var cell = m.ColumnId is { } col ? CompositionRules.Cell(p.Model, col) : null;
+        if (cell is not null) _onAirCells[p.LayerId] = cell;
         var mode = CompositionOptions.ParsePlayMode(cell?.PlayMode);
         double inMs = RuntimePool.InOf(clip.Item.Model), endMs = EndOf(clip), pos = m.StartPositionMs;
         // A late start lands where the other side already is: the lateness plus the time spent arming.

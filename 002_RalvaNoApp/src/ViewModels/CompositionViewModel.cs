@@ -129,17 +129,12 @@ public sealed partial class CompositionViewModel : ObservableObject
 
     private readonly ICompositionHost _host;
     private readonly Dispatcher _dispatcher;
-    private readonly DispatcherTimer _tick;
     private readonly Dictionary<Guid, CompositionLayerViewModel> _layers = new();
     private readonly Dictionary<Guid, CompositionColumnViewModel> _columns = new();
     private readonly Dictionary<Guid, CompositionTabViewModel> _tabs = new();
 
-    // Faders moved without commit: the last value of each is committed on release.
-    private readonly Dictionary<(int Kind, Guid A, Guid B), Func<string?>> _faders = new();
-
     private bool _isEnabled;
     private bool _queued;
-    private long _version = -1;
     private double _master = -1;
 
     public CompositionViewModel(ICompositionHost host)
@@ -147,9 +142,9 @@ public sealed partial class CompositionViewModel : ObservableObject
         _host = host;
         _dispatcher = Dispatcher.CurrentDispatcher;
         Engine.StateChanged += QueueRefresh;
-        host.Items.CollectionChanged += (_, _) => QueueRefresh();
         // Progress, countdowns and tallies move between state changes.
-        _tick = new DispatcherTimer(TimeSpan.FromMilliseconds(100), DispatcherPriority.Background, (_, _) => Tick(), _dispatcher);
+        Engine.ClocksChanged += RefreshLive;
+        host.Items.CollectionChanged += (_, _) => QueueRefresh();
         Refresh();
     }
 
@@ -216,8 +211,7 @@ public sealed partial class CompositionViewModel : ObservableObject
         get => Engine.Master * 100;
         set
         {
-            var v = double.IsNaN(value) ? 1 : Math.Clamp(value, 0, 100) / 100;
-            Fader((0, default, default), commit => Engine.SetMaster(v, commit));
+            Report(Engine.SetMaster(double.IsNaN(value) ? 1 : Math.Clamp(value, 0, 100) / 100, false));
             OnPropertyChanged();
         }
     }
@@ -258,17 +252,16 @@ public sealed partial class CompositionViewModel : ObservableObject
     // ---- níveis ao vivo (o motor aplica; a soltura do fader grava)
 
     public void SetOpacity(CompositionLayerViewModel layer, double percent)
-        => Fader((1, layer.Id, default), commit => Engine.SetOpacity(layer.Id, percent / 100, commit));
+        => Report(Engine.SetOpacity(layer.Id, percent / 100, false));
 
     public void SetVolume(CompositionLayerViewModel layer, double percent)
-        => Fader((2, layer.Id, default), commit => Engine.SetVolume(layer.Id, percent / 100, commit));
+        => Report(Engine.SetVolume(layer.Id, percent / 100, false));
 
     public void SetCellVolume(CompositionCellViewModel cell, double value, bool commit)
     {
         var v = double.IsNaN(value) ? 1 : Math.Clamp(value, 0, CompositionRules.MaxCellVolume);
         cell.SetAudio(v, cell.Muted);
-        if (commit) Report(Engine.SetCellAudio(cell.Layer.Id, cell.Column.Id, v, cell.Muted, true));
-        else Fader((3, cell.Layer.Id, cell.Column.Id), c => Engine.SetCellAudio(cell.Layer.Id, cell.Column.Id, v, cell.Muted, c));
+        Report(Engine.SetCellAudio(cell.Layer.Id, cell.Column.Id, v, cell.Muted, commit));
     }
 
     public void ToggleCellMute(CompositionCellViewModel cell)
@@ -285,20 +278,11 @@ public sealed partial class CompositionViewModel : ObservableObject
         if (layer.AudioOff) percent = layer.VolumeBeforeMute > 0 ? layer.VolumeBeforeMute : 100;
         else layer.VolumeBeforeMute = layer.Volume;
         Report(Engine.SetVolume(layer.Id, percent / 100, true));
-        QueueRefresh();
     }
 
-    public void ToggleBypass(CompositionLayerViewModel layer)
-    {
-        Report(Engine.SetBypass(layer.Id, !layer.Bypass));
-        QueueRefresh();
-    }
+    public void ToggleBypass(CompositionLayerViewModel layer) => Report(Engine.SetBypass(layer.Id, !layer.Bypass));
 
-    public void ToggleSolo(CompositionLayerViewModel layer)
-    {
-        Report(Engine.SetSolo(layer.Id, !layer.Solo));
-        QueueRefresh();
-    }
+    public void ToggleSolo(CompositionLayerViewModel layer) => Report(Engine.SetSolo(layer.Id, !layer.Solo));
 
     public void SetBlend(CompositionLayerViewModel layer, string blend)
         => Report(Engine.SetBlend(layer.Id, CompositionOptions.ParseBlend(blend)));
@@ -306,14 +290,8 @@ public sealed partial class CompositionViewModel : ObservableObject
     public void SetTransition(CompositionLayerViewModel layer, string kind, int ms)
         => Report(Engine.SetTransition(layer.Id, Math.Clamp(ms, 0, CompositionRules.MaxTransitionMs), CompositionOptions.ParseTransition(kind)));
 
-    /// <summary>Grava os faders mexidos desde a última soltura.</summary>
-    public void CommitFaders()
-    {
-        var commits = _faders.Values.ToList();
-        _faders.Clear();
-        foreach (var commit in commits) Report(commit());
-        if (commits.Count > 0) QueueRefresh();
-    }
+    /// <summary>Grava no modelo os níveis mexidos ao vivo (faders, áudio das células, mestre).</summary>
+    public void CommitFaders() => Engine.CommitPending();
 
     // ---- edições do modelo
 
@@ -351,7 +329,7 @@ public sealed partial class CompositionViewModel : ObservableObject
         => EditCell(cell, c => c.Autopilot = string.IsNullOrEmpty(mode) ? null : CompositionOptions.ParseAutopilot(mode));
 
     /// <summary>
-    /// Esvazia a célula; no ar, a camada é ejetada antes. O input que não sobra em nenhuma célula
+    /// Esvazia a célula (no ar, o motor ejeta a camada). O input que não sobra em nenhuma célula
     /// nem fora da grade sai do projeto (a lista de inputs fica escondida no Modo ProLume).
     /// </summary>
     public void ClearCell(CompositionCellViewModel cell)
@@ -359,16 +337,8 @@ public sealed partial class CompositionViewModel : ObservableObject
         if (cell.IsEmpty) return;
         var item = cell.Item;
         var onAir = cell.IsOnLayer;
-        Edit(s =>
-        {
-            var error = CompositionEdits.ClearCell(s, cell.Layer.Id, cell.Column.Id);
-            if (error is null && onAir)
-            {
-                Engine.EjectLayer(cell.Layer.Id, SyncEventCause.Operator);
-                _host.StatusText = CompositionText.RemoveOnAir;
-            }
-            return error;
-        });
+        if (!Edit(s => CompositionEdits.ClearCell(s, cell.Layer.Id, cell.Column.Id))) return;
+        if (onAir) _host.StatusText = CompositionText.RemoveOnAir;
         if (item is not null && Engine.Model is { } model && CompositionEdits.CellsUsing(model, item.Model.Id).Count == 0
             && !_host.ItemUsedOutsideGrid(item))
             _host.RemoveItemFromProject(item);
@@ -387,13 +357,13 @@ public sealed partial class CompositionViewModel : ObservableObject
         var layerId = Engine.SelectedLayerId is { } l && CompositionRules.LayerIndex(model, l) >= 0 ? l : model.Layers[0].Id;
         var start = Engine.SelectedColumnId is { } c && columns.Exists(x => x.Id == c) ? c : columns[0].Id;
         List<Guid> placed = [];
-        Edit(s =>
-        {
-            placed = CompositionEdits.PlaceItems(s, layerId, start, items.Select(i => i.Model.Id).ToList(), replaceTarget: false);
-            return placed.Count > 0 ? null
-                : CompositionRules.Layer(s, layerId) is { Locked: true } ? CompositionText.LayerLocked : CompositionText.NotPlaced(items.Count);
-        });
-        if (placed.Count == 0) return;
+        if (!Edit(s =>
+            {
+                placed = CompositionEdits.PlaceItems(s, layerId, start, items.Select(i => i.Model.Id).ToList(), replaceTarget: false);
+                return placed.Count > 0 ? null
+                    : CompositionRules.Layer(s, layerId) is { Locked: true } ? CompositionText.LayerLocked : CompositionText.NotPlaced(items.Count);
+            }))
+            return;
         columns = CompositionTabs.Columns(model, tab);
         var text = CompositionText.Placed(placed.Count, CompositionRules.LayerIndex(model, layerId) + 1,
             columns.FindIndex(x => x.Id == placed[0]) + 1, columns.FindIndex(x => x.Id == placed[^1]) + 1);
@@ -403,7 +373,7 @@ public sealed partial class CompositionViewModel : ObservableObject
     }
 
     private void EditLayer(CompositionLayerViewModel layer, Action<CompositionLayer> change)
-        => Edit(s =>
+        => _ = Edit(s =>
         {
             if (CompositionRules.Layer(s, layer.Id) is not { } l) return CompositionText.NoLayer;
             change(l);
@@ -412,7 +382,7 @@ public sealed partial class CompositionViewModel : ObservableObject
 
     /// <summary>Célula de camada travada não se altera.</summary>
     private void EditCell(CompositionCellViewModel cell, Action<CompositionCell> change)
-        => Edit(s =>
+        => _ = Edit(s =>
         {
             if (CompositionRules.Layer(s, cell.Layer.Id) is not { } l) return CompositionText.NoLayer;
             if (l.Locked) return CompositionText.LayerLocked;
@@ -425,19 +395,19 @@ public sealed partial class CompositionViewModel : ObservableObject
     /// Runs one edit on the model; a refused one shows why. Either way the view is rebuilt from the
     /// model, so a refused edit springs back.
     /// </summary>
-    private void Edit(Func<CompositionSettings, string?> change)
+    private bool Edit(Func<CompositionSettings, string?> change)
     {
-        if (Engine.Model is not { } model) return;
+        if (Engine.Model is not { } model) return false;
         var error = _host.IsSlave ? SlaveText : change(model);
-        if (error is null) _host.CompositionEdited();
-        else Report(error);
-        QueueRefresh();
-    }
+        if (error is null)
+        {
+            _host.CompositionEdited();
+            return true;
+        }
 
-    private void Fader((int, Guid, Guid) key, Func<bool, string?> set)
-    {
-        Report(set(false));
-        _faders[key] = () => set(true);
+        Report(error);
+        QueueRefresh();
+        return false;
     }
 
     private void Report(string? error)
@@ -451,22 +421,15 @@ public sealed partial class CompositionViewModel : ObservableObject
     {
         if (_queued) return;
         _queued = true;
-        _dispatcher.BeginInvoke(() =>
+        _dispatcher.BeginInvoke(DispatcherPriority.Background, () =>
         {
             _queued = false;
             Refresh();
         });
     }
 
-    private void Tick()
+    private void RefreshLive()
     {
-        if (Engine.StateVersion != _version || Engine.Enabled != IsEnabled)
-        {
-            Refresh();
-            return;
-        }
-
-        if (!IsEnabled) return;
         var master = Engine.Master;
         foreach (var layer in Layers)
             if (Engine.TryGetLayer(layer.Id, out var status)) layer.ApplyLive(status, false, master);
@@ -479,7 +442,6 @@ public sealed partial class CompositionViewModel : ObservableObject
         IsRefreshing = true;
         try
         {
-            _version = Engine.StateVersion;
             IsEnabled = Engine.Enabled;
             if (_master != Engine.Master)
             {
