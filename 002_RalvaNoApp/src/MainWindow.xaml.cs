@@ -194,7 +194,7 @@ public partial class MainWindow : Window
     }
 
     private void OnPanelDock(object sender, RoutedEventArgs e) =>
-        DockPanelAt(sender is MenuItem { Header: string h } && h.EndsWith("direita") ? Dock.Right : Dock.Bottom, 420, 250);
+        DockPanelAt(sender is MenuItem { Tag: "Right" } ? Dock.Right : Dock.Bottom, 420, 250);
 
     // ===== inputs
 
@@ -260,7 +260,8 @@ public partial class MainWindow : Window
 
     private void OnItemDoubleClick(object sender, MouseButtonEventArgs e)
     {
-        if (ItemsControl.ContainerFromElement(InputsList, (DependencyObject)e.OriginalSource) is ListBoxItem { DataContext: MediaItemViewModel item })
+        if (e.OriginalSource is DependencyObject source
+            && ItemsControl.ContainerFromElement(InputsList, source) is ListBoxItem { DataContext: MediaItemViewModel item })
             _vm.DirectTake(item);
     }
 

@@ -1,8 +1,8 @@
 using System.Collections.ObjectModel;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
-using RalvaNo.Core.Models;
 using RalvaNo.App.CompositionMode;
+using RalvaNo.Core.Models;
 using RalvaNo.Core.Playback;
 using RalvaNo.Core.Sync;
 using Clipboard = System.Windows.Clipboard;
@@ -373,7 +373,7 @@ public sealed partial class CompositionViewModel : ObservableObject
     }
 
     private void EditLayer(CompositionLayerViewModel layer, Action<CompositionLayer> change)
-        => _ = Edit(s =>
+        => Edit(s =>
         {
             if (CompositionRules.Layer(s, layer.Id) is not { } l) return CompositionText.NoLayer;
             change(l);
@@ -382,7 +382,7 @@ public sealed partial class CompositionViewModel : ObservableObject
 
     /// <summary>Célula de camada travada não se altera.</summary>
     private void EditCell(CompositionCellViewModel cell, Action<CompositionCell> change)
-        => _ = Edit(s =>
+        => Edit(s =>
         {
             if (CompositionRules.Layer(s, cell.Layer.Id) is not { } l) return CompositionText.NoLayer;
             if (l.Locked) return CompositionText.LayerLocked;
@@ -544,7 +544,7 @@ public sealed partial class CompositionViewModel : ObservableObject
         foreach (var cell in layer.Cells)
         {
             cell.IsSelected = ReferenceEquals(cell, SelectedCell);
-            cell.IsLoading = layer.IsLoading && ReferenceEquals(cell, playing);
+            cell.IsLoading = status.PendingColumnId == cell.Column.Id;
             if (!ReferenceEquals(cell, playing)) cell.SetOnLayer(false, false);
         }
 
