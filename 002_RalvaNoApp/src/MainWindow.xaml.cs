@@ -8,7 +8,6 @@ using RalvaNo.App.Services;
 using RalvaNo.App.ViewModels;
 using RalvaNo.App.Views;
 using RalvaNo.App.Views.AdvancedOutput;
-using RalvaNo.Core.Api;
 using RalvaNo.Core.Models;
 using RalvaNo.Core.Playback;
 using RalvaNo.Core.Sync;
@@ -70,15 +69,16 @@ public partial class MainWindow : Window
         // Held keys only step through the list; every other command runs once per press.
         if (repeat && command is not (ShortcutCommands.SelectNext or ShortcutCommands.SelectPrevious))
             return true;
-        ICompositionEngine engine = _vm.Composition;
-        var grid = _vm.CompositionEnabled;
+        // In grid mode the commands that Core maps to grid actions act on the grid.
+        if (_vm.CompositionEnabled && _vm.CompositionUi is { } grid && CompositionKeys.Map(command) is { Handled: true } key)
+        {
+            RunGridKey(grid, key);
+            return true;
+        }
         var sw = _vm.Switcher;
         switch (command)
         {
-            case ShortcutCommands.Take:
-                if (grid) Report(engine.TriggerSelected(SyncEventCause.Operator));
-                else sw.TakeDefault();
-                break;
+            case ShortcutCommands.Take: sw.TakeDefault(); break;
             case ShortcutCommands.Cut: sw.Cut(); break;
             case ShortcutCommands.Stop: sw.Stop(); break;
             case ShortcutCommands.Pause: sw.TogglePause(); break;
@@ -91,14 +91,8 @@ public partial class MainWindow : Window
             case ShortcutCommands.SelectNext: _vm.SelectNext(); break;
             case ShortcutCommands.Remove: _vm.RemoveSelected(); break;
             case ShortcutCommands.Rename: Rename(_vm.SelectedItem); break;
-            case ShortcutCommands.EditClip:
-                if (grid && _vm.CompositionUi?.SelectedCell is { } clipCell) clipCell.EditClipCommand.Execute(null);
-                else EditComposite(_vm.SelectedItem);
-                break;
-            case ShortcutCommands.Adjust:
-                if (grid && _vm.CompositionUi?.SelectedCell is { } adjustCell) adjustCell.AdjustCommand.Execute(null);
-                else Adjust(_vm.SelectedItem);
-                break;
+            case ShortcutCommands.EditClip: EditComposite(_vm.SelectedItem); break;
+            case ShortcutCommands.Adjust: Adjust(_vm.SelectedItem); break;
             case ShortcutCommands.GridView: _vm.ToggleGridView(); break;
             case ShortcutCommands.TimerToggle: _vm.ActiveTimer?.Toggle(); break;
             case ShortcutCommands.TimerReset: _vm.ActiveTimer?.Reset(); break;
@@ -112,38 +106,47 @@ public partial class MainWindow : Window
             case ShortcutCommands.Help: OnShortcuts(this, new RoutedEventArgs()); break;
             case ShortcutCommands.Undo: _vm.Undo(); break;
             case ShortcutCommands.Redo: _vm.Redo(); break;
-            case ShortcutCommands.CompositionColumn1 or ShortcutCommands.CompositionColumn2 or ShortcutCommands.CompositionColumn3
-                or ShortcutCommands.CompositionColumn4 or ShortcutCommands.CompositionColumn5 or ShortcutCommands.CompositionColumn6
-                or ShortcutCommands.CompositionColumn7 or ShortcutCommands.CompositionColumn8 or ShortcutCommands.CompositionColumn9:
-                if (!grid) return false;
-                // The id ends in the column's number, which the command runner reads as the 1-based column.
-                Report(CompositionCommandRunner.Run(engine,
-                    new CompositionCommand(CompositionCommandKind.TriggerColumn, Column: command[^1..]), SyncEventCause.Operator));
-                break;
-            case ShortcutCommands.CompositionNextColumn when grid: Report(engine.NextColumn(SyncEventCause.Operator)); break;
-            case ShortcutCommands.CompositionPreviousColumn when grid: Report(engine.PreviousColumn(SyncEventCause.Operator)); break;
-            case ShortcutCommands.CompositionSelectLeft when grid: Report(SelectBeside(engine, -1)); break;
-            case ShortcutCommands.CompositionSelectRight when grid: Report(SelectBeside(engine, 1)); break;
-            case ShortcutCommands.CompositionEjectLayer when grid:
-                if (engine.SelectedLayerId is { } layer)
-                    Report(CompositionCommandRunner.Run(engine,
-                        new CompositionCommand(CompositionCommandKind.EjectLayer, Layer: layer.ToString()), SyncEventCause.Operator));
-                break;
+            // The grid's own commands (columns, cells, layers) do nothing outside grid mode.
             default:
                 return false;
         }
         return true;
     }
 
-    /// <summary>Selects the cell beside the selected one on the same layer, in the tab shown.</summary>
-    private static string? SelectBeside(ICompositionEngine engine, int step)
+    /// <summary>One grid action of <see cref="CompositionKeys"/>; a refused one says why in the status bar.</summary>
+    private void RunGridKey(CompositionViewModel grid, CompositionKey key)
     {
-        if (engine.Model is not { } model) return null;
-        var columns = CompositionTabs.Columns(model, engine.TabId);
-        if (columns.Count == 0) return null;
-        var at = columns.FindIndex(c => c.Id == engine.SelectedColumnId);
-        var next = at < 0 ? 0 : Math.Clamp(at + step, 0, columns.Count - 1);
-        return engine.Select(engine.SelectedLayerId ?? model.Layers.FirstOrDefault()?.Id, columns[next].Id);
+        ICompositionEngine engine = _vm.Composition;
+        var cell = grid.SelectedCell;
+        switch (key.Action)
+        {
+            case CompositionKeyAction.FireCell: Report(engine.TriggerSelected(SyncEventCause.Operator)); break;
+            case CompositionKeyAction.FireColumn: Report(engine.TriggerSelectedColumn(SyncEventCause.Operator)); break;
+            case CompositionKeyAction.EjectAll: Report(engine.EjectAll(SyncEventCause.Operator)); break;
+            case CompositionKeyAction.NextColumn: Report(engine.NextColumn(SyncEventCause.Operator)); break;
+            case CompositionKeyAction.PreviousColumn: Report(engine.PreviousColumn(SyncEventCause.Operator)); break;
+            // The number is the one shown on the column header of the tab shown.
+            case CompositionKeyAction.FireColumnNumber when grid.Columns.ElementAtOrDefault(key.Column - 1) is { } column:
+                grid.FireColumn(column);
+                break;
+            case CompositionKeyAction.EjectLayer when grid.SelectedLayer is { } layer: grid.Eject(layer); break;
+            case CompositionKeyAction.SelectUp: Select(engine, -1, 0); break;
+            case CompositionKeyAction.SelectDown: Select(engine, 1, 0); break;
+            case CompositionKeyAction.SelectLeft: Select(engine, 0, -1); break;
+            case CompositionKeyAction.SelectRight: Select(engine, 0, 1); break;
+            case CompositionKeyAction.ClearCell when cell is not null: grid.ClearCell(cell); break;
+            case CompositionKeyAction.RenameCell when cell is not null: grid.RequestDialog(CompositionDialogKind.RenameCell, cell); break;
+            case CompositionKeyAction.EditClip when cell is not null: grid.RequestDialog(CompositionDialogKind.EditClip, cell); break;
+            case CompositionKeyAction.Adjust when cell is not null: grid.RequestDialog(CompositionDialogKind.Adjust, cell); break;
+            case CompositionKeyAction.Refused: Report(key.Refusal); break;
+        }
+    }
+
+    /// <summary>Moves the grid selection by display rows and columns, by Core's navigation rule.</summary>
+    private void Select(ICompositionEngine engine, int rows, int columns)
+    {
+        if (engine.Model is { } model && CompositionNavigation.Move(model, engine.SelectedLayerId, engine.SelectedColumnId, rows, columns) is { } at)
+            Report(engine.Select(at.LayerId, at.ColumnId));
     }
 
     private void Report(string? text)
@@ -287,7 +290,7 @@ public partial class MainWindow : Window
             case CompositionDialogKind.PickInput or CompositionDialogKind.ReplaceInput when cell is not null:
                 var picker = new PickItemDialog(_vm.Items) { Owner = this };
                 if (picker.ShowDialog() == true && picker.Selected is { } chosen)
-                    EditGrid(model => CompositionEdits.SetCell(model, cell.Layer.Id, cell.Column.Id, chosen.Model.Id));
+                    cell.Owner.Edit(model => CompositionEdits.SetCell(model, cell.Layer.Id, cell.Column.Id, chosen.Model.Id));
                 break;
             case CompositionDialogKind.AddFiles:
                 if (_vm.PickMediaFiles() is { } files) _vm.AddPaths(files);
@@ -314,16 +317,6 @@ public partial class MainWindow : Window
         return dlg.ShowDialog() == true ? dlg.Value : null;
     }
 
-    /// <summary>Runs one edit on the grid model (not on a slave), then lets the app follow it.</summary>
-    private void EditGrid(Func<CompositionSettings, string?> change)
-    {
-        ICompositionEngine engine = _vm.Composition;
-        if (engine.Model is not { } model) return;
-        var error = _vm.Sync.IsSlave ? "SLAVE: a grade acompanha o master." : change(model);
-        if (error is null) _vm.CompositionEdited();
-        else _vm.StatusText = error;
-    }
-
     /// <summary>
     /// The fit of one cell, edited beside the other cells of its column; each changed cell keeps
     /// its own geometry.
@@ -343,7 +336,7 @@ public partial class MainWindow : Window
         if (column.Count == 0) return;
         var editor = new CompositeEditorWindow(column, selected, "Ajustar · " + cell.Column.Title, _vm) { Owner = this };
         if (editor.ShowDialog() != true || !editor.Changed) return;
-        EditGrid(s =>
+        cell.Owner.Edit(s =>
         {
             foreach (var (at, geometry) in editor.CellEdits)
                 if (CompositionRules.Layer(s, at.LayerId) is { Locked: false } layer && CompositionRules.Cell(layer, at.ColumnId) is { } target)

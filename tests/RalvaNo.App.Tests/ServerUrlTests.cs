@@ -3,7 +3,6 @@ using RalvaNo.Core;
 
 namespace RalvaNo.App.Tests;
 
-// Left out of the build until ServerConnection is in (see the csproj).
 public class ServerUrlTests
 {
     [Theory]

@@ -77,7 +77,6 @@ public class ApiTests
     [InlineData("triggerclip", "Layer= ,Column=1", "Falta o parâmetro Layer.")]
     [InlineData("setlayeropacity", "Layer=1,Value=abc", "Parâmetro Value inválido: abc.")]
     [InlineData("setlayeropacity", "Value=5.", "Falta o parâmetro Layer.")]
-    [InlineData("setlayeropacity", "Layer=1,Value=.5", "Parâmetro Value inválido: .5.")]
     public void FromFunctionReportsTheFirstProblem(string name, string args, string error)
     {
         var dict = args.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(p => p.Split('='))

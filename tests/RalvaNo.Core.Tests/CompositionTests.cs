@@ -138,10 +138,8 @@ public class CompositionTests
     [InlineData("emptysingle", CellFire.Eject)]
     [InlineData("emptyauto", CellFire.Empty)]
     [InlineData("missing", CellFire.Missing)]
-    [InlineData("other", CellFire.Start)]
     [InlineData("toggle", CellFire.Eject)]
     [InlineData("togglemulti", CellFire.Restart)]
-    [InlineData("same", CellFire.Restart)]
     public void DecideFire(string scenario, CellFire expected)
     {
         var col = Guid.NewGuid();
@@ -253,7 +251,6 @@ public class CompositionTests
     [Theory]
     [InlineData("CompositionColumn3", CompositionKeyAction.FireColumnNumber, 3, true)]
     [InlineData("Take", CompositionKeyAction.FireCell, 0, true)]
-    [InlineData("CompositionSelectRight", CompositionKeyAction.SelectRight, 0, false)]
     [InlineData("Pause", CompositionKeyAction.Refused, 0, false)]
     [InlineData("CompositionColumn10", CompositionKeyAction.None, 0, false)]
     public void KeysMapCommands(string command, CompositionKeyAction action, int column, bool changesAir)

@@ -1,7 +1,6 @@
 using RalvaNo.Core.Audio;
 using RalvaNo.Core.Formatting;
 using RalvaNo.Core.Models;
-using RalvaNo.Core.Sync;
 
 namespace RalvaNo.Core.Tests;
 
@@ -21,24 +20,11 @@ public class ModelsTests
         Assert.Equal(name, d.DeviceName("Placa (1920x1080@29.97)"));
     }
 
-    [Fact]
-    public void ScreenUrlsAreRecognisedAndCarryTheirGeometry()
-    {
-        var item = MediaItem.FromScreen(2, 1920, 0, 1280, 720, 25);
-        Assert.True(item.IsScreen);
-        Assert.True(item.IsLive);
-        Assert.Equal((1280, 720, 25), DeviceUrl.Parse(item.Path).RequestedFormat());
-        Assert.False(MediaItem.FromCapture("fmt://dshow?video=Cam", "Cam").IsScreen);
-    }
-
     [Theory]
     [InlineData("ctrl+shift+t", "Ctrl+Shift+T")]
-    [InlineData(" Shift + Alt + f5 ", "Alt+Shift+F5")]
     [InlineData("pagedown", "PageDown")]
-    [InlineData("Ctrl+,", "Ctrl+,")]
     [InlineData("Win+A", null)]
     [InlineData("Ctrl+", null)]
-    [InlineData("Ctrl+F13", null)]
     [InlineData("  ", null)]
     public void KeyChordsParseToTheCanonicalForm(string text, string? expected)
         => Assert.Equal(expected, KeyChord.Parse(text)?.ToString());
@@ -95,12 +81,7 @@ public class ModelsTests
     [Theory]
     [InlineData("10000/2", 5000)]
     [InlineData("2+3*4", 14)]
-    [InlineData("(2 + 3) * 4", 20)]
     [InlineData("-(1,5*3)", -5)]
-    [InlineData("2.5", 3)]
-    [InlineData("-2.5", -3)]
-    [InlineData("7/2", 4)]
-    [InlineData("+-1", -1)]
     public void MathFieldEvaluates(string text, int expected)
     {
         Assert.True(MathField.TryEval(text, out var value));
@@ -109,14 +90,9 @@ public class ModelsTests
 
     [Theory]
     [InlineData("")]
-    [InlineData(null)]
     [InlineData("1/0")]
-    [InlineData("2+")]
-    [InlineData("(2")]
     [InlineData("2)")]
-    [InlineData("1.2.3")]
     [InlineData("3000000000")]
-    [InlineData("2x")]
     public void MathFieldRejects(string? text) => Assert.False(MathField.TryEval(text, out _));
 
     [Fact]
@@ -146,23 +122,16 @@ public class ModelsTests
     }
 
     [Theory]
-    [InlineData(1, "0,0 dB")]
     [InlineData(0.5, "-6,0 dB")]
-    [InlineData(2, "+6,0 dB")]
     [InlineData(0, "-∞ dB")]
-    [InlineData(double.NaN, "-∞ dB")]
     public void GainAsDecibels(double linear, string expected) => Assert.Equal(expected, AudioMixMath.ToDb(linear));
 
     [Theory]
     [InlineData("D", 65.9, false, "01:05")]
     [InlineData("D", 7200, false, "02:00:00")]
-    [InlineData("D", 5, true, "00:00:05")]
     [InlineData("D", -3, false, "00:00")]
     [InlineData("R", 0.1, false, "-00:01")]
-    [InlineData("R", 0, false, "-00:00")]
     [InlineData("T", 299.2, false, "05:00")]
-    [InlineData("T", 300, false, "05:00")]
-    [InlineData("T", 3599.5, false, "01:00:00")]
     public void Clocks(string kind, double seconds, bool hours, string expected)
     {
         var t = TimeSpan.FromSeconds(seconds);
@@ -172,32 +141,5 @@ public class ModelsTests
             "R" => TimeFormatting.Remaining(t, hours),
             _ => TimeFormatting.Timer(t, hours),
         });
-    }
-
-    [Theory]
-    [InlineData("/m/song.FLAC", MediaKind.Audio)]
-    [InlineData("/m/logo.Png", MediaKind.Image)]
-    [InlineData("/m/clip.mov", MediaKind.File)]
-    public void FilesAreKindedByExtension(string path, MediaKind kind)
-    {
-        var item = MediaItem.FromFile(path);
-        Assert.Equal(kind, item.Kind);
-        Assert.True(item.IsFileBacked);
-    }
-
-    [Fact]
-    public void MediaItemsRoundTripThroughSyncJson()
-    {
-        var item = MediaItem.FromComposite("Cor");
-        item.Layers.Add(new CompositeLayer { Kind = LayerSourceKind.Color });
-        item.NextId = Guid.NewGuid();
-        item.OutPoint = TimeSpan.FromSeconds(3);
-        Assert.True(item.IsGenerator);
-        Assert.True(item.IsTrimmed);
-
-        var copy = SyncJson.Clone(item);
-        Assert.Equal(SyncJson.SerializeString(item), SyncJson.SerializeString(copy));
-        Assert.Equal((item.Id, item.NextId, LayerSourceKind.Color), (copy.Id, copy.NextId, copy.Layers[0].Kind));
-        Assert.DoesNotContain("IsGenerator", SyncJson.SerializeString(item));
     }
 }

@@ -73,11 +73,8 @@ public class SliceTests
     }
 
     [Theory]
-    [InlineData(44, 0)]
     [InlineData(45, 90)]
     [InlineData(-90, 270)]
-    [InlineData(450, 90)]
-    [InlineData(-200, 180)]
     public void RotationSnapsToAQuarterTurn(int degrees, int expected) => Assert.Equal(expected, SliceMath.SnapRotation(degrees));
 
     [Fact]

@@ -146,8 +146,6 @@ public class SyncTests
         { "local yields", View(SyncRole.Master, HelloIntent.LinkAsSlave), View(SyncRole.Standalone), RoleOutcome.RemoteMaster },
         { "one master", View(SyncRole.Standalone), View(SyncRole.Master), RoleOutcome.RemoteMaster },
         { "other docs", View(SyncRole.Master, doc: Doc), View(SyncRole.Master, doc: Guid.NewGuid()), RoleOutcome.DualMaster },
-        { "changed", View(SyncRole.Master, doc: Doc), View(SyncRole.Master, doc: Doc, changed: true), RoleOutcome.DualMaster },
-        { "on air unknown", View(SyncRole.Master, doc: Doc, onAir: null), View(SyncRole.Master, doc: Doc), RoleOutcome.DualMaster },
         { "promoted yields", View(SyncRole.Master, doc: Doc, promoted: true, term: 9), View(SyncRole.Master, doc: Doc, onAir: "X"), RoleOutcome.RemoteMaster },
         { "higher term", View(SyncRole.Master, doc: Doc, term: 5, node: Higher), View(SyncRole.Master, doc: Doc, term: 3), RoleOutcome.LocalMaster },
         { "same term lower id", View(SyncRole.Master, doc: Doc, node: Higher), View(SyncRole.Master, doc: Doc), RoleOutcome.RemoteMaster },

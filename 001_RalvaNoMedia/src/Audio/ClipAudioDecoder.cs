@@ -163,11 +163,14 @@ public sealed unsafe class ClipAudioDecoder : IClipAudio, IDisposable
         var frame = ffmpeg.av_frame_alloc();
         var stream = -1;
         double timeBase = 0;
+        // Positions count from the file's start time, as the video decoder's do.
+        long origin = 0;
         try
         {
             if (ffmpeg.avformat_open_input(&fmt, _path, null, null) < 0) throw new InvalidOperationException("Não foi possível abrir o áudio de " + Path.GetFileName(_path) + ".");
             ffmpeg.avformat_find_stream_info(fmt, null);
             DurationSeconds = fmt->duration > 0 ? fmt->duration / (double)ffmpeg.AV_TIME_BASE : 0;
+            if (fmt->start_time != ffmpeg.AV_NOPTS_VALUE) origin = fmt->start_time;
             AVCodec* codec = null;
             stream = ffmpeg.av_find_best_stream(fmt, AVMediaType.AVMEDIA_TYPE_AUDIO, -1, -1, &codec, 0);
             if (stream >= 0 && codec != null)
@@ -218,7 +221,7 @@ public sealed unsafe class ClipAudioDecoder : IClipAudio, IDisposable
                 if (ctx == null) { _wake.WaitOne(10); continue; }
                 if (seek >= 0)
                 {
-                    var ts = (long)(seek * ffmpeg.AV_TIME_BASE);
+                    var ts = origin + (long)(seek * ffmpeg.AV_TIME_BASE);
                     ffmpeg.avformat_seek_file(fmt, -1, long.MinValue, ts, ts, 0);
                     ffmpeg.avcodec_flush_buffers(ctx);
                     ffmpeg.swr_init(swr);
@@ -230,7 +233,7 @@ public sealed unsafe class ClipAudioDecoder : IClipAudio, IDisposable
                 {
                     // Loop: the reader's clock starts over once it reaches what is queued now.
                     lock (_gate) { _loopAt = _ringCount; _eof = false; }
-                    ffmpeg.avformat_seek_file(fmt, -1, long.MinValue, 0, 0, 0);
+                    ffmpeg.avformat_seek_file(fmt, -1, long.MinValue, origin, origin, 0);
                     ffmpeg.avcodec_flush_buffers(ctx);
                     decodeEof = false;
                     continue;
@@ -264,7 +267,7 @@ public sealed unsafe class ClipAudioDecoder : IClipAudio, IDisposable
                     if (skipUntil >= 0 && count > 0)
                     {
                         var ts = frame->best_effort_timestamp;
-                        var t = ts == ffmpeg.AV_NOPTS_VALUE ? skipUntil : ts * timeBase;
+                        var t = ts == ffmpeg.AV_NOPTS_VALUE ? skipUntil : ts * timeBase - origin / (double)ffmpeg.AV_TIME_BASE;
                         start = Math.Clamp((int)((skipUntil - t) * Rate), 0, count);
                         if (start < count) skipUntil = -1;
                     }

@@ -138,7 +138,7 @@ public sealed class GpuFrame : IDisposable
 		var views = new ID3D11ShaderResourceView[formats.Count];
 		for (int plane = 0; plane < formats.Count; plane++)
 		{
-			// Anything not listed, YCoCgDxt5 and Dxt5, lands on BC3.
+			// Anything not listed, YCoCg and Bc3, lands on BC3.
 			var format = formats[plane] switch
 			{
 				HapFormat.Bc1 => Format.BC1_UNorm,

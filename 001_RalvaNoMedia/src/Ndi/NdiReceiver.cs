@@ -135,10 +135,12 @@ public sealed class NdiReceiver : IDisposable
         }
     }
 
-    private void OnVideo(in NDIlib.video_frame_v2_t video)
+    private unsafe void OnVideo(in NDIlib.video_frame_v2_t video)
     {
         if (video.p_data == IntPtr.Zero || video.xres <= 0 || video.yres <= 0) return;
         _hasAlpha = video.FourCC == NDIlib.FourCC_type_e.FourCC_type_BGRA;
+        // NDI's alpha is straight; the slot holds premultiplied BGRA (done in the received copy).
+        if (_hasAlpha) LayerVideoDecoder.Premultiply((byte*)video.p_data, video.xres, video.yres, video.line_stride_in_bytes);
         Frame.Write(video.p_data, video.xres, video.yres, video.line_stride_in_bytes, _hasAlpha);
         Width = video.xres;
         Height = video.yres;
@@ -158,7 +160,7 @@ public sealed class NdiReceiver : IDisposable
         {
             Volatile.Write(ref _pending, 0);
             if (_disposed || !Frame.CopyTo(ref _buffer, out var w, out var h, out var stride)) return;
-            var format = _hasAlpha ? PixelFormats.Bgra32 : PixelFormats.Bgr32;
+            var format = _hasAlpha ? PixelFormats.Pbgra32 : PixelFormats.Bgr32;
             if (_bitmap == null || _bitmap.PixelWidth != w || _bitmap.PixelHeight != h || _bitmap.Format != format)
             {
                 _bitmap = new WriteableBitmap(w, h, 96, 96, format, null);

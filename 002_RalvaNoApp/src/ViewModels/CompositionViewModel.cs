@@ -120,7 +120,7 @@ public sealed record CompositionDialogRequest(
     CompositionTabViewModel? Tab = null);
 
 /// <summary>
-/// A aba Composição (Modo ProLume): espelha a grade do motor em camadas, colunas, células e abas,
+/// A aba Composição (modo grade): espelha a grade do motor em camadas, colunas, células e abas,
 /// e leva cada gesto ao motor (disparos, níveis ao vivo) ou ao modelo (edições).
 /// </summary>
 public sealed partial class CompositionViewModel : ObservableObject
@@ -330,7 +330,7 @@ public sealed partial class CompositionViewModel : ObservableObject
 
     /// <summary>
     /// Esvazia a célula (no ar, o motor ejeta a camada). O input que não sobra em nenhuma célula
-    /// nem fora da grade sai do projeto (a lista de inputs fica escondida no Modo ProLume).
+    /// nem fora da grade sai do projeto (a lista de inputs fica escondida no modo grade).
     /// </summary>
     public void ClearCell(CompositionCellViewModel cell)
     {
@@ -395,7 +395,7 @@ public sealed partial class CompositionViewModel : ObservableObject
     /// Runs one edit on the model; a refused one shows why. Either way the view is rebuilt from the
     /// model, so a refused edit springs back.
     /// </summary>
-    private bool Edit(Func<CompositionSettings, string?> change)
+    internal bool Edit(Func<CompositionSettings, string?> change)
     {
         if (Engine.Model is not { } model) return false;
         var error = _host.IsSlave ? SlaveText : change(model);

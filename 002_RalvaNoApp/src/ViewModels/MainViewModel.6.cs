@@ -56,7 +56,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
                     if (!string.IsNullOrEmpty(WaitScreenImagePath) && System.IO.File.Exists(WaitScreenImagePath))
                     {
                         Switcher.WaitScreenLayer = new LayerInput(
-                            new CompositeLayer { Kind = LayerSourceKind.Image, Name = "Espera" },
+                            new CompositeLayer { Kind = LayerSourceKind.File, Name = "Espera" },
                             StaticFrames.FromFile(WaitScreenImagePath), true, 1, BlendMode.Alpha);
                         return;
                     }
@@ -77,7 +77,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
             if (h > maxH) { h = maxH; w = h * aspect; }
             var layer = new CompositeLayer
             {
-                Kind = LayerSourceKind.Image, Name = "Logo",
+                Kind = LayerSourceKind.File, Name = "Logo",
                 Width = Math.Round(w), Height = Math.Round(h),
             };
             // The logo is centred on the canvas. For example, a 520-wide logo on a 1920 canvas

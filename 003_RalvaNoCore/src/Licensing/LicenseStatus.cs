@@ -8,7 +8,7 @@ public sealed class LicenseStatus
     {
         State = state;
         Payload = payload;
-        Remaining = remaining;
+        _remaining = remaining;
         LastOnlineCheck = lastOnlineCheck;
         Message = message;
     }
@@ -17,14 +17,14 @@ public sealed class LicenseStatus
     public LicensePayload? Payload { get; }
 
     /// <summary>Tempo até o prazo offline (zero quando não há uso permitido).</summary>
-    public TimeSpan Remaining { get; }
+    private readonly TimeSpan _remaining;
     public DateTimeOffset? LastOnlineCheck { get; }
     public string Message { get; }
 
     public bool AllowsUse => State is LicenseState.Valid or LicenseState.OfflineGrace;
 
     /// <summary>Dias restantes arredondados para cima, como na mensagem do avaliador.</summary>
-    public int DaysLeft => (int)Math.Ceiling(Remaining.TotalDays);
+    public int DaysLeft => (int)Math.Ceiling(_remaining.TotalDays);
 
     /// <summary>Offline com um dia ou menos para revalidar.</summary>
     public bool IsCritical => State == LicenseState.OfflineGrace && DaysLeft <= 1;

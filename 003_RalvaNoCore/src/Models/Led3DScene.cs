@@ -7,7 +7,7 @@ namespace RalvaNo.Core.Models;
 public sealed class Led3DScene
 {
     /// <summary>Altura da pessoa de referência, em metros.</summary>
-    public const double PersonHeight = 1.75;
+    private const double PersonHeight = 1.75;
 
     private static readonly Led3DVec Up = new(0, 1, 0);
 
