@@ -142,10 +142,10 @@ public partial class MainWindow : Window
         }
     }
 
-    /// <summary>Moves the grid selection by display rows and columns, by Core's navigation rule.</summary>
+    /// <summary>Moves the grid selection by display rows and columns within the shown tab, by Core's navigation rule.</summary>
     private void Select(ICompositionEngine engine, int rows, int columns)
     {
-        if (engine.Model is { } model && CompositionNavigation.Move(model, engine.SelectedLayerId, engine.SelectedColumnId, rows, columns) is { } at)
+        if (engine.Model is { } model && CompositionNavigation.Move(CompositionTabs.View(model, engine.TabId), engine.SelectedLayerId, engine.SelectedColumnId, rows, columns) is { } at)
             Report(engine.Select(at.LayerId, at.ColumnId));
     }
 
