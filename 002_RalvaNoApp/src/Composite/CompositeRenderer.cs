@@ -56,6 +56,11 @@ public sealed partial class CompositeRenderer : ObservableObject, IDisposable
     /// </summary>
     public bool RelinkTimers { get; init; } = true;
 
+    /// <summary>
+    /// The runtime holds its item's IN/OUT itself (the grid's leased runtimes); a deck's player holds its own.
+    /// </summary>
+    public bool HoldsTrim { get; set; }
+
     public CompositeRenderer(MediaItem item, Dispatcher dispatcher, bool publishBitmaps = false)
     {
         Item = item;
@@ -575,8 +580,8 @@ public sealed partial class CompositeRenderer : ObservableObject, IDisposable
 
     private void EnforceTrim()
     {
-        // Trim only applies while playing and never to composite items.
-        if (!IsPlaying || Item.IsComposite) return;
+        // Trim only applies while playing, on a runtime that holds its own window.
+        if (!IsPlaying || !HoldsTrim) return;
         if (_trimStartMs <= 0 && _trimEndMs <= 0) return;
 
         if (_trimStartMs > 0)

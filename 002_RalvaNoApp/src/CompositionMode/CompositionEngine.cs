@@ -876,6 +876,8 @@ public sealed class CompositionEngine : ICompositionEngine
         p.NextColumnId = m.ColumnId;
         p.FadeStartMs = now;
         p.FadeMs = fade;
+        // A cut: no fade will end to let the replaced clip go, so it goes back now.
+        if (p.FadeMs == 0 && p.Outgoing is { } gone) { _pool.Release(gone, now); p.Outgoing = null; }
         _loadDirty = true;
         Play(p, clip, m, now);
     }

@@ -556,6 +556,8 @@ public sealed class RuntimePool : IDisposable
         try
         {
             var runtime = InputRuntimes.Create(item.Model, _dispatcher);
+            // No deck player watches a leased runtime: it keeps the item's IN/OUT itself.
+            runtime.HoldsTrim = true;
             runtime.SetInputGain((float)item.Volume, item.Muted);
             // Runtimes start at fade 0 so nothing is heard until a deck raises the gain.
             runtime.SetFadeGain(0);
