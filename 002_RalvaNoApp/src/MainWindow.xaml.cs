@@ -43,6 +43,8 @@ public partial class MainWindow : Window
         vm.Sync.ShowTabRequested += () => SyncTab.IsSelected = true;
         vm.Sync.ConflictsRequested += OpenConflicts;
         if (vm.CompositionUi is { } grid) grid.DialogRequested += OnCompositionDialog;
+        // Enter in the inspector's name fields hands the keys back to the grid.
+        CompositionInspector.FocusGridRequested += () => CompositionGrid.Focus();
         PreviewKeyDown += OnPreviewKeyDown;
     }
 

@@ -216,6 +216,16 @@ public sealed partial class CompositionViewModel : ObservableObject
         }
     }
 
+    /// <summary>Camadas tocando agora (painel do monitor).</summary>
+    public int PlayingCount => Engine.PlayingCount;
+
+    /// <summary>O aviso de carga do motor; null sem aviso.</summary>
+    public string? LoadWarning => Engine.LoadWarning;
+
+    /// <summary>Um clipe no ar ainda copia do master (slave).</summary>
+    [ObservableProperty]
+    private bool _mediaCopying;
+
     partial void OnSelectedLayerChanged(CompositionLayerViewModel? value)
     {
         if (!IsRefreshing && value is not null) Report(Engine.Select(value.Id, Engine.SelectedColumnId));
@@ -449,6 +459,9 @@ public sealed partial class CompositionViewModel : ObservableObject
                 OnPropertyChanged(nameof(Master));
             }
 
+            OnPropertyChanged(nameof(PlayingCount));
+            OnPropertyChanged(nameof(LoadWarning));
+
             if (Engine.Model is not { } model)
             {
                 Layers.Clear();
@@ -460,6 +473,7 @@ public sealed partial class CompositionViewModel : ObservableObject
                 SelectedLayer = null;
                 SelectedCell = null;
                 SelectedClip = null;
+                MediaCopying = false;
                 return;
             }
 
@@ -525,6 +539,10 @@ public sealed partial class CompositionViewModel : ObservableObject
 
             foreach (var layer in layers)
                 ApplyStatus(model, layer, statuses[layer.Id]);
+
+            // As the slave reports it: a layer on air whose media is still copying.
+            MediaCopying = statuses.Values.Any(st => st.ItemId is { } id && items.TryGetValue(id, out var i)
+                && RalvaNo.App.Sync.SyncApplier.IsStillCopying(i.Model));
         }
         finally
         {
