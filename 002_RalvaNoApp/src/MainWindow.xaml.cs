@@ -308,6 +308,78 @@ public partial class MainWindow : Window
                 if (int.TryParse(Ask("Piloto automático: depois de", layer.AutopilotAfter.ToString()), out var after))
                     grid.SetAutopilot(layer, after: Math.Max(1, after));
                 break;
+            case CompositionDialogKind.RenameColumn when request.Column is { } column && grid is not null:
+                if (Ask("Renomear coluna", column.Name) is { } columnName) grid.RenameColumn(column, columnName);
+                break;
+            case CompositionDialogKind.RenameTab when request.Tab is { } tab && grid is not null:
+                if (Ask("Renomear aba", tab.Name) is { } tabName) grid.RenameTab(tab, tabName);
+                break;
+        }
+    }
+
+    /// <summary>Duplo-clique renomeia o cabeçalho de coluna ou a aba.</summary>
+    private void OnGridDoubleClick(object sender, MouseButtonEventArgs e)
+    {
+        switch ((sender as FrameworkElement)?.DataContext)
+        {
+            case CompositionColumnViewModel column: column.RenameCommand.Execute(null); break;
+            case CompositionTabViewModel tab: tab.RenameCommand.Execute(null); break;
+        }
+    }
+
+    // Arrasto na grade: célula, camada, coluna ou aba leva o próprio view model; Ctrl copia a célula.
+    private Point _dragStart;
+    private FrameworkElement? _dragFrom;
+
+    private void OnGridDragStart(object sender, MouseButtonEventArgs e)
+    {
+        _dragFrom = sender as FrameworkElement;
+        _dragStart = e.GetPosition(this);
+    }
+
+    private void OnGridDragMove(object sender, MouseEventArgs e)
+    {
+        if (e.LeftButton != MouseButtonState.Pressed || !ReferenceEquals(sender, _dragFrom) || _dragFrom.DataContext is not { } payload)
+            return;
+        var moved = e.GetPosition(this) - _dragStart;
+        if (Math.Abs(moved.X) < SystemParameters.MinimumHorizontalDragDistance && Math.Abs(moved.Y) < SystemParameters.MinimumVerticalDragDistance)
+            return;
+        var from = _dragFrom;
+        _dragFrom = null;
+        DragDrop.DoDragDrop(from, payload, DragDropEffects.Move | DragDropEffects.Copy);
+        // The drop took the mouse-up: a button under the drag lets go without a click.
+        from.ReleaseMouseCapture();
+    }
+
+    private void OnGridDrop(object sender, DragEventArgs e)
+    {
+        if (_vm.CompositionUi is not { } grid) return;
+        e.Handled = true;
+        var target = (sender as FrameworkElement)?.DataContext;
+        if (e.Data.GetData(DataFormats.FileDrop) is string[] paths)
+        {
+            if (target is CompositionCellViewModel at) grid.DropFiles(at, paths);
+            else Report(CompositionText.DropOnCell);
+            return;
+        }
+        var copy = (e.KeyStates & DragDropKeyStates.ControlKey) != 0;
+        switch (target)
+        {
+            case CompositionCellViewModel cell when e.Data.GetData(typeof(CompositionCellViewModel)) is CompositionCellViewModel from:
+                grid.MoveCell(from, cell, copy);
+                break;
+            case CompositionLayerViewModel layer when e.Data.GetData(typeof(CompositionLayerViewModel)) is CompositionLayerViewModel from:
+                grid.MoveLayer(from, layer.Number - 1);
+                break;
+            case CompositionColumnViewModel column when e.Data.GetData(typeof(CompositionColumnViewModel)) is CompositionColumnViewModel from:
+                grid.MoveColumn(from, column.Index);
+                break;
+            case CompositionTabViewModel tab when e.Data.GetData(typeof(CompositionColumnViewModel)) is CompositionColumnViewModel from:
+                grid.MoveColumnToTab(from, tab);
+                break;
+            case CompositionTabViewModel tab when e.Data.GetData(typeof(CompositionTabViewModel)) is CompositionTabViewModel from:
+                grid.MoveTab(from, tab.Index);
+                break;
         }
     }
 

@@ -136,6 +136,16 @@ public sealed partial class CompositionCellViewModel : ObservableObject
     [RelayCommand]
     private void Fire() => Owner.Fire(this);
 
+    /// <summary>Clique na grade: dispara ou seleciona, conforme a preferência.</summary>
+    [RelayCommand]
+    private void Click() => Owner.Click(this);
+
+    [RelayCommand]
+    private void PickInput() => Owner.RequestDialog(CompositionDialogKind.PickInput, this);
+
+    [RelayCommand]
+    private void AddFiles() => Owner.RequestDialog(CompositionDialogKind.AddFiles, this);
+
     [RelayCommand]
     private void EditClip() => Owner.RequestDialog(CompositionDialogKind.EditClip, this);
 

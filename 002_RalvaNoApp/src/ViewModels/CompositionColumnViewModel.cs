@@ -76,4 +76,28 @@ public sealed partial class CompositionColumnViewModel : ObservableObject
     [RelayCommand]
     private void Fire() => Owner.FireColumn( this );
 
+    [RelayCommand]
+    private void Select() => Owner.SelectColumn( this );
+
+    [RelayCommand]
+    private void Rename() => Owner.RequestDialog( CompositionDialogKind.RenameColumn, this );
+
+    [RelayCommand]
+    private void Insert() => Owner.InsertColumn( this );
+
+    [RelayCommand]
+    private void Duplicate() => Owner.DuplicateColumn( this );
+
+    [RelayCommand]
+    private void MoveLeft() => Owner.MoveColumn( this, Index - 1 );
+
+    [RelayCommand]
+    private void MoveRight() => Owner.MoveColumn( this, Index + 1 );
+
+    [RelayCommand]
+    private void Clear() => Owner.ClearColumn( this );
+
+    [RelayCommand]
+    private void Remove() => Owner.RemoveColumn( this );
+
 }

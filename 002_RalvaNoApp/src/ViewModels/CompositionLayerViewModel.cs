@@ -325,6 +325,25 @@ public sealed partial class CompositionLayerViewModel : ObservableObject
 
     [RelayCommand] private void ToggleIgnoreColumn() => Owner.ToggleIgnoreColumn(this);
 
+    [RelayCommand] private void Rename() => Owner.RequestDialog(CompositionDialogKind.RenameLayer, this);
+
+    [RelayCommand] private void EditTransitionMs() => Owner.RequestDialog(CompositionDialogKind.TransitionMs, this);
+
+    [RelayCommand] private void EditAutopilotAfter() => Owner.RequestDialog(CompositionDialogKind.AutopilotAfter, this);
+
+    [RelayCommand] private void InsertAbove() => Owner.InsertLayer(this);
+
+    [RelayCommand] private void Duplicate() => Owner.DuplicateLayer(this);
+
+    /// <summary>Up on screen is later in the model: the last layer is on top.</summary>
+    [RelayCommand] private void MoveUp() => Owner.MoveLayer(this, Number);
+
+    [RelayCommand] private void MoveDown() => Owner.MoveLayer(this, Number - 2);
+
+    [RelayCommand] private void Clear() => Owner.ClearLayer(this);
+
+    [RelayCommand] private void Remove() => Owner.RemoveLayer(this);
+
     [RelayCommand] private void IncreaseAfter() => Owner.SetAutopilot(this, after: AutopilotAfter + 1);
 
     /// <summary>

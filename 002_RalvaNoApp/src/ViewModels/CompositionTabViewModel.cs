@@ -44,6 +44,21 @@ public sealed partial class CompositionTabViewModel : ObservableObject
     [RelayCommand]
     private void Show() => Owner.ShowTab( this );
 
+    [RelayCommand]
+    private void Rename() => Owner.RequestDialog( CompositionDialogKind.RenameTab, this );
+
+    [RelayCommand]
+    private void Duplicate() => Owner.DuplicateTab( this );
+
+    [RelayCommand]
+    private void MoveLeft() => Owner.MoveTab( this, Index - 1 );
+
+    [RelayCommand]
+    private void MoveRight() => Owner.MoveTab( this, Index + 1 );
+
+    [RelayCommand]
+    private void Remove() => Owner.RemoveTab( this );
+
 
     /// <summary>Atualiza no lugar (a reconciliação é in-place — bindings e hover sobrevivem).</summary>
     internal void Update( string name, string title, int index, bool shown, bool onAir )

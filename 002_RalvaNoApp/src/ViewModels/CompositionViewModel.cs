@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using RalvaNo.App.CompositionMode;
 using RalvaNo.Core.Models;
 using RalvaNo.Core.Playback;
@@ -249,6 +250,25 @@ public sealed partial class CompositionViewModel : ObservableObject
         DialogRequested?.Invoke(new CompositionDialogRequest(kind, cell));
     }
 
+    public void RequestDialog(CompositionDialogKind kind, CompositionLayerViewModel layer)
+        => DialogRequested?.Invoke(new CompositionDialogRequest(kind, Layer: layer));
+
+    public void RequestDialog(CompositionDialogKind kind, CompositionColumnViewModel column)
+        => DialogRequested?.Invoke(new CompositionDialogRequest(kind, Column: column));
+
+    public void RequestDialog(CompositionDialogKind kind, CompositionTabViewModel tab)
+        => DialogRequested?.Invoke(new CompositionDialogRequest(kind, Tab: tab));
+
+    /// <summary>Clique numa célula: dispara, ou só seleciona quando <see cref="ClickFires"/> está desligado.</summary>
+    public void Click(CompositionCellViewModel cell)
+    {
+        if (ClickFires) Fire(cell);
+        else Report(Engine.Select(cell.Layer.Id, cell.Column.Id));
+    }
+
+    /// <summary>Clique no cabeçalho: a coluna inteira no preview, sem disparar.</summary>
+    public void SelectColumn(CompositionColumnViewModel column) => Report(Engine.SelectWholeColumn(column.Id));
+
     // ---- níveis ao vivo (o motor aplica; a soltura do fader grava)
 
     public void SetOpacity(CompositionLayerViewModel layer, double percent)
@@ -370,6 +390,141 @@ public sealed partial class CompositionViewModel : ObservableObject
         if (placed.Count < items.Count) text += " · " + CompositionText.NotPlaced(items.Count - placed.Count);
         Report(Engine.Select(layerId, placed[0]));
         _host.StatusText = text;
+    }
+
+    /// <summary>Arquivos soltos numa célula entram a partir dela, como os recém-abertos.</summary>
+    public void DropFiles(CompositionCellViewModel cell, IEnumerable<string> paths)
+    {
+        var items = _host.AddPathsReturning(paths);
+        if (items.Count == 0) return;
+        SelectedCell = cell;
+        PlaceNewItems(items);
+    }
+
+    /// <summary>
+    /// Arrasto de célula: mover (no vazio, ou trocando com a outra) ou copiar. A cópia de um arquivo,
+    /// imagem ou áudio ganha um input seu.
+    /// </summary>
+    public void MoveCell(CompositionCellViewModel from, CompositionCellViewModel to, bool copy)
+    {
+        if (!copy && from.Layer != to.Layer && (from.IsOnLayer || to.IsOnLayer))
+        {
+            Report(CompositionText.OnAirOtherLayer);
+            return;
+        }
+
+        var kind = CellMoveKind.None;
+        if (!EditDropping(s =>
+            {
+                var move = CompositionEdits.MoveCell(s, from.Layer.Id, from.Column.Id, to.Layer.Id, to.Column.Id, copy);
+                kind = move.Kind;
+                if (!move.Done) return move.Error ?? string.Empty;
+                if (copy && CompositionRules.Layer(s, to.Layer.Id) is { } layer && CompositionRules.Cell(layer, to.Column.Id) is { } cell
+                    && _host.CopyInputForGrid(cell.ItemId) is { } own)
+                    cell.ItemId = own.Model.Id;
+                return null;
+            }))
+            return;
+        if (kind == CellMoveKind.Replaced) _host.StatusText = CompositionText.CopyReplaced;
+    }
+
+    // ---- forma da grade: camadas, colunas e abas
+
+    [RelayCommand]
+    public void AddLayer() => Edit(s => CompositionEdits.AddLayer(s) is null ? CompositionText.MaxLayers : null);
+
+    /// <summary>Uma camada nova logo acima desta na tela (a última camada fica no topo).</summary>
+    public void InsertLayer(CompositionLayerViewModel layer)
+        => Edit(s => CompositionEdits.InsertLayer(s, CompositionRules.LayerIndex(s, layer.Id) + 1) is null ? CompositionText.MaxLayers : null);
+
+    public void RemoveLayer(CompositionLayerViewModel layer) => EditDropping(s => CompositionEdits.RemoveLayer(s, layer.Id));
+
+    /// <summary>Leva a camada para a posição <paramref name="index"/> do modelo; camada travada não se move.</summary>
+    public void MoveLayer(CompositionLayerViewModel layer, int index)
+        => Edit(s => layer.Locked ? CompositionText.LayerLocked
+            : CompositionEdits.MoveLayer(s, layer.Id, index) ? null : string.Empty);
+
+    public void DuplicateLayer(CompositionLayerViewModel layer)
+        => Edit(s => CompositionEdits.DuplicateLayer(s, layer.Id) is null ? CompositionText.MaxLayers : null);
+
+    public void ClearLayer(CompositionLayerViewModel layer)
+        => EditDropping(s => CompositionEdits.ClearLayer(s, layer.Id) > 0 ? null
+            : layer.Locked ? CompositionText.LayerLocked : string.Empty);
+
+    /// <summary>Uma coluna nova no fim da aba mostrada.</summary>
+    [RelayCommand]
+    public void AddColumn() => Edit(s => CompositionEdits.AddColumn(s, Engine.TabId) is null ? CompositionText.MaxColumns : null);
+
+    /// <summary>Uma coluna nova antes desta.</summary>
+    public void InsertColumn(CompositionColumnViewModel column)
+        => Edit(s => CompositionEdits.InsertColumn(s, column.Index, Engine.TabId) is null ? CompositionText.MaxColumns : null);
+
+    public void RemoveColumn(CompositionColumnViewModel column) => EditDropping(s => CompositionEdits.RemoveColumn(s, column.Id));
+
+    /// <summary>Leva a coluna para a posição <paramref name="index"/> da sua aba.</summary>
+    public void MoveColumn(CompositionColumnViewModel column, int index)
+        => Edit(s => CompositionEdits.MoveColumn(s, column.Id, index) ? null : string.Empty);
+
+    public void DuplicateColumn(CompositionColumnViewModel column)
+        => Edit(s => CompositionEdits.DuplicateColumn(s, column.Id) is null ? CompositionText.MaxColumns : null);
+
+    public void ClearColumn(CompositionColumnViewModel column)
+        => EditDropping(s => CompositionEdits.ClearColumn(s, column.Id) > 0 ? null : string.Empty);
+
+    public void RenameColumn(CompositionColumnViewModel column, string? name)
+        => Edit(s =>
+        {
+            if (s.Columns.Find(c => c.Id == column.Id) is not { } c) return CompositionText.NoColumn;
+            c.Name = name?.Trim() ?? string.Empty;
+            return null;
+        });
+
+    /// <summary>Leva a coluna para o fim de outra aba.</summary>
+    public void MoveColumnToTab(CompositionColumnViewModel column, CompositionTabViewModel tab)
+        => Edit(s => CompositionTabs.MoveColumn(s, column.Id, tab.Id));
+
+    /// <summary>Uma aba nova com colunas vazias, já mostrada.</summary>
+    [RelayCommand]
+    public void AddTab()
+    {
+        CompositionTab? tab = null;
+        if (Edit(s => (tab = CompositionTabs.Add(s, CompositionEdits.DefaultColumns)) is null ? CompositionText.MaxTabs : null))
+            Report(Engine.SelectTab(tab!.Id));
+    }
+
+    public void DuplicateTab(CompositionTabViewModel tab)
+        => Edit(s => CompositionTabs.Duplicate(s, tab.Id) is null ? CompositionText.MaxTabs : null);
+
+    public void MoveTab(CompositionTabViewModel tab, int index)
+        => Edit(s => CompositionTabs.Move(s, tab.Id, index) ? null : string.Empty);
+
+    public void RenameTab(CompositionTabViewModel tab, string? name)
+        => Edit(s => CompositionTabs.Rename(s, tab.Id, name) ? null : string.Empty);
+
+    /// <summary>Fechar uma aba leva as colunas e os clipes dela: pergunta antes.</summary>
+    public void RemoveTab(CompositionTabViewModel tab)
+    {
+        if (Engine.Model is not { } model) return;
+        var columns = CompositionTabs.Columns(model, tab.Id).Select(c => c.Id).ToHashSet();
+        var clips = model.Layers.Sum(l => l.Cells.Count(c => columns.Contains(c.ColumnId)));
+        var onAir = model.Layers.Count(l => Engine.TryGetLayer(l.Id, out var st) && st.ColumnId is { } c && columns.Contains(c));
+        if (!_host.Confirm(CompositionText.RemoveTabTitle, CompositionText.RemoveTabDetail(tab.Title, clips, onAir))) return;
+        EditDropping(s => CompositionTabs.Remove(s, tab.Id));
+    }
+
+    /// <summary>
+    /// Runs an edit that takes cells away; an input left in no cell and unused outside the grid
+    /// leaves the project, as in <see cref="ClearCell"/>.
+    /// </summary>
+    private bool EditDropping(Func<CompositionSettings, string?> change)
+    {
+        if (Engine.Model is not { } model) return false;
+        var before = model.Layers.SelectMany(l => l.Cells).Select(c => c.ItemId).ToHashSet();
+        if (!Edit(change)) return false;
+        var after = model.Layers.SelectMany(l => l.Cells).Select(c => c.ItemId).ToHashSet();
+        foreach (var item in _host.Items.Where(i => before.Contains(i.Model.Id) && !after.Contains(i.Model.Id)).ToList())
+            if (!_host.ItemUsedOutsideGrid(item)) _host.RemoveItemFromProject(item);
+        return true;
     }
 
     private void EditLayer(CompositionLayerViewModel layer, Action<CompositionLayer> change)
