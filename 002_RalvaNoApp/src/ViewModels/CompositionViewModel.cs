@@ -397,7 +397,7 @@ public sealed partial class CompositionViewModel : ObservableObject
     {
         var items = _host.AddPathsReturning(paths);
         if (items.Count == 0) return;
-        SelectedCell = cell;
+        Report(Engine.Select(cell.Layer.Id, cell.Column.Id));
         PlaceNewItems(items);
     }
 
