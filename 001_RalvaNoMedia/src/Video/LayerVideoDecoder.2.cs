@@ -155,7 +155,9 @@ public sealed partial class LayerVideoDecoder
     /// <summary>Abre a fonte com o formato e as opções da URL e lê as informações dos streams.</summary>
     private unsafe AVFormatContext* Open()
     {
-        AVFormatContext* fmt = null;
+        // dshow takes a chosen MJPG/H264 mode from the context, so it is set before opening.
+        AVFormatContext* fmt = ffmpeg.avformat_alloc_context();
+        fmt->video_codec_id = _source.VideoCodec;
         AG.AVDictionary* options = null;
         foreach (var (key, value) in _source.Options) ffmpeg.av_dict_set(&options, key, value, 0);
         AG.AVInputFormat* input = null;

@@ -1,4 +1,5 @@
 using RalvaNo.Core.Models;
+using AG = FFmpeg.AutoGen;
 
 namespace RalvaNo.Media.Video;
 
@@ -30,6 +31,12 @@ public sealed class SourceUrl
 
     /// <summary>Dispositivos e streams de rede: sem duração nem seek.</summary>
     public bool IsLive { get; }
+
+    /// <summary>O codec pedido ao dispositivo («vcodec=mjpeg», «vcodec=h264»): o dshow o lê de
+    /// AVFormatContext.video_codec_id, não das opções; NONE deixa a escolha com o driver.</summary>
+    public AG.AVCodecID VideoCodec =>
+        Options.TryGetValue("vcodec", out var name) && Enum.TryParse<AG.AVCodecID>("AV_CODEC_ID_" + name, true, out var id)
+            ? id : AG.AVCodecID.AV_CODEC_ID_NONE;
 
     public static SourceUrl Parse(string source)
     {
