@@ -91,7 +91,7 @@ public partial class MainWindow : Window
             case ShortcutCommands.SelectNext: _vm.SelectNext(); break;
             case ShortcutCommands.Remove: _vm.RemoveSelected(); break;
             case ShortcutCommands.Rename: Rename(_vm.SelectedItem); break;
-            case ShortcutCommands.EditClip: EditComposite(_vm.SelectedItem); break;
+            case ShortcutCommands.EditClip: EditClip(_vm.SelectedItem); break;
             case ShortcutCommands.Adjust: Adjust(_vm.SelectedItem); break;
             case ShortcutCommands.GridView: _vm.ToggleGridView(); break;
             case ShortcutCommands.TimerToggle: _vm.ActiveTimer?.Toggle(); break;
@@ -223,6 +223,19 @@ public partial class MainWindow : Window
         if (dlg.ShowDialog() == true) _vm.RenameItem(item, dlg.Value);
     }
 
+    private void OnEditClip(object sender, RoutedEventArgs e) => EditClip(ItemOf(sender));
+
+    /// <summary>A composite opens its layer editor; any other input the single-clip editor.</summary>
+    private void EditClip(MediaItemViewModel? item)
+    {
+        if (item is null) return;
+        if (item.Kind == MediaKind.Composite) { EditComposite(item); return; }
+        var dlg = new ClipEditorDialog(item, _vm.Items) { Owner = this };
+        if (dlg.ShowDialog() == true) _vm.ApplyClipEdit(item);
+    }
+
+    private void OnCollapseAll(object sender, RoutedEventArgs e) => _vm.SetAllCollapsed(sender is Button { Tag: "True" });
+
     private void OnEditComposite(object sender, RoutedEventArgs e) => EditComposite(ItemOf(sender));
 
     /// <summary>The layer editor exists for composite inputs only.</summary>
@@ -284,7 +297,7 @@ public partial class MainWindow : Window
         var item = cell?.Item;
         switch (request.Kind)
         {
-            case CompositionDialogKind.EditClip: EditComposite(item); break;
+            case CompositionDialogKind.EditClip: EditClip(item); break;
             case CompositionDialogKind.Adjust when cell is not null: AdjustColumn(cell); break;
             case CompositionDialogKind.Convert: Convert(item); break;
             case CompositionDialogKind.PickInput or CompositionDialogKind.ReplaceInput when cell is not null:

@@ -50,7 +50,7 @@ public partial class ClipTimeView : UserControl
         countup.Click += (_, _) => vm.CountUp = true;
         menu.Items.Add(countdown); menu.Items.Add(countup);
         menu.Items.Add(new Separator());
-        var hide = new MenuItem { Header = "Esconder o tempo do clipe" };
+        var hide = new MenuItem { Header = ClipTimeViewModel.HideText };
         hide.Click += (_, _) => vm.IsVisible = false;
         menu.Items.Add(hide);
         // Opening it in code below GearButton, because the menu is not attached as the button's

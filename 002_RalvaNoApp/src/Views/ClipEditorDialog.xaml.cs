@@ -1,0 +1,92 @@
+using System.Globalization;
+using System.Windows;
+using RalvaNo.App.ViewModels;
+using RalvaNo.Core.Formatting;
+using RalvaNo.Core.Models;
+
+namespace RalvaNo.App.Views;
+
+/// <summary>
+/// Editor de um clipe só (vídeo, imagem, áudio, ao vivo): nome, trim IN/OUT, fades, loop e o que
+/// entra ao terminar. O OK grava no model; quem abriu aplica com <see cref="MainViewModel.ApplyClipEdit"/>.
+/// </summary>
+public partial class ClipEditorDialog : Window
+{
+    private readonly MediaItem _model;
+
+    public ClipEditorDialog(MediaItemViewModel item, IEnumerable<MediaItemViewModel> items)
+    {
+        InitializeComponent();
+        _model = item.Model;
+        NameBox.Text = _model.Name;
+        DurationText.Text = _model.IsLive ? "AO VIVO" : _model.IsImage ? "—" : TimeFormatting.Duration(_model.Duration, true);
+        InBox.Text = Seconds(_model.InPoint);
+        OutBox.Text = Seconds(_model.OutPoint);
+        // Live sources and stills have no timeline to trim.
+        InBox.IsEnabled = OutBox.IsEnabled = !_model.IsLive && !_model.IsImage;
+        FadeInBox.Text = _model.FadeInMs.ToString(CultureInfo.InvariantCulture);
+        FadeOutBox.Text = _model.FadeOutMs.ToString(CultureInfo.InvariantCulture);
+        LoopBox.IsChecked = _model.Loop;
+        var nexts = new List<NextOption> { new("(nenhum: volta para a tela de espera)", null) };
+        nexts.AddRange(items.Where(o => !ReferenceEquals(o, item)).Select(o => new NextOption(o.Name, o.Model.Id)));
+        NextBox.ItemsSource = nexts;
+        // A missing or deleted next input falls back to "none".
+        NextBox.SelectedItem = nexts.FirstOrDefault(o => o.Id == _model.NextId) ?? nexts[0];
+        NextTransitionBox.ItemsSource = new[] { "Corte", "Fade" };
+        NextTransitionBox.SelectedIndex = _model.NextTransition == TransitionKind.Fade ? 1 : 0;
+        NextAfterBox.Text = _model.NextAfterSeconds.ToString(CultureInfo.InvariantCulture);
+        Loaded += (_, _) => { NameBox.Focus(); NameBox.SelectAll(); };
+    }
+
+    sealed record NextOption(string Name, Guid? Id);
+
+    private static string Seconds(TimeSpan t) => t.TotalSeconds.ToString("0.###", CultureInfo.InvariantCulture);
+
+    /// <summary>Seconds with a dot or a comma; empty is 0.</summary>
+    private static bool TryTime(string text, out TimeSpan time)
+    {
+        time = TimeSpan.Zero;
+        text = text.Trim().Replace(',', '.');
+        if (text.Length == 0) return true;
+        if (!double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var s) || s < 0 || !double.IsFinite(s))
+            return false;
+        time = TimeSpan.FromSeconds(s);
+        return true;
+    }
+
+    private static int NonNegative(string text) => int.TryParse(text.Trim(), out var ms) ? Math.Max(0, ms) : 0;
+
+    private void OnOk(object sender, RoutedEventArgs e)
+    {
+        if (!TryTime(InBox.Text, out var inPoint) || !TryTime(OutBox.Text, out var outPoint))
+        {
+            ErrorText.Text = "IN e OUT são segundos (ex.: 12,5).";
+            return;
+        }
+        // Same rule as the OUT button: OUT must be strictly after IN.
+        if (outPoint > TimeSpan.Zero && outPoint <= inPoint)
+        {
+            ErrorText.Text = "OUT precisa ser depois do IN.";
+            return;
+        }
+        var name = NameBox.Text.Trim();
+        if (name.Length > 0) _model.Name = name;
+        _model.InPoint = inPoint;
+        _model.OutPoint = outPoint;
+        _model.FadeInMs = NonNegative(FadeInBox.Text);
+        _model.FadeOutMs = NonNegative(FadeOutBox.Text);
+        _model.Loop = LoopBox.IsChecked == true;
+        _model.NextId = (NextBox.SelectedItem as NextOption)?.Id;
+        _model.NextTransition = NextTransitionBox.SelectedIndex == 1 ? TransitionKind.Fade : TransitionKind.Cut;
+        // An unparsable or negative delay becomes 0.
+        _model.NextAfterSeconds = NonNegative(NextAfterBox.Text);
+        DialogResult = true;
+        Close();
+    }
+
+    private void OnCancel(object sender, RoutedEventArgs e)
+    {
+        DialogResult = false;
+        Close();
+    }
+}
