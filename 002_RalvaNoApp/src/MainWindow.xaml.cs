@@ -368,10 +368,15 @@ public partial class MainWindow : Window
 
     private void OnAdvancedOutput(object sender, RoutedEventArgs e)
     {
-        if (_advanced is not null) { _advanced.Activate(); return; }
-        _advanced = new AdvancedOutputWindow(new AdvancedOutputViewModel(_vm), RunShortcut) { Owner = this };
-        _advanced.Closed += (_, _) => _advanced = null;
-        _advanced.Show();
+        if (_advanced is not null) _advanced.Activate();
+        else
+        {
+            _advanced = new AdvancedOutputWindow(new AdvancedOutputViewModel(_vm), RunShortcut) { Owner = this };
+            _advanced.Closed += (_, _) => _advanced = null;
+            _advanced.Show();
+        }
+        // Opened from an output's card, the editor goes to that output's screen.
+        if ((sender as FrameworkElement)?.DataContext is AuxOutputViewModel aux) _advanced.Select(OutputScreenId.Aux(aux.Id));
     }
 
     private void OnLed3D(object sender, RoutedEventArgs e) => _vm.OpenLed3DEditor();
