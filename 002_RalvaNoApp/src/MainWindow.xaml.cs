@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Interop;
 using Microsoft.Win32;
 using RalvaNo.App.CompositionMode;
 using RalvaNo.App.Services;
@@ -359,6 +360,9 @@ public partial class MainWindow : Window
             new AudioPatchWindow(input) { Owner = this }.ShowDialog();
     }
 
+    // Cada vez que a aba Áudio aparece, relê os dispositivos de saída.
+    private void OnAudioTabLoaded(object sender, RoutedEventArgs e) => _vm.RefreshAudioDevices();
+
     // ===== saídas
 
     private void OnAuxHover(object sender, MouseEventArgs e)
@@ -443,6 +447,19 @@ public partial class MainWindow : Window
     private void OnFeedback(object sender, RoutedEventArgs e) => new FeedbackWindow { Owner = this }.Show();
 
     private void OnExit(object sender, RoutedEventArgs e) => Close();
+
+    protected override void OnSourceInitialized(EventArgs e)
+    {
+        base.OnSourceInitialized(e);
+        HwndSource.FromHwnd(new WindowInteropHelper(this).Handle)?.AddHook(OnWndProc);
+    }
+
+    // Monitor conectado ou desconectado (WM_DISPLAYCHANGE): relê a lista de monitores.
+    private IntPtr OnWndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
+    {
+        if (msg == 0x007E) _vm.RefreshMonitors();
+        return IntPtr.Zero;
+    }
 
     protected override void OnClosing(CancelEventArgs e)
     {

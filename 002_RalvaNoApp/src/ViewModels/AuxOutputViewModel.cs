@@ -433,6 +433,8 @@ public sealed partial class AuxOutputViewModel : ObservableObject
 
     internal void UpdateStatus()
     {
+        // Every change of _ndiError is followed by this call, so the error shown is re-read here.
+        OnPropertyChanged(nameof(NdiError));
         StatusText = IsNdi && IsActive && _ndi is not null
             ? OutputScreenKeys.NdiStatus(Title.ToUpperInvariant(), _ndi.Name, _ndi.Connections) + (_ndi.Error is { } e ? " · " + e : "")
             : IsNdi && _ndiError is not null ? Title + ": NDI indisponível · " + _ndiError

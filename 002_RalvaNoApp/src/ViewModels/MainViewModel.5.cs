@@ -444,8 +444,11 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
     public void RefreshAudioDevices()
     {
         string? current = SelectedAudioDevice ?? Project.Settings.Audio.DeviceName;
-        AudioDevices.Clear();
-        foreach (var endpoint in AudioDeviceCatalog.Render()) AudioDevices.Add(endpoint.Name);
+        // Only devices that left or arrived change: clearing the list would make every combo bound
+        // to it (buses, solo) write back null and lose its choice.
+        var names = AudioDeviceCatalog.Render().Select(endpoint => endpoint.Name).ToList();
+        foreach (var gone in AudioDevices.Except(names).ToList()) AudioDevices.Remove(gone);
+        foreach (var name in names.Except(AudioDevices).ToList()) AudioDevices.Add(name);
         // The previous device is kept only if it is still listed; otherwise the first device is
         // chosen, or null if there are no devices.
         SelectedAudioDevice = AudioDevices.Contains(current ?? "") ? current : AudioDevices.FirstOrDefault();
