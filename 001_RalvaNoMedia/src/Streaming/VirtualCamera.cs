@@ -1,11 +1,14 @@
 using System.IO.MemoryMappedFiles;
+using Flyleaf.FFmpeg;
+using RalvaNo.Core.Models;
 using RalvaNo.Media.Compose;
+using static Flyleaf.FFmpeg.Raw;
 
 namespace RalvaNo.Media.Streaming;
 
 /// <summary>
 /// Entrega o programa ao driver da câmera virtual por memória compartilhada
-/// (<see cref="SharedName"/>): um cabeçalho e o último quadro BGRA, no máximo 1920 de largura.
+/// (<see cref="SharedName"/>): um cabeçalho e o último quadro BGRA, encaixado em no máximo 1920.
 /// O driver marca no cabeçalho a hora da última leitura, e é por ela que <see cref="InUse"/>
 /// sabe se algum programa está com a câmera aberta. Sem driver instalado nada é aberto.
 /// </summary>
@@ -23,6 +26,8 @@ public sealed class VirtualCamera : IDisposable
     private MemoryMappedViewAccessor? _view;
     private readonly IDisposable? _subscription;
     private (int Width, int Height) _size;
+    private unsafe SwsContext* _sws;      // quadro maior que o máximo → encaixado (cacheado)
+    private byte[] _scaled = [];
 
     public VirtualCamera(ProgramCompositor compositor)
     {
@@ -47,12 +52,32 @@ public sealed class VirtualCamera : IDisposable
         }
     }
 
-    private void OnFrame(byte[] bgra, int w, int h, int stride, long index)
+    /// <summary>O tamanho entregue ao driver: o do quadro, ou encaixado em 1920 × 1920 quando passa.</summary>
+    internal static (int Width, int Height) FrameSize(int width, int height)
+        => width <= MaxWidth && height <= MaxHeight ? (width, height) : CompositeCanvas.FitInto(MaxWidth, MaxHeight, width, height);
+
+    private unsafe void OnFrame(byte[] bgra, int w, int h, int stride, long index)
     {
-        if (w > MaxWidth || h > MaxHeight || stride * h > bgra.Length) return;
+        if (stride * h > bgra.Length) return;
         lock (_gate)
         {
             if (_view == null) return;
+            var (fw, fh) = FrameSize(w, h);
+            if (fw != w || fh != h)
+            {
+                // Maior que o máximo (o display pedido por outro assinante): reduz em vez de descartar.
+                _sws = sws_getCachedContext(_sws, w, h, AVPixelFormat.Bgra, fw, fh, AVPixelFormat.Bgra, SwsFlags.Bilinear, null, null, null);
+                if (_sws == null) return;
+                if (_scaled.Length != fw * fh * 4) _scaled = new byte[fw * fh * 4];
+                fixed (byte* src = bgra, dst = _scaled)
+                {
+                    var srcData = stackalloc byte*[4]; var srcStride = stackalloc int[4];
+                    var dstData = stackalloc byte*[4]; var dstStride = stackalloc int[4];
+                    *srcData = src; *srcStride = stride; *dstData = dst; *dstStride = fw * 4;
+                    sws_scale(_sws, srcData, srcStride, 0, h, dstData, dstStride);
+                }
+                (bgra, w, h, stride) = (_scaled, fw, fh, fw * 4);
+            }
             _view.Write(4, w);
             _view.Write(8, h);
             _view.Write(12, stride);
@@ -72,6 +97,7 @@ public sealed class VirtualCamera : IDisposable
             _view?.Dispose();
             _view = null;
             _map?.Dispose();
+            unsafe { if (_sws != null) sws_freeContext(_sws); _sws = null; }
         }
     }
 }
