@@ -45,6 +45,9 @@ public sealed class ConversionJob
             OnLine(e.Data);
         };
         process.Start();
+        // Abaixo do normal, como a janela de conversão avisa: o programa no ar vem antes. Um
+        // ffmpeg que já saiu não tem mais prioridade a mudar.
+        try { process.PriorityClass = ProcessPriorityClass.BelowNormal; } catch { }
         _process = process;
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
