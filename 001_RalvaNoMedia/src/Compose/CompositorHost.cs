@@ -77,7 +77,7 @@ public sealed class CompositorHost : IDisposable
         catch (Exception ex) { Fault(ex); return false; }
     }
 
-    /// <summary>Reports the error; a GPU compositor is replaced by the CPU one (a lost device is marked failed).</summary>
+    /// <summary>Reports the error; a GPU compositor is replaced by the CPU one and its device is marked failed.</summary>
     private void Fault(Exception error)
     {
         if (Current is not D3DFrameCompositor gpu)
@@ -85,8 +85,9 @@ public sealed class CompositorHost : IDisposable
             FrameErrors.Report("compositor (CPU)", error);
             return;
         }
-        if (gpu.Device.IsLost(error)) gpu.Device.Fail(error);
-        else FrameErrors.Report("compositor (GPU)", error);
+        // Every GPU error fails the device, as ProgramCompositor.Deliver does: a device left current
+        // keeps the decoders making GPU-only frames that the CPU compositor cannot read.
+        gpu.Device.Fail(error);
         Replace(null);
     }
 
