@@ -84,7 +84,7 @@ public partial class App : Application
             CloseSplash();
             MessageBox.Show("As bibliotecas do FFmpeg não foram encontradas.\n\n" +
                             "Pasta esperada: " + AppPaths.FFmpegDir +
-                            "\n\nExecute tools\\get-ffmpeg.ps1 (ou copie os DLLs avcodec/avformat/avutil/swscale/swresample para essa pasta).",
+                            "\n\nExecute tools\\get-ffmpeg.ps1 (ou copie os DLLs avcodec/avformat/avutil/swscale/swresample/avdevice para essa pasta).",
                 "Peldetec Studio", MessageBoxButton.OK, MessageBoxImage.Error);
             Shutdown(2);
             return;

@@ -440,7 +440,7 @@ public partial class MainWindow : Window
 
     private void OnShortcuts(object sender, RoutedEventArgs e) => new ShortcutsWindow { Owner = this }.ShowDialog();
 
-    private void OnFeedback(object sender, RoutedEventArgs e) => new FeedbackWindow { Owner = this }.Show();
+    private void OnFeedback(object sender, RoutedEventArgs e) => new FeedbackWindow { Owner = this }.ShowDialog();
 
     private void OnExit(object sender, RoutedEventArgs e) => Close();
 

@@ -105,10 +105,11 @@ public class StreamingTests
         => InFolder(files, dir => Assert.Equal(found is null ? null : Path.Combine(dir, found), FfmpegLocator.Find(dir)));
 
     [Theory]
-    [InlineData("avcodec-61.dll;avformat-61.dll;avutil-59.dll;swscale-8.dll;swresample-5.dll", true)]
-    [InlineData("avcodec-61.dll;avformat-61.dll;avutil-59.dll;swscale-8.dll", false)]
-    [InlineData("avcodec.dll;avformat.dll;avutil.dll;swscale.dll;swresample.dll", false)]
-    public void FFmpegFolderNeedsAllFiveLibraries(string files, bool valid)
+    [InlineData("avcodec-61.dll;avformat-61.dll;avutil-59.dll;swscale-8.dll;swresample-5.dll;avdevice-61.dll", true)]
+    [InlineData("avcodec-61.dll;avformat-61.dll;avutil-59.dll;swscale-8.dll;avdevice-61.dll", false)]
+    [InlineData("avcodec-61.dll;avformat-61.dll;avutil-59.dll;swscale-8.dll;swresample-5.dll", false)]
+    [InlineData("avcodec.dll;avformat.dll;avutil.dll;swscale.dll;swresample.dll;avdevice.dll", false)]
+    public void FFmpegFolderNeedsAllItsLibraries(string files, bool valid)
         => InFolder(files, dir => Assert.Equal(valid, MediaEngine.FFmpegFolderLooksValid(dir)));
 
     static void InFolder(string files, Action<string> check)

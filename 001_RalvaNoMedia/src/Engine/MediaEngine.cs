@@ -10,7 +10,7 @@ namespace RalvaNo.Media.Engine;
 /// </summary>
 public static unsafe class MediaEngine
 {
-    private static readonly string[] Libraries = ["avcodec", "avformat", "avutil", "swscale", "swresample"];
+    private static readonly string[] Libraries = ["avcodec", "avformat", "avutil", "swscale", "swresample", "avdevice"];
     private static readonly object LogGate = new();
     // Kept in a static field: the native side holds only the function pointer.
     private static av_log_set_callback_callback? _logCallback;
@@ -21,8 +21,8 @@ public static unsafe class MediaEngine
     public static string? FFmpegVersion { get; private set; }
 
     /// <summary>
-    /// The folder holds the five libraries the decoders use, as the Windows builds name them
-    /// (avcodec-61.dll, …).
+    /// The folder holds the five libraries the decoders use and avdevice, which <see cref="Start"/>
+    /// registers, as the Windows builds name them (avcodec-61.dll, …).
     /// </summary>
     public static bool FFmpegFolderLooksValid(string? dir)
     {
