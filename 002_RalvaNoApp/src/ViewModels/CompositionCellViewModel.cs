@@ -164,6 +164,10 @@ public sealed partial class CompositionCellViewModel : ObservableObject
     [RelayCommand]
     private void SetColor(string? hex) => Owner.SetColor(this, hex);
 
+    /// <summary>Botão direito → Modo (Loop, OnceClear, OnceHold).</summary>
+    [RelayCommand]
+    private void SetMode(string mode) => PlayMode = mode;
+
     [RelayCommand]
     private void ToggleMute() => Owner.ToggleCellMute(this);
 
