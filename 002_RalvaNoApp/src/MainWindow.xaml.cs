@@ -308,8 +308,8 @@ public partial class MainWindow : Window
                 if (picker.ShowDialog() == true && picker.Selected is { } chosen)
                     cell.Owner.Edit(model => CompositionEdits.SetCell(model, cell.Layer.Id, cell.Column.Id, chosen.Model.Id));
                 break;
-            case CompositionDialogKind.AddFiles:
-                if (_vm.PickMediaFiles() is { } files) _vm.AddPaths(files);
+            case CompositionDialogKind.AddFiles when cell is not null && grid is not null:
+                if (_vm.PickMediaFiles() is { } files) grid.DropFiles(cell, files);
                 break;
             case CompositionDialogKind.RenameCell when cell is not null && grid is not null:
                 if (Ask("Renomear célula", cell.DisplayName) is { } cellName) grid.RenameCell(cell, cellName);
@@ -331,6 +331,20 @@ public partial class MainWindow : Window
                 if (Ask("Renomear aba", tab.Name) is { } tabName) grid.RenameTab(tab, tabName);
                 break;
         }
+    }
+
+    // Geradores na célula: cor sólida ou padrão de teste.
+    private void OnGridColor(object sender, RoutedEventArgs e)
+    {
+        if ((sender as FrameworkElement)?.DataContext is CompositionCellViewModel cell && _vm.CompositionUi is { } grid
+            && Ask("Cor (#AARRGGBB ou #RRGGBB)", "#FF000000") is { } hex)
+            grid.AddGenerator(cell, new CompositeLayer { Kind = LayerSourceKind.Color, Source = hex, Name = "Cor " + hex });
+    }
+
+    private void OnGridPattern(object sender, RoutedEventArgs e)
+    {
+        if ((sender as FrameworkElement)?.DataContext is CompositionCellViewModel cell && _vm.CompositionUi is { } grid)
+            grid.AddGenerator(cell, new CompositeLayer { Kind = LayerSourceKind.Pattern, Name = "Padrão de teste", Loop = false });
     }
 
     /// <summary>Duplo-clique renomeia o cabeçalho de coluna ou a aba.</summary>

@@ -411,6 +411,15 @@ public sealed partial class CompositionViewModel : ObservableObject
         PlaceNewItems(items);
     }
 
+    /// <summary>Um gerador (cor ou padrão de teste) entra como input próprio nesta célula.</summary>
+    public void AddGenerator(CompositionCellViewModel cell, CompositeLayer source)
+    {
+        var item = MediaItem.FromComposite(source.Name);
+        item.Layers.Add(source);
+        var added = _host.AddGenerator(item);
+        Edit(s => CompositionEdits.SetCell(s, cell.Layer.Id, cell.Column.Id, added.Model.Id));
+    }
+
     /// <summary>
     /// Arrasto de célula: mover (no vazio, ou trocando com a outra) ou copiar. A cópia de um arquivo,
     /// imagem ou áudio ganha um input seu.
