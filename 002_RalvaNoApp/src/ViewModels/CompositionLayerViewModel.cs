@@ -60,7 +60,7 @@ public sealed partial class CompositionLayerViewModel : ObservableObject
     [ObservableProperty]
     private int _number;
 
-    /// <summary>Where the row is shown, stacked (§4.3): 1 = bottom, increasing upward.</summary>
+    /// <summary>Where the row is shown, stacked (§4.3): 0 = top row (the last layer), as CompositionNavigation.DisplayRow.</summary>
     [ObservableProperty]
     private int _displayRow;
 
