@@ -279,9 +279,19 @@ public partial class MainWindow : Window
 
     private void OnItemDoubleClick(object sender, MouseButtonEventArgs e)
     {
+        // Um duplo clique num botão ou no fader do card não põe o input no ar.
         if (e.OriginalSource is DependencyObject source
+            && !OnCardControl(source)
             && ItemsControl.ContainerFromElement(InputsList, source) is ListBoxItem { DataContext: MediaItemViewModel item })
             _vm.DirectTake(item);
+    }
+
+    private static bool OnCardControl(DependencyObject? source)
+    {
+        for (; source is not null and not ListBoxItem;
+             source = source is System.Windows.Media.Visual ? System.Windows.Media.VisualTreeHelper.GetParent(source) : LogicalTreeHelper.GetParent(source))
+            if (source is System.Windows.Controls.Primitives.ButtonBase or Slider) return true;
+        return false;
     }
 
     private void OnDropFiles(object sender, DragEventArgs e)
@@ -365,6 +375,13 @@ public partial class MainWindow : Window
     {
         _dragFrom = sender as FrameworkElement;
         _dragStart = e.GetPosition(this);
+    }
+
+    // Soltar o botão sem arrastar encerra o gesto: outra passada não arrasta esta célula.
+    protected override void OnPreviewMouseLeftButtonUp(MouseButtonEventArgs e)
+    {
+        _dragFrom = null;
+        base.OnPreviewMouseLeftButtonUp(e);
     }
 
     private void OnGridDragMove(object sender, MouseEventArgs e)

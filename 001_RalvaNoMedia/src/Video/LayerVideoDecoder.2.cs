@@ -155,14 +155,14 @@ public sealed partial class LayerVideoDecoder
     /// <summary>Abre a fonte com o formato e as opções da URL e lê as informações dos streams.</summary>
     private unsafe AVFormatContext* Open()
     {
+        AG.AVInputFormat* input = null;
+        if (fname2(_source) is { } name && (input = ffmpeg.av_find_input_format(name)) == null)
+            throw new InvalidOperationException("Formato de entrada indisponível: " + name);
         // dshow takes a chosen MJPG/H264 mode from the context, so it is set before opening.
         AVFormatContext* fmt = ffmpeg.avformat_alloc_context();
         fmt->video_codec_id = _source.VideoCodec;
         AG.AVDictionary* options = null;
         foreach (var (key, value) in _source.Options) ffmpeg.av_dict_set(&options, key, value, 0);
-        AG.AVInputFormat* input = null;
-        if (fname2(_source) is { } name && (input = ffmpeg.av_find_input_format(name)) == null)
-            throw new InvalidOperationException("Formato de entrada indisponível: " + name);
         var r = ffmpeg.avformat_open_input(&fmt, _source.Url, input, &options);
         ffmpeg.av_dict_free(&options);
         if (r < 0) throw new InvalidOperationException("Não foi possível abrir a fonte: " + Message(r));

@@ -206,6 +206,17 @@ public sealed partial class CompositionViewModel : ObservableObject
         }
     }
 
+    /// <summary>O que o ▶ do cabeçalho da coluna faz numa camada sem clipe nela (projeto).</summary>
+    public string ColumnEmpty
+    {
+        get => CompositionOptions.ParseColumnEmpty(Engine.Model?.ColumnEmpty);
+        set => Edit(s =>
+        {
+            s.ColumnEmpty = CompositionOptions.ParseColumnEmpty(value);
+            return null;
+        });
+    }
+
     /// <summary>Mestre de saída da grade, 0–100 %.</summary>
     public double Master
     {
@@ -411,13 +422,17 @@ public sealed partial class CompositionViewModel : ObservableObject
         PlaceNewItems(items);
     }
 
-    /// <summary>Um gerador (cor ou padrão de teste) entra como input próprio nesta célula.</summary>
+    /// <summary>Um gerador (cor ou padrão de teste) entra como input próprio nesta célula, se a célula o aceita.</summary>
     public void AddGenerator(CompositionCellViewModel cell, CompositeLayer source)
     {
         var item = MediaItem.FromComposite(source.Name);
         item.Layers.Add(source);
-        var added = _host.AddGenerator(item);
-        Edit(s => CompositionEdits.SetCell(s, cell.Layer.Id, cell.Column.Id, added.Model.Id));
+        EditDropping(s =>
+        {
+            var error = CompositionEdits.SetCell(s, cell.Layer.Id, cell.Column.Id, item.Id);
+            if (error is null) _host.AddGenerator(item);
+            return error;
+        });
     }
 
     /// <summary>
@@ -625,6 +640,7 @@ public sealed partial class CompositionViewModel : ObservableObject
 
             OnPropertyChanged(nameof(PlayingCount));
             OnPropertyChanged(nameof(LoadWarning));
+            OnPropertyChanged(nameof(ColumnEmpty));
 
             if (Engine.Model is not { } model)
             {

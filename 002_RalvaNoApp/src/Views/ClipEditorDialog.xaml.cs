@@ -48,13 +48,23 @@ public partial class ClipEditorDialog : Window
         time = TimeSpan.Zero;
         text = text.Trim().Replace(',', '.');
         if (text.Length == 0) return true;
-        if (!double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var s) || s < 0 || !double.IsFinite(s))
+        if (!double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var s) || s < 0 || !double.IsFinite(s)
+            || s >= TimeSpan.MaxValue.TotalSeconds)
             return false;
         time = TimeSpan.FromSeconds(s);
         return true;
     }
 
-    private static int NonNegative(string text) => int.TryParse(text.Trim(), out var ms) ? Math.Max(0, ms) : 0;
+    /// <summary>A whole number; empty is 0 and a negative one becomes 0.</summary>
+    private static bool TryNonNegative(string text, out int value)
+    {
+        value = 0;
+        text = text.Trim();
+        if (text.Length == 0) return true;
+        if (!int.TryParse(text, out var n)) return false;
+        value = Math.Max(0, n);
+        return true;
+    }
 
     private void OnOk(object sender, RoutedEventArgs e)
     {
@@ -69,17 +79,22 @@ public partial class ClipEditorDialog : Window
             ErrorText.Text = "OUT precisa ser depois do IN.";
             return;
         }
+        if (!TryNonNegative(FadeInBox.Text, out var fadeIn) || !TryNonNegative(FadeOutBox.Text, out var fadeOut)
+            || !TryNonNegative(NextAfterBox.Text, out var nextAfter))
+        {
+            ErrorText.Text = "Fades (ms) e o tempo para o próximo (s) são números inteiros.";
+            return;
+        }
         var name = NameBox.Text.Trim();
         if (name.Length > 0) _model.Name = name;
         _model.InPoint = inPoint;
         _model.OutPoint = outPoint;
-        _model.FadeInMs = NonNegative(FadeInBox.Text);
-        _model.FadeOutMs = NonNegative(FadeOutBox.Text);
+        _model.FadeInMs = fadeIn;
+        _model.FadeOutMs = fadeOut;
         _model.Loop = LoopBox.IsChecked == true;
         _model.NextId = (NextBox.SelectedItem as NextOption)?.Id;
         _model.NextTransition = NextTransitionBox.SelectedIndex == 1 ? TransitionKind.Fade : TransitionKind.Cut;
-        // An unparsable or negative delay becomes 0.
-        _model.NextAfterSeconds = NonNegative(NextAfterBox.Text);
+        _model.NextAfterSeconds = nextAfter;
         DialogResult = true;
         Close();
     }
