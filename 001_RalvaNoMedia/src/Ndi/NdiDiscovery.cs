@@ -21,15 +21,22 @@ public static class NdiDiscovery
         {
             if (_finder == IntPtr.Zero)
             {
-                var create = new NDIlib.find_create_t { show_local_sources = true };
-                _finder = NDIlib.find_create_v2(ref create);
-                if (_finder == IntPtr.Zero) throw new InvalidOperationException("O NDI não criou a busca de fontes.");
+                _finder = CreateFinder();
                 // The first answers take a moment to arrive on a fresh finder.
                 timeoutMs = Math.Max(timeoutMs, 1000);
             }
             if (timeoutMs > 0) NDIlib.find_wait_for_sources(_finder, (uint)timeoutMs);
             return Read(_finder);
         }
+    }
+
+    /// <summary>Abre uma busca que vê também as fontes desta máquina; lança quando o NDI não a cria.</summary>
+    internal static IntPtr CreateFinder()
+    {
+        var create = new NDIlib.find_create_t { show_local_sources = true };
+        var finder = NDIlib.find_create_v2(ref create);
+        if (finder == IntPtr.Zero) throw new InvalidOperationException("O NDI não criou a busca de fontes.");
+        return finder;
     }
 
     /// <summary>Copia a lista da busca (o runtime só a garante até a próxima chamada).</summary>

@@ -17,9 +17,7 @@ public sealed class NdiFinder : IDisposable
     public NdiFinder()
     {
         if (!NdiRuntime.IsAvailable) throw new InvalidOperationException("Instale o NDI Runtime (ndi.video/tools) para usar fontes NDI.");
-        var create = new NDIlib.find_create_t { show_local_sources = true };
-        _instance = NDIlib.find_create_v2(ref create);
-        if (_instance == IntPtr.Zero) throw new InvalidOperationException("O NDI não criou a busca de fontes.");
+        _instance = NdiDiscovery.CreateFinder();
         _thread = new Thread(Run) { IsBackground = true, Name = "RalvaNo NDI finder" };
         _thread.Start();
     }
