@@ -68,7 +68,7 @@ public sealed class LicenseManager
         if (_client is null || Current.Payload?.LicenseKey is not { Length: > 0 } key) return false;
         ActivationResponse response;
         try { response = await _client.RefreshAsync(Request(key), ct).ConfigureAwait(false); }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException)
+        catch (Exception ex) when (Unreachable(ex))
         {
             return false;
         }
@@ -94,7 +94,7 @@ public sealed class LicenseManager
         if (_client is null) return Fail("Servidor de licenças não configurado (Config → Licença).");
         ActivationResponse response;
         try { response = await _client.ActivateAsync(Request(licenseKey.Trim()), ct).ConfigureAwait(false); }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException)
+        catch (Exception ex) when (Unreachable(ex))
         {
             return Fail("Não foi possível contatar o servidor de licenças: " + ex.Message);
         }
@@ -117,7 +117,7 @@ public sealed class LicenseManager
             if (Current.Payload?.LicenseKey is not { Length: > 0 } key) return Fail("Nenhuma licença ativa neste computador.");
             ActivationResponse response;
             try { response = await _client.DeactivateAsync(Request(key), ct).ConfigureAwait(false); }
-            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException)
+            catch (Exception ex) when (Unreachable(ex))
             {
                 return Fail("Não foi possível contatar o servidor de licenças: " + ex.Message);
             }
@@ -165,6 +165,10 @@ public sealed class LicenseManager
         try { _store.Save(_stored); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
     }
+
+    /// <summary>O servidor não respondeu, ou respondeu algo que não é uma resposta de licença.</summary>
+    private static bool Unreachable(Exception ex) =>
+        ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException;
 
     private static ActivationResponse Fail(string error) => new() { Success = false, Error = error };
 }
