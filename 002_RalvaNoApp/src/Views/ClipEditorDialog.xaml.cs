@@ -27,18 +27,9 @@ public partial class ClipEditorDialog : Window
         FadeInBox.Text = _model.FadeInMs.ToString(CultureInfo.InvariantCulture);
         FadeOutBox.Text = _model.FadeOutMs.ToString(CultureInfo.InvariantCulture);
         LoopBox.IsChecked = _model.Loop;
-        var nexts = new List<NextOption> { new("(nenhum: volta para a tela de espera)", null) };
-        nexts.AddRange(items.Where(o => !ReferenceEquals(o, item)).Select(o => new NextOption(o.Name, o.Model.Id)));
-        NextBox.ItemsSource = nexts;
-        // A missing or deleted next input falls back to "none".
-        NextBox.SelectedItem = nexts.FirstOrDefault(o => o.Id == _model.NextId) ?? nexts[0];
-        NextTransitionBox.ItemsSource = new[] { "Corte", "Fade" };
-        NextTransitionBox.SelectedIndex = _model.NextTransition == TransitionKind.Fade ? 1 : 0;
-        NextAfterBox.Text = _model.NextAfterSeconds.ToString(CultureInfo.InvariantCulture);
+        CompositeEditorWindow.LoadNext(NextBox, NextTransitionBox, NextAfterBox, item, items);
         Loaded += (_, _) => { NameBox.Focus(); NameBox.SelectAll(); };
     }
-
-    sealed record NextOption(string Name, Guid? Id);
 
     private static string Seconds(TimeSpan t) => t.TotalSeconds.ToString("0.###", CultureInfo.InvariantCulture);
 
@@ -92,8 +83,7 @@ public partial class ClipEditorDialog : Window
         _model.FadeInMs = fadeIn;
         _model.FadeOutMs = fadeOut;
         _model.Loop = LoopBox.IsChecked == true;
-        _model.NextId = (NextBox.SelectedItem as NextOption)?.Id;
-        _model.NextTransition = NextTransitionBox.SelectedIndex == 1 ? TransitionKind.Fade : TransitionKind.Cut;
+        CompositeEditorWindow.SaveNext(NextBox, NextTransitionBox, _model);
         _model.NextAfterSeconds = nextAfter;
         DialogResult = true;
         Close();

@@ -147,15 +147,7 @@ public partial class CompositeEditorWindow : Window
                 // Picking a chroma color turns keying on and applies it at once.
                 OnChromaChanged(ChromaBox, new RoutedEventArgs());
             }));
-        var nexts = new List<NextOption> { new("(nenhum: volta para a tela de espera)", null) };
-        nexts.AddRange(main.Items.Where(o => !ReferenceEquals(o, item))
-            .Select(o => new NextOption(o.Name, o.Model.Id)));
-        NextBox.ItemsSource = nexts;
-        // A missing or deleted next input falls back to "none".
-        NextBox.SelectedItem = nexts.FirstOrDefault(o => o.Id == item.Model.NextId) ?? nexts[0];
-        NextTransitionBox.ItemsSource = new[] { "Corte", "Fade" };
-        NextTransitionBox.SelectedIndex = item.Model.NextTransition == TransitionKind.Fade ? 1 : 0;
-        NextAfterBox.Text = item.Model.NextAfterSeconds.ToString(CultureInfo.InvariantCulture);
+        LoadNext(NextBox, NextTransitionBox, NextAfterBox, item, main.Items);
 
         // a janela aberta roda do início
         Loaded += (_, _) =>
@@ -229,6 +221,31 @@ public partial class CompositeEditorWindow : Window
     }
 
     sealed record NextOption(string Name, Guid? Id);
+
+    /// <summary>
+    /// "Ao terminar" nos campos dados: o input seguinte (outro do projeto ou nenhum), a transição
+    /// e o tempo. O editor de clipe usa os mesmos campos.
+    /// </summary>
+    internal static void LoadNext(ComboBox nextBox, ComboBox transitionBox, TextBox afterBox,
+        MediaItemViewModel item, IEnumerable<MediaItemViewModel> items)
+    {
+        var nexts = new List<NextOption> { new("(nenhum: volta para a tela de espera)", null) };
+        nexts.AddRange(items.Where(o => !ReferenceEquals(o, item))
+            .Select(o => new NextOption(o.Name, o.Model.Id)));
+        nextBox.ItemsSource = nexts;
+        // A missing or deleted next input falls back to "none".
+        nextBox.SelectedItem = nexts.FirstOrDefault(o => o.Id == item.Model.NextId) ?? nexts[0];
+        transitionBox.ItemsSource = new[] { "Corte", "Fade" };
+        transitionBox.SelectedIndex = item.Model.NextTransition == TransitionKind.Fade ? 1 : 0;
+        afterBox.Text = item.Model.NextAfterSeconds.ToString(CultureInfo.InvariantCulture);
+    }
+
+    /// <summary>O input seguinte e a transição escolhidos nos campos de <see cref="LoadNext"/>.</summary>
+    internal static void SaveNext(ComboBox nextBox, ComboBox transitionBox, MediaItem model)
+    {
+        model.NextId = (nextBox.SelectedItem as NextOption)?.Id;                    // input seguinte ao fim
+        model.NextTransition = transitionBox.SelectedIndex == 1 ? TransitionKind.Fade : TransitionKind.Cut;
+    }
 
     sealed record TimerLinkOption(string Name, Guid? Id);
 
@@ -1176,8 +1193,7 @@ public partial class CompositeEditorWindow : Window
         // Clones are stored so the running renderer's definitions are not shared with the model
         // after close.
         _item.Model.Layers = _renderer.Layers.Select(l => l.Definition.Clone()).ToList();
-        _item.Model.NextId = (NextBox.SelectedItem as NextOption)?.Id;                    // input seguinte ao fim
-        _item.Model.NextTransition = NextTransitionBox.SelectedIndex == 1 ? TransitionKind.Fade : TransitionKind.Cut;
+        SaveNext(NextBox, NextTransitionBox, _item.Model);
         // An unparsable or negative delay becomes 0.
         _item.Model.NextAfterSeconds = int.TryParse(NextAfterBox.Text.Trim(), out int ns) ? Math.Max(0, ns) : 0;
         Changed = true;
