@@ -70,6 +70,9 @@ public sealed partial class AuxOutputViewModel : ObservableObject
     /// <summary>The output's id in the project.</summary>
     public Guid? Id { get; }
 
+    /// <summary>An output created beside the normal one: only those carry an id.</summary>
+    public bool IsExtra => Id is not null;
+
     /// <summary>The aux output's number: how the buttons are told apart.
     /// The screen's name stands in when it has one.</summary>
     [ObservableProperty, NotifyPropertyChangedFor(nameof(Title), nameof(SectionTitle),

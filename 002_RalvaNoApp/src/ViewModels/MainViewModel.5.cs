@@ -313,7 +313,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
     private void RemoveAuxOutput(AuxOutputViewModel? aux)
     {
         // The normal output is never removed; only extras that are still in the list are.
-        if (aux is null || aux.Id is null || !AuxOutputs.Contains(aux)) return;
+        if (aux is null || !aux.IsExtra || !AuxOutputs.Contains(aux)) return;
         string? removed = aux.Title;
         RemoveAuxOutputNow(aux);
         Renumber();
@@ -353,7 +353,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
                 wanted.Add(setting);
         }
         // Some identity wins over row order: ready source mixers keep their slot (text/63).
-        foreach (var stale in AuxOutputs.Where(a => a.Id is not null && wanted.All(w => w.Id != a.Id)).ToList())
+        foreach (var stale in AuxOutputs.Where(a => a.IsExtra && wanted.All(w => w.Id != a.Id)).ToList())
             RemoveAuxOutputNow(stale);
         for (int i = 0; i < wanted.Count; i++)
         {
@@ -395,7 +395,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
         var items = new List<AuxOutputSettings>();
         foreach (var aux in AuxOutputs)
         {
-            if (aux.Id is null) continue;
+            if (!aux.IsExtra) continue;
             // The stored setting with the same Id is reused so fields that CollectInto does not
             // write survive. An empty list is saved as null.
             var setting = old?.FirstOrDefault(p => p is not null && p.Id == aux.Id) ?? new AuxOutputSettings();
@@ -410,7 +410,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
     /// overlay e o desenho na tela que não chegam a elas.</summary>
     internal List<Guid>? ActiveExtraAuxIds()
     {
-        var ids = AuxOutputs.Where(a => a.Id is not null && a.IsActive)
+        var ids = AuxOutputs.Where(a => a.IsExtra && a.IsActive)
             .Select(a => a.Id!.Value)
             .ToList();
         return ids.Count > 0 ? ids : null;

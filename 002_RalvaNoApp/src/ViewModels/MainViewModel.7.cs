@@ -72,7 +72,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
         {
             // Extra outputs look up their own settings by Id; a missing entry or a null ExtraAux
             // list skips that output rather than loading defaults.
-            var settings = aux.Id is not null
+            var settings = aux.IsExtra
                 ? Project.Settings.ExtraAux?.FirstOrDefault(x => x?.Id == aux.Id)
                 : Project.Settings.Aux;
             if (settings is not null)
@@ -561,12 +561,12 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
 
     // Thread: UI
     bool IAdvancedOutputHost.CanRemoveScreen(OutputScreenId screen)
-        => AuxOutputs.FirstOrDefault(a => OutputScreenId.Aux(a.Id) == screen) is { Id: not null };
+        => AuxOutputs.FirstOrDefault(a => OutputScreenId.Aux(a.Id) == screen) is { IsExtra: true };
     // Thread: UI
     string? IAdvancedOutputHost.RemoveScreen(OutputScreenId screen)
     {
         var target = AuxOutputs.FirstOrDefault(a => OutputScreenId.Aux(a.Id) == screen);
-        if (target is not { Id: not null })
+        if (target is not { IsExtra: true })
             return "A Saída (LED) e a Saída 2 ficam sempre: só saem as saídas criadas a mais.";
         RemoveAuxOutputCommand.Execute(target);
         return null;
