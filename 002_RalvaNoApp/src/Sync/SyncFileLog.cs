@@ -16,6 +16,9 @@ public sealed class SyncFileLog : ISyncLog, IDisposable
     private DateTime _day;
     private bool _disposed;
 
+    /// <summary>O arquivo do dia: o que Write abre e o que OpenLog procura.</summary>
+    internal static string PathOn(DateTime day) => Path.Combine(AppPaths.LogsDir, $"sync-{day:yyyyMMdd}.log");
+
     public void Write(string line)
     {
         lock (_gate)
@@ -30,7 +33,7 @@ public sealed class SyncFileLog : ISyncLog, IDisposable
                     _writer?.Dispose();
                     _writer = null;
                     Directory.CreateDirectory(AppPaths.LogsDir);
-                    var path = Path.Combine(AppPaths.LogsDir, $"sync-{now:yyyyMMdd}.log");
+                    var path = PathOn(now);
                     // Shared so the file can be opened while the app keeps writing.
                     var stream = new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete);
                     _writer = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true };

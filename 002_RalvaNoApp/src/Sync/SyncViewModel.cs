@@ -1024,7 +1024,7 @@ public sealed partial class SyncViewModel : ObservableObject, ISyncHost
     private void OpenLog()
     {
         // The log file is named for today. If it doesn't exist, the log folder opens instead.
-        var path = Path.Combine(AppPaths.LogsDir, $"sync-{DateTime.Now:yyyyMMdd}.log");
+        var path = SyncFileLog.PathOn(DateTime.Now);
         try
         {
             Process.Start(new ProcessStartInfo(File.Exists(path) ? path : AppPaths.LogsDir) { UseShellExecute = true });
