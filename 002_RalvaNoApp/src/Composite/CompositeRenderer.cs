@@ -451,7 +451,7 @@ public sealed partial class CompositeRenderer : ObservableObject, IDisposable
                     rt.Audio.Ended += () => _dispatcher.BeginInvoke(() => { if (ReferenceEquals(_timing, rt)) OnTimingEnded(); });
                     break;
                 case LayerSourceKind.File:
-                    // A Screen layer whose address is not a screen was turned into Video above; if
+                    // A Capture layer whose address is not a screen was turned into File above; if
                     // that address can be shared, one decoder is acquired for every holder and
                     // this layer must not pause it on retire.
                     if (def.Kind == LayerSourceKind.Capture && LiveSources.IsShareable(def.Source))
