@@ -23,6 +23,7 @@ public sealed class OffscreenScreen : IDisposable
     private (RalvaNo.Core.Models.ScreenLayout layout, int canvasW, int canvasH, int w, int h) _planKey;
     private bool _disposed;
     private readonly ManualResetEvent _wake = new(false);
+    private readonly object _renderSync = new();
 
     public OffscreenScreen(GpuDevice gpu)
     {
@@ -50,22 +51,25 @@ public sealed class OffscreenScreen : IDisposable
         // compared with the stride.
         Check(width, height, destination, stride, width * 4L);
         bool drew;
-        // Drawing, the copy to staging and the submit all run under the device lock, because the
-        // context is shared. The wait happens outside the lock so other users of the device are
-        // not held up.
-        lock (_gpu.Sync)
+        lock (_renderSync)
         {
-            ObjectDisposedException.ThrowIf(_disposed, this);
-            EnsureTargets(width, height, packed: false);
-            drew = DrawScreen(source, layout, width, height, canvasWidth, canvasHeight);
-            DrawSweep(width, height, sweepSeconds);
-            _gpu.Context.CopyResource(_staging!, _target!);
-            Submit();
+            // Drawing, the copy to staging and the submit all run under the device lock, because the
+            // context is shared. The wait happens outside the lock so other users of the device are
+            // not held up.
+            lock (_gpu.Sync)
+            {
+                ObjectDisposedException.ThrowIf(_disposed, this);
+                EnsureTargets(width, height, packed: false);
+                drew = DrawScreen(source, layout, width, height, canvasWidth, canvasHeight);
+                DrawSweep(width, height, sweepSeconds);
+                _gpu.Context.CopyResource(_staging!, _target!);
+                Submit();
+            }
+            // The staging texture is only mapped once the GPU work has finished; mapping earlier would
+            // stall, or read the previous frame.
+            WaitForGpu();
+            CopyRows(_staging!, height, (byte*)destination, stride, width * 4);
         }
-        // The staging texture is only mapped once the GPU work has finished; mapping earlier would
-        // stall, or read the previous frame.
-        WaitForGpu();
-        CopyRows(_staging!, height, (byte*)destination, stride, width * 4);
         return drew;
     }
 
@@ -81,20 +85,23 @@ public sealed class OffscreenScreen : IDisposable
         // Each UYVY pixel takes 2 bytes: 1920 pixels need 3840 bytes per row.
         Check(width, height, destination, stride, width * 2L);
         bool drew;
-        lock (_gpu.Sync)
+        lock (_renderSync)
         {
-            ObjectDisposedException.ThrowIf(_disposed, this);
-            EnsureTargets(width, height, packed: true);
-            drew = DrawScreen(source, layout, width, height, canvasWidth, canvasHeight);
-            DrawSweep(width, height, sweepSeconds);
-            // The BGRA target is drawn first, then packed. The BGRA staging copy is skipped in
-            // this path.
-            Pack(width, height, matrix);
-            _gpu.Context.CopyResource(_packedStaging!, _packed!);
-            Submit();
+            lock (_gpu.Sync)
+            {
+                ObjectDisposedException.ThrowIf(_disposed, this);
+                EnsureTargets(width, height, packed: true);
+                drew = DrawScreen(source, layout, width, height, canvasWidth, canvasHeight);
+                DrawSweep(width, height, sweepSeconds);
+                // The BGRA target is drawn first, then packed. The BGRA staging copy is skipped in
+                // this path.
+                Pack(width, height, matrix);
+                _gpu.Context.CopyResource(_packedStaging!, _packed!);
+                Submit();
+            }
+            WaitForGpu();
+            CopyRows(_packedStaging!, height, (byte*)destination, stride, width * 2);
         }
-        WaitForGpu();
-        CopyRows(_packedStaging!, height, (byte*)destination, stride, width * 2);
         return drew;
     }
 
@@ -296,16 +303,19 @@ public sealed class OffscreenScreen : IDisposable
 
     public void Dispose()
     {
-        // Releasing the textures under the device lock keeps them from being freed while another
-        // thread is rendering with this instance.
-        if (_disposed) return;
-        lock (_gpu.Sync)
+        // Releasing the textures under the render lock and the device lock keeps them from being
+        // freed while another thread is rendering with this instance.
+        lock (_renderSync)
         {
-            _disposed = true;
-            Release();
-            _done?.Dispose();
-            _done = null;
+            if (_disposed) return;
+            lock (_gpu.Sync)
+            {
+                _disposed = true;
+                Release();
+                _done?.Dispose();
+                _done = null;
+            }
+            _wake.Dispose();
         }
-        _wake.Dispose();
     }
 }
