@@ -517,7 +517,11 @@ public sealed class RuntimePool : IDisposable
     public void Repark(Guid itemId)
     {
         if (_warm.TryGetValue(itemId, out var w) && w.Parked) Park(w);
-        if (_preview is { } p && p.Item.Model.Id == itemId) p.Runtime.Seek((long)InOf(p.Item.Model));
+        if (_preview is { } p && p.Item.Model.Id == itemId)
+        {
+            p.Runtime.SetTrim((long)InOf(p.Item.Model), OutOf(p.Item.Model));
+            p.Runtime.Seek((long)InOf(p.Item.Model));
+        }
     }
 
     public void Drop(Guid itemId, double now)
