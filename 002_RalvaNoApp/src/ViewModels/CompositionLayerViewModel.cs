@@ -566,7 +566,7 @@ public sealed partial class CompositionLayerViewModel : ObservableObject
 
         // Live inputs and stills have no duration, so their kind stands in for the clock at the
         // normal level.
-        if (DurationMs <= 0)
+        if (!(DurationMs > 0))
         {
             TimeText = NoTimelineText();
             TimeLevel = 1;
