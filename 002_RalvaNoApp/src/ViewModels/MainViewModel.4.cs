@@ -546,8 +546,8 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
         var r = MessageBox.Show("O projeto tem alterações não salvas. Salvar antes de continuar?",
             "Peldetec Studio", MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
         if (r == MessageBoxResult.Cancel) return false;
-        // The Yes path returns true even if the save fails or Save As is cancelled.
-        if (r == MessageBoxResult.Yes) SaveProject();
+        // The Yes path returns true only when the save succeeded and cleared the dirty flag.
+        if (r == MessageBoxResult.Yes) { SaveProject(); return !IsDirty; }
         return true;
     }
 
