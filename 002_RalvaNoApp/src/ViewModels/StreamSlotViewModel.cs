@@ -232,6 +232,8 @@ public sealed partial class StreamSlotViewModel : ObservableObject
             OnPropertyChanged(nameof(MenuText));
             if (await TryStartAsync(prepared))
             {
+                // Stopped while this attempt was connecting: take down the session that just came up.
+                if (cts.IsCancellationRequested) { await StopAsync(); return; }
                 // Only clear the field if it still holds this loop's token, so a newer reconnect
                 // started meanwhile is not forgotten.
                 if (ReferenceEquals(_reconnect, cts)) _reconnect = null;
