@@ -153,8 +153,9 @@ public sealed partial class SwitcherViewModel : ObservableObject
         // IncomingLayers.
         if (_dissolving)
         {
-            if (_outgoingIdle || _outgoingComposite is null) { if (WaitScreenLayer is { } wsi) list.Add(wsi); }
-            else AddComposite(list, _outgoingComposite);
+            var oc = _outgoingComposite;
+            if (_outgoingIdle || oc is null) { if (WaitScreenLayer is { } wsi) list.Add(wsi); }
+            else AddComposite(list, oc);
             AddOverlays(list);
             return BlackNow();
         }
