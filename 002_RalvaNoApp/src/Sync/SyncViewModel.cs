@@ -761,12 +761,13 @@ public sealed partial class SyncViewModel : ObservableObject, ISyncHost
 
     /// Mede as fontes (devices do NDI demoram um pouco a aparecer) e atualiza o que o
     /// relatório da conexão manda.
-    public void RefreshLocalResources()
+    public void RefreshLocalResources(Action? done = null)
     {
         LocalSources.Gather(_dispatcher, r =>
         {
             LocalResources = r;
             Engine?.SetLocalResources(r);
+            done?.Invoke();
         });
     }
 

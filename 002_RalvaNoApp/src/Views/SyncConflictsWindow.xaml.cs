@@ -64,7 +64,8 @@ public partial class SyncConflictsWindow : Window
         _sync.Resolve(row.Conflict, option.Choice, option.Value, row.ApplyToAll);
     }
 
-    private void OnRefresh(object sender, RoutedEventArgs e) => _sync.RefreshLocalResources();
+    // New local resources change every row's options, so the rows are rebuilt once they arrive.
+    private void OnRefresh(object sender, RoutedEventArgs e) => _sync.RefreshLocalResources(Rebuild);
 
     private void OnClose(object sender, RoutedEventArgs e) => Close();
 
