@@ -222,6 +222,9 @@ public class CompositionTests
     {
         var s = CompositionEdits.Create(1, 3);
         Assert.Equal(CompositionTabs.Single, CompositionTabs.Step(s, null, 1));
+        // naming the single tab of a grid without a tab list gives it the list
+        Assert.True(CompositionTabs.Rename(s, CompositionTabs.Single, "Palco"));
+        Assert.Equal("Palco", Assert.Single(s.Tabs!).Name);
         var t2 = CompositionTabs.Add(s, 2)!;
         var t3 = CompositionTabs.Add(s, 1)!;
         var t1 = s.Tabs![0].Id;

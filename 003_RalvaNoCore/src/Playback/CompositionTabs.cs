@@ -275,7 +275,8 @@ public static class CompositionTabs
         // A grade de uma aba só não carrega lista: limpar o nome da aba
         // única não faz nascer abas.
         if (s.Tabs is null && n.Length == 0) return false;
-        var tab = Materialize(s)[Index(s, tabId)];
+        var at = Index(s, tabId);
+        var tab = Materialize(s)[at];
         if (tab.Name == n) return false;
         tab.Name = n;
         return true;
