@@ -110,12 +110,14 @@ public sealed class SyncConnection : IDisposable
 
     public void Send<T>(string type, T body)
     {
-        Enqueue(FrameCodec.Encode(1, SyncEnvelope.Encode(type, Interlocked.Increment(ref _seq), Term(), _clock.NowMs, body)));
+        Enqueue(FrameCodec.Encode(1, SyncEnvelope.Encode(type, Interlocked.Increment(ref _seq), Term(), _clock.NowMs, body)), true);
     }
 
     public void SendData(long offset, ReadOnlySpan<byte> bytes) => Enqueue(FrameCodec.EncodeData(offset, bytes));
 
-    private void Enqueue(byte[] frame)
+    private void Enqueue(byte[] frame) => Enqueue(frame, false);
+
+    private void Enqueue(byte[] frame, bool control)
     {
         lock (_gate)
         {
@@ -126,7 +128,7 @@ public sealed class SyncConnection : IDisposable
 
             // Waits in 200 ms slices so a close is noticed even if no pulse arrives; the frame is
             // still queued once the queue drains.
-            while (!_closed && BlockWhenFull && _queuedBytes > MaxQueuedBytes)
+            while (!_closed && !control && BlockWhenFull && _queuedBytes > MaxQueuedBytes)
             {
                 Monitor.Wait(_gate, 200);
             }
