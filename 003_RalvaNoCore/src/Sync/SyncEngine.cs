@@ -442,8 +442,8 @@ public sealed class SyncEngine : IDisposable
                 if (conn.Tag is Handshake h)
                 {
                     var proof = env.BodyAs<AuthBody>()?.Proof ?? "";
-                    if (_settings.Pin.Length > 0 && h.Peer is { } hp
-                        && proof != SyncAuth.Proof(_settings.Pin, h.Nonce, hp.Nonce, hp.NodeId))
+                    if (_settings.Pin.Length > 0 && (h.Peer is not { } hp
+                        || proof != SyncAuth.Proof(_settings.Pin, h.Nonce, hp.Nonce, hp.NodeId)))
                     {
                         Reject(conn, RejectReason.PinMismatch, "Senha da sincronia diferente nos dois computadores.");
                         break;
@@ -1016,6 +1016,9 @@ public sealed class SyncEngine : IDisposable
             if (_control is { IsClosed: false } cs && now - _lastStatusSentAt >= _t.SlaveStatusMs)
             { cs.Send("SlaveStatus", BuildSlaveStatus()); _lastStatusSentAt = now; MarkStatus(); }
         }
+
+        // Gravação adiada: salva quando o prazo marcado chega.
+        if (_saveAt >= 0 && now >= _saveAt) SaveStore();
 
         // Agrupa mudanças rápidas: no máximo uma publicação do estado a cada 150 ms.
         if (_statusDirty && now - _lastStatusPostAt >= 150) PostStatus(now);
