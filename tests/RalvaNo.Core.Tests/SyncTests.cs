@@ -158,6 +158,19 @@ public class SyncTests
     public void RoleResolution(string _, RoleView local, RoleView remote, RoleOutcome expected)
         => Assert.Equal(expected, RoleResolver.Resolve(local, remote));
 
+    [Fact]
+    public void AStoreFileLockedAtStartIsNotOverwritten()
+    {
+        // the empty file does not parse, so the first store replaces it
+        var path = Path.GetTempFileName();
+        var first = new SyncStore(path);
+        first.Save();
+        using (File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            new SyncStore(path).Save();
+        Assert.Equal(first.NodeId, new SyncStore(path).NodeId);
+        File.Delete(path);
+    }
+
     /// <summary>Runs what the engine posts right away and records what reaches the screen.</summary>
     private sealed class Host : ISyncHost
     {

@@ -59,21 +59,24 @@ namespace RalvaNo.Core.Sync
     {
         readonly object _gate = new();
         readonly string? _path;
+        readonly bool _keepExisting;
 
         public SyncStore(string? path)
         {
             _path = path;
-            Data = Load(path);
+            Data = Load(path, out _keepExisting);
             // A missing, unreadable or corrupt file leaves an empty store, so a fresh NodeId is
-            // generated here; it only persists once Save runs.
+            // generated here; it only persists once Save runs, and never over an existing file
+            // that could not be read.
             if (Data.NodeId == Guid.Empty) Data.NodeId = Guid.NewGuid();
         }
 
         public SyncStoreData Data { get; }
         public Guid NodeId => Data.NodeId;
 
-        static SyncStoreData Load(string? path)
+        static SyncStoreData Load(string? path, out bool unreadable)
         {
+            unreadable = false;
             try
             {
                 // Any read or parse failure is swallowed, and a null result from deserializing is
@@ -81,6 +84,8 @@ namespace RalvaNo.Core.Sync
                 if (path != null && File.Exists(path))
                     return SyncJson.Deserialize<SyncStoreData>(File.ReadAllText(path)) ?? new();
             }
+            // A locked or denied file is kept as it is; only a corrupt one is replaced by the next Save.
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { unreadable = true; }
             catch { }
             return new SyncStoreData();
         }
@@ -106,8 +111,9 @@ namespace RalvaNo.Core.Sync
 
         public void Save()
         {
-            // A store with no path lives only in memory.
-            if (_path == null) return;
+            // A store with no path lives only in memory, as does one whose existing file could
+            // not be read.
+            if (_path == null || _keepExisting) return;
             string text;
             // The data is serialized under the lock, but the disk write happens outside it so slow
             // IO does not block Partner or Find.
