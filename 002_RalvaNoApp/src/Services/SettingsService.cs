@@ -23,6 +23,9 @@ public static class SettingsService
 
     private static string DefaultPath => Path.Combine(AppPaths.DataDir, "settings.json");
 
+    /// <summary>A settings file that exists but was locked or denied at load; Save leaves it as it is.</summary>
+    private static string? UnreadablePath;
+
     /// <summary>Arquivo ausente ou ilegível dá os padrões.</summary>
     public static AppSettings Load(string? path = null)
     {
@@ -32,6 +35,7 @@ public static class SettingsService
             path ??= DefaultPath;
             if (File.Exists(path)) s = JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(path), Options);
         }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { UnreadablePath = path; }
         catch { }
         s ??= new AppSettings();
         // Um "null" escrito à mão no arquivo não derruba quem lê esses campos.
@@ -50,6 +54,7 @@ public static class SettingsService
     public static void Save(AppSettings settings, string? path = null)
     {
         path ??= DefaultPath;
+        if (path == UnreadablePath) return;
         try
         {
             lock (Gate)
