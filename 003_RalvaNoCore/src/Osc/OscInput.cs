@@ -3,8 +3,8 @@ namespace RalvaNo.Core.Osc;
 using RalvaNo.Core.Api;
 
 /// <summary>
-/// Discriminated outcome of dispatching an incoming OSC message
-/// (CORE-50). Replaces the previous <c>OscMessageResult</c> +
+/// Discriminated outcome of dispatching an incoming OSC message.
+/// Replaces the previous <c>OscMessageResult</c> +
 /// <c>Ok bool</c> shape with three explicit arms — one per thing the
 /// dispatcher can observe. Type-system distinction discharges the
 /// "misclassified-as-failed" class of bug the previous shape admitted.

@@ -3,7 +3,7 @@ using System.Globalization;
 namespace RalvaNo.Core.Playback;
 
 /// <summary>
-/// Where a clip is in its own lifetime (<c>held-layers.md:36</c> — "mostrar o tempo do clipe").
+/// Where a clip is in its own lifetime ("mostrar o tempo do clipe").
 ///
 /// The clock counts the clip's <i>own</i> media position — elapsed or remaining — between its
 /// In and Out points (or its whole length when there is no trim). That is the time the operator

@@ -3,7 +3,7 @@ using RalvaNo.Core.Models;
 namespace RalvaNo.Core.Sync;
 
 /// <summary>
-/// The Peer Setup Checklist (Feature 5): one lightweight local snapshot of the
+/// The Peer Setup Checklist: one lightweight local snapshot of the
 /// things that decide whether a show is ready to go live.
 /// </summary>
 public sealed class ChecklistLocal

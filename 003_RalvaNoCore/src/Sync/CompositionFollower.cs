@@ -1,7 +1,7 @@
 namespace RalvaNo.Core.Sync;
 
 /// <summary>
-/// The viewport's composition follower (§9.3/§9.4). It decides how a viewport
+/// The viewport's composition follower. It decides how a viewport
 /// follows the program's composition:
 /// - skip the starts it already shows;
 /// - reinit, start or pause a layer whose cell differs, rate-limited and never
@@ -12,7 +12,7 @@ namespace RalvaNo.Core.Sync;
 /// </summary>
 public sealed class CompositionFollower
 {
-    /// <summary>Grace after a composition change before drift judges (§9.3).</summary>
+    /// <summary>Grace after a composition change before drift judges.</summary>
     public const double EventQuietMs = 300;
 
     /// <summary>Rate limit for the state reconciliation that heals a dropped event.</summary>
@@ -131,7 +131,7 @@ public sealed class CompositionFollower
     }
 
     /// <summary>
-    /// The starts to apply on an event (§9.3). A start whose content this viewport
+    /// The starts to apply on an event. A start whose content this viewport
     /// already shows is skipped.
     /// </summary>
     public List<CompositionStart> StartsToApply(CompositionEventBody ev, IReadOnlyList<LocalLayerState> local, double lateMs)
@@ -281,7 +281,7 @@ public sealed class CompositionFollower
                 continue;
             }
 
-            // Steady state (§9.3): the drift controller seeks only past its threshold.
+            // Steady state: the drift controller seeks only past its threshold.
             if (transitioning) continue;
             // The settings are pushed every frame, so runtime changes to the follower reach
             // existing controllers.

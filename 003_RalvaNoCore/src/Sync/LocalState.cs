@@ -1,7 +1,7 @@
 namespace RalvaNo.Core.Sync;
 
 /// <summary>
-/// The program's state sample (§7.4). Positions are sampled here, and the viewport
+/// The program's state sample. Positions are sampled here, and the viewport
 /// extrapolates them locally between samples. The committed composition travels
 /// as an explicit <see cref="LiveComposition"/>.
 /// </summary>
@@ -19,7 +19,7 @@ public sealed class LiveState
     public List<LiveTimer> Timers { get; set; } = [];
     public bool OutputActive { get; set; }
     public bool AuxActive { get; set; }
-    /// <summary>Auxiliary output activations beyond the first (§7.2).</summary>
+    /// <summary>Auxiliary output activations beyond the first.</summary>
     public List<Guid>? ExtraAuxActive { get; set; }
     public List<int> LiveStreams { get; set; } = [];
     public bool Recording { get; set; }
@@ -27,7 +27,7 @@ public sealed class LiveState
     public long EventSeq { get; set; }
     public LiveComposition? Composition { get; set; }
 
-    /// <summary>§7.13: the program's test-card flag, null when not reported.</summary>
+    /// <summary>The program's test-card flag, null when not reported.</summary>
     public bool? ProgramTestCard { get; set; }
 
     /// <summary>

@@ -3,7 +3,7 @@ using System.Buffers.Binary;
 namespace RalvaNo.Core.Sync;
 
 /// <summary>
-/// Length-prefixed framing for every sync channel (§7.2). Each frame is:
+/// Length-prefixed framing for every sync channel. Each frame is:
 /// - a 4-byte big-endian payload length, counted from the kind byte;
 /// - one kind byte (1 = JSON, 2 = file data: an 8-byte offset then raw bytes);
 /// - the payload.

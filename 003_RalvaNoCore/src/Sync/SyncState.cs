@@ -3,7 +3,7 @@ namespace RalvaNo.Core.Sync;
 public sealed class SyncEvent
 {
     public SyncEventKind Kind { get; set; }
-    /// <summary>Program seq (§8.2).</summary>
+    /// <summary>Program seq.</summary>
     public long EventSeq { get; set; }
     public double At { get; set; }
     public SyncEventCause Cause { get; set; }
@@ -12,7 +12,7 @@ public sealed class SyncEvent
     public Guid? FromItemId { get; set; }
     public TakeEffect? Effect { get; set; }
     public int DurationMs { get; set; }
-    /// <summary>Overlay-in fade; 0 = the output's default (§4.3).</summary>
+    /// <summary>Overlay-in fade; 0 = the output's default.</summary>
     public int FadeInMs { get; set; }
     public double? StartPositionMs { get; set; }
     public bool? Loop { get; set; }
