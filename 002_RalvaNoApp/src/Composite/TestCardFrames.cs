@@ -11,7 +11,7 @@ using RalvaNo.Media.Video;
 namespace RalvaNo.App.Composite;
 
 /// <summary>
-/// The test card (docs/modos.md §13). The card is a still image drawn once on a
+/// The test card. The card is a still image drawn once on a
 /// background thread; each tick only the timecode, the cadence row and the two
 /// sweeps are rewritten into the slot.
 /// </summary>

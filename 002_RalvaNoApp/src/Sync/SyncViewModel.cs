@@ -135,7 +135,7 @@ public sealed partial class SyncViewModel : ObservableObject, ISyncHost
 
     public IReadOnlyList<DiscoveredPeer> Peers => Status.Peers;
 
-    /// Computadores na mesma rede (SYNC-6d): cada um com a lista de funções que falta
+    /// Computadores na mesma rede: cada um com a lista de funções que falta
     /// para este projeto, para o botão CONECTAR não ser cego a uma app antiga.
     public IReadOnlyList<SyncPeerRow> PeerRows
     {
@@ -182,7 +182,7 @@ public sealed partial class SyncViewModel : ObservableObject, ISyncHost
         OnPropertyChanged(nameof(SearchFoldersText));
     }
 
-    /// Transmissão (SYNC-3): pode assumir quando o outro computador transmite ou transmitia.
+    /// Transmissão: pode assumir quando o outro computador transmite ou transmitia.
     public bool CanTakeStream => Status.Role != SyncRole.Standalone
         && !_main.Encoding.IsStreaming
         && (Status.PartnerStreaming || (Status.Promoted && _masterStreams.Count > 0));
@@ -317,7 +317,7 @@ public sealed partial class SyncViewModel : ObservableObject, ISyncHost
                 parts.Add($"composição {Math.Abs(errComp):0} ms");
             if (s.RecordError is not null)
                 parts.Add("gravação: " + s.RecordError);
-            if (s.Warnings is { } warnings) parts.AddRange(warnings);   // SYNC-6d.2: o que o operador precisa agir
+            if (s.Warnings is { } warnings) parts.AddRange(warnings);   // o que o operador precisa agir
 
             return "Slave: " + string.Join(" · ", parts);
         }
@@ -784,7 +784,7 @@ public sealed partial class SyncViewModel : ObservableObject, ISyncHost
             _applier.ScheduleSave();
     }
 
-    /// Aviso antes de o master abrir um projeto que o slave não suporta (SYNC-6d.2); null se não há o que avisar.
+    /// Aviso antes de o master abrir um projeto que o slave não suporta; null se não há o que avisar.
     public string? OpenProjectQuestion(ProjectSettings proposed)
     {
         // Only a connected master with an engine warns. Otherwise null.
@@ -836,7 +836,7 @@ public sealed partial class SyncViewModel : ObservableObject, ISyncHost
         }
     }
 
-    /// URL do binding local mapeado para o item do master (SYNC-3.6): "tela 720×480", nome limpo ou URL.
+    /// URL do binding local mapeado para o item do master: "tela 720×480", nome limpo ou URL.
     public static string DeviceLabel(string url)
     {
         var d = DeviceUrl.Parse(url);
@@ -921,7 +921,7 @@ public sealed partial class SyncViewModel : ObservableObject, ISyncHost
         Engine?.KeepThisAsMaster();
     }
 
-    // ---- Transmissão (SYNC-3) ----
+    // ---- Transmissão ----
 
     [RelayCommand]
     private void TakeStream()

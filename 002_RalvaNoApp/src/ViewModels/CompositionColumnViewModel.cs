@@ -7,9 +7,9 @@ using RalvaNo.Core.Playback;
 using System;
 
 
-/// <summary>v1.2.892 — uma coluna do grid: <c>Coluna N</c>
+/// <summary>Uma coluna do grid: <c>Coluna N</c>
 /// (<see cref="CompositionText.ColumnTitle"/>), cabeçalho do grid e disparo no stage.
-/// v1.2.895 — o dono é o <see cref="CompositionViewModel"/>.</summary>
+/// O dono é o <see cref="CompositionViewModel"/>.</summary>
 public sealed partial class CompositionColumnViewModel : ObservableObject
 {
     internal CompositionColumnViewModel( CompositionViewModel owner, Guid id )

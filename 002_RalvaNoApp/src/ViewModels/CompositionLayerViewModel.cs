@@ -13,13 +13,13 @@ using RalvaNo.Core.Playback;
 namespace RalvaNo.App.ViewModels;
 
 /// <summary>
-/// One row of the layer stack (MODO-COMPOSICAO §4.12) — identified by <see cref="Id"/>, NOT by its
+/// One row of the layer stack — identified by <see cref="Id"/>, NOT by its
 /// slot: dragging a row swaps the physical layers themselves
 /// (<see cref="CompositionViewModel.MoveLayer"/>), so the inspector's
 /// "Layer N" header and the matrix's focus border follow the media rather than staying glued to a
 /// slot number. <see cref="Number"/> is just the row's 1-based position. Volume, opacity and the
 /// Bypass/Solo switches are LIVE — they act on the same `CompositionLayerPlayback` the transport
-/// drives (§5.5) right away; the rest of the options apply on the next trigger.
+/// drives right away; the rest of the options apply on the next trigger.
 /// </summary>
 public sealed partial class CompositionLayerViewModel : ObservableObject
 {
@@ -36,8 +36,8 @@ public sealed partial class CompositionLayerViewModel : ObservableObject
         Id = id;
     }
 
-    /// <summary>Set when this row's device is open in another composition tab (§4.9) — the tally
-    /// shows elsewhere instead of here, but the row stays put. <b>(iter. 22.3)</b></summary>
+    /// <summary>Set when this row's device is open in another composition tab — the tally
+    /// shows elsewhere instead of here, but the row stays put.</summary>
     internal string? ElsewhereName { get; set; }
 
     /// <summary>The tab where <see cref="ElsewhereName"/> got this row's tally.</summary>
@@ -56,11 +56,11 @@ public sealed partial class CompositionLayerViewModel : ObservableObject
     /// <summary>Stable identifier — the inspector/matrix keep following the media when its row moves.</summary>
     public Guid Id { get; }
 
-    /// <summary>The row's 1-based stack position (§4.3 — row 1 on top).</summary>
+    /// <summary>The row's 1-based stack position (row 1 on top).</summary>
     [ObservableProperty]
     private int _number;
 
-    /// <summary>Where the row is shown, stacked (§4.3): 0 = top row (the last layer), as CompositionNavigation.DisplayRow.</summary>
+    /// <summary>Where the row is shown, stacked: 0 = top row (the last layer), as CompositionNavigation.DisplayRow.</summary>
     [ObservableProperty]
     private int _displayRow;
 
@@ -71,22 +71,22 @@ public sealed partial class CompositionLayerViewModel : ObservableObject
     [ObservableProperty]
     private bool _solo;
 
-    /// <summary>🔒 — when it's on, no command, mouse or keyboard moves this row (iter. 15).</summary>
+    /// <summary>🔒 — when it's on, no command, mouse or keyboard moves this row.</summary>
     [ObservableProperty]
     private bool _locked;
 
-    /// <summary>No manual column fires this row before the timeline gives way (iter. 25).</summary>
+    /// <summary>No manual column fires this row before the timeline gives way.</summary>
     [ObservableProperty]
     private bool _ignoreColumnTrigger;
 
     [ObservableProperty]
     private string _name = string.Empty;
 
-    /// <summary>The "Layer N" header label — <see cref="Name"/> if set, otherwise the default by position (§4.8).</summary>
+    /// <summary>The "Layer N" header label — <see cref="Name"/> if set, otherwise the default by position.</summary>
     [ObservableProperty]
     private string _title = string.Empty;
 
-    /// <summary>Opacity 0–100 % (§12.7), changed live mid-show.</summary>
+    /// <summary>Opacity 0–100 %, changed live mid-show.</summary>
     public double Opacity
     {
         get => _opacity;
@@ -118,7 +118,7 @@ public sealed partial class CompositionLayerViewModel : ObservableObject
     public string OpacityText
         => Math.Round(_opacity).ToString(CultureInfo.InvariantCulture);
 
-    /// <summary>Volume 0–100 % (§12.7), changed live mid-show; 0 = silent but still playing.</summary>
+    /// <summary>Volume 0–100 %, changed live mid-show; 0 = silent but still playing.</summary>
     public double Volume
     {
         get => _volume;
@@ -181,7 +181,7 @@ public sealed partial class CompositionLayerViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(TransitionLabel), nameof(TransitionButtonText))]
     private string _transition = CompositionOptions.TransitionFade;
 
-    /// <summary>0–10 000 ms (§12.7): the cross-fade to the next media in this layer.</summary>
+    /// <summary>0–10 000 ms: the cross-fade to the next media in this layer.</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(TransitionLabel), nameof(TransitionButtonText), nameof(TransitionSecondsText))]
     private double _transitionMs = 500;
@@ -235,12 +235,12 @@ public sealed partial class CompositionLayerViewModel : ObservableObject
     [ObservableProperty]
     private bool _isVisible = true;
 
-    /// <summary>Seconds left until this layer yields to autopilot (§12.7) — empty when not counting.</summary>
+    /// <summary>Seconds left until this layer yields to autopilot — empty when not counting.</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(AutopilotBadge))]
     private string _autopilotCountdown = string.Empty;
 
-    /// <summary>Level by layer: <see cref="Bypass"/> (§11), or <see cref="Solo"/> if something pinned (§12.4).</summary>
+    /// <summary>Level by layer: <see cref="Bypass"/>, or <see cref="Solo"/> if something pinned.</summary>
     public bool IsDimmed => Bypass || DimmedBySolo;
 
     /// <inheritdoc cref="IsDimmed"/>
@@ -425,7 +425,7 @@ public sealed partial class CompositionLayerViewModel : ObservableObject
         DisplayRow = row;
         Name = model.Name ?? string.Empty;
 
-        // A pending re-lock keeps `Name` empty (restart loses nothing — §4.8) but the title must
+        // A pending re-lock keeps `Name` empty (restart loses nothing) but the title must
         // still read "Layer N"/"Camada N" again — `CompositionText.LayerTitle` distinguishes
         // "unnamed" from "Default".
         Title = CompositionText.LayerTitle(model.Name, number);

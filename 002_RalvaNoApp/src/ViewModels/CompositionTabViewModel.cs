@@ -5,7 +5,7 @@ using CommunityToolkit.Mvvm.Input;
 using System;
 
 
-/// <summary>v1.2.895 — uma <b>aba</b> (grupo CT de colunas) do <see cref="CompositionViewModel"/>.</summary>
+/// <summary>Uma <b>aba</b> (grupo CT de colunas) do <see cref="CompositionViewModel"/>.</summary>
 public sealed partial class CompositionTabViewModel : ObservableObject
 {
     internal CompositionTabViewModel( CompositionViewModel owner, Guid id )

@@ -105,8 +105,8 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
     }
 
 
-    /// <summary>IN/OUT do preview atual vale para o item que está sendo pré-visualizado
-    /// (doc/port/01-interface-e-telas.md): o tempo é em milissegundos, o formato do
+    /// <summary>IN/OUT do preview atual vale para o item que está sendo pré-visualizado:
+    /// o tempo é em milissegundos, o formato do
     /// projeto. Live não tem posição nem trim.</summary>
     [RelayCommand]
     public void SetInPoint()
@@ -175,7 +175,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
     {
         item.RefreshFromModel();
         RefreshNextTexts();
-        // data contracts e = (text/45): loop session-scoped, o editor aplica na hora.
+        // Loop session-scoped, o editor aplica na hora.
         item.Loop = item.Model.Loop;
         ApplyTrim(item);
         // The runtime loop is set only when no deck is using the item; otherwise only the view
@@ -190,7 +190,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
         MarkDirty();
     }
 
-    /// <summary>Play/Pause pelo botão do card (doc/port/09-deferred-features.md): age no primeiro
+    /// <summary>Play/Pause pelo botão do card: age no primeiro
     /// monitor em que o item aparece, programa primeiro, e relata se agiu.</summary>
     private bool TogglePlayOnDeck(MediaItemViewModel item)
     {
@@ -205,7 +205,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
         return true;
     }
 
-    /// <summary>Crop/fit/zoom mudaram: a MESMA transição do crop único do v1.5.1 (O 169),
+    /// <summary>Crop/fit/zoom mudaram: a MESMA transição do crop único do v1.5.1,
     /// breve, a todos os monitores em que o item está, com o LED tocado.</summary>
     public void ApplyGeometryEdit(MediaItemViewModel item)
     {
@@ -217,9 +217,9 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
         MarkDirty();
     }
 
-    /// <summary>Save e Apply do editor de composição (O 168.2): o model já mudou, chega
-    /// texto e runtime novos, sem bind one-shot. Templates (doc/port/getting-slightly-better.md),
-    /// overlays e sanitize rodam no AppliedNow aqui também (TODO.md).</summary>
+    /// <summary>Save e Apply do editor de composição: o model já mudou, chega
+    /// texto e runtime novos, sem bind one-shot. Templates,
+    /// overlays e sanitize rodam no AppliedNow aqui também.</summary>
     public void ApplyCompositeEdit(MediaItemViewModel item)
     {
         item.RefreshFromModel();
@@ -232,7 +232,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
         if (item.IsOverlay && item.Runtime is not null)
         {
             // Overlay do TY sobe com a composição: quadro vivo sempre na tela, e o decoder
-            // já começa tocando (text/46). Se o item era o do Preview, LoadPreview abaixo
+            // já começa tocando. Se o item era o do Preview, LoadPreview abaixo
             // chama Resume de novo: idempotente.
             item.IsInputPlaying = true;
             item.Runtime.Resume();
@@ -259,8 +259,8 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
             SelectedMonitor = Monitors.FirstOrDefault(m => m.DeviceName == monitor.DeviceName) ?? monitor;
     }
 
-    /// <summary>Releitura só do hardware (WM_DISPLAYCHANGE, doc/port/05-output-and-systems.md,
-    /// MonitorWatcher.cs): conectar ou desconectar monitor atualiza a listagem e o destino do
+    /// <summary>Releitura só do hardware (WM_DISPLAYCHANGE):
+    /// conectar ou desconectar monitor atualiza a listagem e o destino do
     /// monitor, sem mexer em nada dos clipes, nem tirar cavalo do ar.</summary>
     public void RefreshMonitors()
     {
@@ -337,10 +337,10 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
             AuxOutputs[i].Number = i + 2;
     }
 
-    /// <summary>As saídas completas do projeto (TODO.md): uma linha por janela ligada
+    /// <summary>As saídas completas do projeto: uma linha por janela ligada
     /// a cada projeto.campanha. Cada uma renderiza sua própria cena, mixer e NDI da
     /// mesma forma que a saída normal. Saídas faltando, na frente da mesma lista (ids novos):
-    /// no máximo as três extras; fechadas saem (text/63: campanha não guarda controle).</summary>
+    /// no máximo as três extras; fechadas saem (campanha não guarda controle).</summary>
     private void LoadExtraAuxOutputs(List<AuxOutputSettings>? list)
     {
         var wanted = new List<AuxOutputSettings>();
@@ -352,7 +352,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
             if (wanted.Count < 3 && wanted.All(w => w.Id != setting.Id))
                 wanted.Add(setting);
         }
-        // Some identity wins over row order: ready source mixers keep their slot (text/63).
+        // Some identity wins over row order: ready source mixers keep their slot.
         foreach (var stale in AuxOutputs.Where(a => a.IsExtra && wanted.All(w => w.Id != a.Id)).ToList())
             RemoveAuxOutputNow(stale);
         for (int i = 0; i < wanted.Count; i++)
@@ -387,7 +387,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
     }
 
     /// <summary>As saídas completas para o projeto.campanha: o controle grava sempre, mas um
-    /// projeto aberto com "campanha" responde a troca de saída na hora (text/63).</summary>
+    /// projeto aberto com "campanha" responde a troca de saída na hora.</summary>
     internal void CollectAuxOutputs(ProjectSettings s)
     {
         Aux.CollectInto(s.Aux);
@@ -406,7 +406,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
     }
 
     /// <summary>Ids das saídas completas ligadas agora, estáveis entre execuções (cada uma
-    /// guarda o seu): a conversão (ProjectService.ToCampaignV1Xml, P26) marca as camadas de
+    /// guarda o seu): a conversão (ProjectService.ToCampaignV1Xml) marca as camadas de
     /// overlay e o desenho na tela que não chegam a elas.</summary>
     internal List<Guid>? ActiveExtraAuxIds()
     {
@@ -536,12 +536,12 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
             : "Saída: desligada";
     }
 
-    /// <summary>Taxas para o combo do Formats, em ordem (io/Timecode.cs, frm,
-    /// doc/port/08-parity-corrections.md): o "29.98" do v1.5.1 continha uma vírgula e o FFmpeg
+    /// <summary>Taxas para o combo do Formats, em ordem:
+    /// o "29.98" do v1.5.1 continha uma vírgula e o FFmpeg
     /// recusava.</summary>
     public static IReadOnlyList<FrameRateChoice> FrameRates => OutputSettings.FrameRateChoices;
 
-    /// <summary>O texto do botão, para o cavalo não chamar de recomendado (pulga 40).</summary>
+    /// <summary>O texto do botão, para o cavalo não chamar de recomendado.</summary>
     public string? SuggestedFrameRateText =>
         SuggestedFrameRate is FrameRateChoice r ? $"Usar {r.Label}" : null;
 
@@ -560,8 +560,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
 
     /// <summary>Reformata cada input ao definir a taxa do programa e atualiza as linhas
     /// das janelas ligadas: um frame do input não é o frame do programa. A sugestão bate
-    /// a taxa de um cavalo de água mesmo com todo input em 25 (FormatsDialog.FpsSuggestion,
-    /// frm).</summary>
+    /// a taxa de um cavalo de água mesmo com todo input em 25.</summary>
     public void RefreshInputFormats()
     {
         var program = VideoFormat.Program(OutputFrameRate.Fps);

@@ -407,7 +407,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
     public event Action? SlaveChanged;
     public event Action? TestCardsChanged;
 
-    /// <summary>SLAVE (sala 4): as saídas do LED, cartões de teste e identificação NUNCA abrem
+    /// <summary>SLAVE: as saídas do LED, cartões de teste e identificação NUNCA abrem
     /// localmente — o renderizador real roda no PC1, e recriá-lo aqui atravessaria o espelho.</summary>
     internal bool IsSyncSlave => Sync?.IsSlave ?? false;
 
