@@ -156,7 +156,7 @@ public sealed partial class LayerVideoDecoder
     private unsafe AVFormatContext* Open()
     {
         AG.AVInputFormat* input = null;
-        if (fname2(_source) is { } name && (input = ffmpeg.av_find_input_format(name)) == null)
+        if (InputFormatOf(_source) is { } name && (input = ffmpeg.av_find_input_format(name)) == null)
             throw new InvalidOperationException("Formato de entrada indisponível: " + name);
         // dshow takes a chosen MJPG/H264 mode from the context, so it is set before opening.
         AVFormatContext* fmt = ffmpeg.avformat_alloc_context();

@@ -445,5 +445,5 @@ public sealed partial class LayerVideoDecoder : IFrameSource, IDisposable
     /// <summary>
     /// Formato de entrada da fonte.
     /// </summary>
-    private static string fname2(SourceUrl s) => s.InputFormat;
+    private static string InputFormatOf(SourceUrl s) => s.InputFormat;
 }
