@@ -184,9 +184,9 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
         }
         // The cut value from Describe is not used here; only the warning flag and the text reach
         // the UI.
-        var (warn2, cut, info) = OutputFit.Describe(
+        var (mismatch, _, info) = OutputFit.Describe(
             w, h, LedLayout, mon.Width, mon.Height, "Monitor do LED");
-        CanvasMismatch = warn2;
+        CanvasMismatch = mismatch;
         CanvasInfoText = info;
     }
 
