@@ -26,7 +26,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
     ];
 
     /// <summary>Extensões aceitas ao adicionar arquivos (vídeo, imagem e áudio).</summary>
-    private static readonly string[] VideoExtensions =
+    private static readonly string[] MediaExtensions =
     [
         ".mp4", ".mov", ".mkv", ".avi", ".m4v", ".webm", ".wmv", ".mxf", ".ts", ".m2ts",
         ".mpg", ".mpeg", ".flv", ".gif", ".png", ".jpg", ".jpeg", ".bmp", ".mp3", ".wav",

@@ -579,7 +579,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
         {
             Multiselect = true,
             Title = "Adicionar vídeos, imagens e áudio",
-            Filter = "Vídeos, imagens e áudio|" + string.Join(";", VideoExtensions.Select(e => "*" + e))
+            Filter = "Vídeos, imagens e áudio|" + string.Join(";", MediaExtensions.Select(e => "*" + e))
                      + "|Áudio|" + string.Join(";", MediaItem.AudioExtensions.Select(e => "*" + e))
                      + "|Todos os arquivos|*.*"
         };
@@ -644,7 +644,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
     }
 
     public static bool IsVideoFile(string path) =>
-        VideoExtensions.Contains(Path.GetExtension(path).ToLowerInvariant());
+        MediaExtensions.Contains(Path.GetExtension(path).ToLowerInvariant());
 
     /// <summary>Adiciona e seleciona uma entrada ao vivo.</summary>
     public MediaItemViewModel AddLiveInput(MediaItem item, bool place = true)
