@@ -617,12 +617,12 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
             if (Directory.Exists(path))
             {
                 // Diretório: importa os arquivos suportados em ordem alfabética
-                AddPathsInto(Directory.EnumerateFiles(path).Where(IsVideoFile).OrderBy(p => p, StringComparer.OrdinalIgnoreCase), result);
+                AddPathsInto(Directory.EnumerateFiles(path).Where(IsMediaFile).OrderBy(p => p, StringComparer.OrdinalIgnoreCase), result);
                 continue;
             }
             // Paths that are missing or have an unsupported extension are skipped without a
             // message.
-            if (!File.Exists(path) || !IsVideoFile(path)) continue;
+            if (!File.Exists(path) || !IsMediaFile(path)) continue;
             var model = MediaItem.FromFile(path);
             _incomingGridItems?.Add(model.Id);
             Project.Items.Add(model);
@@ -643,7 +643,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
         }
     }
 
-    public static bool IsVideoFile(string path) =>
+    public static bool IsMediaFile(string path) =>
         MediaExtensions.Contains(Path.GetExtension(path).ToLowerInvariant());
 
     /// <summary>Adiciona e seleciona uma entrada ao vivo.</summary>
