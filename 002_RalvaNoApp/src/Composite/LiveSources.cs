@@ -25,8 +25,8 @@ public static class LiveSources
     /// <summary>True for a live source that is not a screen capture.</summary>
     public static bool IsShareable(string source)
     {
-        var group = SourceUrl.Parse(source);
-        return group.IsLive && !ScreenCaptureSource.IsScreenUrl(source);
+        var url = SourceUrl.Parse(source);
+        return url.IsLive && !ScreenCaptureSource.IsScreenUrl(source);
     }
 
     public static LayerVideoDecoder Acquire(
