@@ -38,7 +38,7 @@ public partial class FeedbackWindow : Window
     {
         InitializeComponent();
         FilesList.ItemsSource = _files;
-        Loaded += (_, _) => MessageBox1.Focus();
+        Loaded += (_, _) => MessageText.Focus();
     }
 
     private static bool IsVideo(string path)
@@ -101,7 +101,7 @@ public partial class FeedbackWindow : Window
 
     private async void OnSend(object sender, RoutedEventArgs e)
     {
-        var message = MessageBox1.Text.Trim();
+        var message = MessageText.Text.Trim();
         // Compares the trimmed text, so a message of only spaces counts as empty.
         if (message.Length < 3)
         {
