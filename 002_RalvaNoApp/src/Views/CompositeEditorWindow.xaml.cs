@@ -75,7 +75,7 @@ public partial class CompositeEditorWindow : Window
                 Place(_work.Layers[0], item, null);
                 Title = "Ajustar input · " + item.Model.Name;
             }
-            foreach (FrameworkElement hide in new FrameworkElement[] { NameLabel, NameBox, LayersTitle, LayerList, AddPanel, PropsTitle, LayerNamePanel, OpacityPanel, BorderTitle, BorderPanel1, BorderPanel2, ChromaPanel, FlagsPanel, TriggerPanel })
+            foreach (FrameworkElement hide in new FrameworkElement[] { NameLabel, NameBox, LayersTitle, LayerList, AddPanel, PropsTitle, LayerNamePanel, OpacityPanel, BorderTitle, BorderWidthPanel, BorderColorPanel, ChromaPanel, FlagsPanel, TriggerPanel })
                 hide.Visibility = Visibility.Collapsed;
             AutoFitButton.Visibility = Visibility.Visible;
             ResetButton.Visibility = Visibility.Visible;
