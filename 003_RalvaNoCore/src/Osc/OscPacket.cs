@@ -321,9 +321,9 @@ public static class OscText
         // 0.000000 without a sign.
         long u = (long)Math.Floor(v * 1e6 + 0.5);   // round half up to microunits
         var sign = u < 0 ? "-" : "";
-        var a6 = Math.Abs(u);
-        var whole = a6 / 1_000_000;
-        var frac = a6 % 1_000_000;
+        var magnitude = Math.Abs(u);
+        var whole = magnitude / 1_000_000;
+        var frac = magnitude % 1_000_000;
         return sign + whole.ToString(System.Globalization.CultureInfo.InvariantCulture) +
                "." + frac.ToString("D6", System.Globalization.CultureInfo.InvariantCulture);
     }
