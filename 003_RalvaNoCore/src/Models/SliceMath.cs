@@ -161,18 +161,18 @@ public static class SliceMath
             (cx, cx2) = (tw - cx2, tw - cx);   // mirrored across the turned width
 
         // The edges draw to OUR rounding — neighbours meet with nothing between them on any TV.
-        int sdsx0 = Edge(dx + (double)dW * cx / tw, k, ox), sdsx1 = Edge(dx + (double)dW * cx2 / tw, k, ox);
-        int sdsy0 = Edge(dy + (double)dH * cy / th, k, oy), sdsy1 = Edge(dy + (double)dH * cy2 / th, k, oy);
+        int x0 = Edge(dx + (double)dW * cx / tw, k, ox), x1 = Edge(dx + (double)dW * cx2 / tw, k, ox);
+        int y0 = Edge(dy + (double)dH * cy / th, k, oy), y1 = Edge(dy + (double)dH * cy2 / th, k, oy);
         // An edge can round to the same pixel as its partner when the scale is tiny, and then the
         // piece is dropped.
-        if (sdsx1 <= sdsx0 || sdsy1 <= sdsy0) return null;
+        if (x1 <= x0 || y1 <= y0) return null;
 
         // Exact only at 1:1, when the landed size is the source size, turned if the slice is.
         int srcW = sx1 - sx0, srcH = sy1 - sy0;
         // Exact needs k == 1 and a landed size equal to the source crop, swapped when the
         // orientation is a quarter turn, so the blit can copy pixels unscaled.
-        bool exact = k == 1 && sdsx1 - sdsx0 == (turned ? srcH : srcW) && sdsy1 - sdsy0 == (turned ? srcW : srcH);
-        return new SliceDraw(s.InX + sx0, s.InY + sy0, srcW, srcH, sdsx0, sdsy0, sdsx1, sdsy1, s.Orient, exact);
+        bool exact = k == 1 && x1 - x0 == (turned ? srcH : srcW) && y1 - y0 == (turned ? srcW : srcH);
+        return new SliceDraw(s.InX + sx0, s.InY + sy0, srcW, srcH, x0, y0, x1, y1, s.Orient, exact);
     }
 
     /// <summary>
