@@ -48,7 +48,7 @@ public static class Led3DPanels
     {
         // Depth is compared as well, because several entries share pixels and size but differ in
         // depth.
-        bool Sameness(Led3DPanel p)
+        bool Matches(Led3DPanel p)
         {
             return p.PixelsW == s.CabinetPixelsW && p.PixelsH == s.CabinetPixelsH
                                                  && p.WidthMm == s.CabinetWidthMm &&
@@ -60,7 +60,7 @@ public static class Led3DPanels
         // The named panel is preferred, because entries such as the "Quina" and "Flexível"
         // variants have the same dimensions as their base panel. Falling back to the first match
         // would otherwise show the base name.
-        return named != null && Sameness(named) ? named : All.FirstOrDefault(Sameness);
+        return named != null && Matches(named) ? named : All.FirstOrDefault(Matches);
     }
 
     public const string WindowTitle = "Telas de LED em 3D";
