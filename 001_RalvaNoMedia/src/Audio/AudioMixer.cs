@@ -544,7 +544,7 @@ public sealed partial class AudioMixer : IDisposable
 
          private const int FrameBytes = 2 * sizeof(float);
          private bool _prefilled;
-         public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat((int)AudioMixer.SampleRate, 2);
+         public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(AudioMixer.SampleRate, 2);
          public int Read(byte[] buffer, int offset, int count)
          {
             int frames = count / FrameBytes;

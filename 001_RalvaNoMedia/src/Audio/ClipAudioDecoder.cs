@@ -255,7 +255,7 @@ public sealed unsafe class ClipAudioDecoder : IClipAudio, IDisposable
 
                 while (ffmpeg.avcodec_receive_frame(ctx, frame) >= 0)
                 {
-                    var max = (int)ffmpeg.swr_get_out_samples(swr, frame->nb_samples);
+                    var max = ffmpeg.swr_get_out_samples(swr, frame->nb_samples);
                     if (converted.Length < max * 2) converted = new float[max * 2];
                     int count;
                     fixed (float* o = converted)

@@ -865,7 +865,7 @@ public sealed class D3DFrameCompositor : IFrameCompositor, IDisposable
         {
             var source = (byte*)mapped.DataPointer;
             for (var row = 0; row < rows; row++)
-                Buffer.MemoryCopy(source + (row * (long)(uint)mapped.RowPitch), destination + ((long)row * rowBytes), rowBytes, rowBytes);
+                Buffer.MemoryCopy(source + (row * (long)mapped.RowPitch), destination + ((long)row * rowBytes), rowBytes, rowBytes);
         }
         finally
         {

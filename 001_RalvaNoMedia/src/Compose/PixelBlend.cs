@@ -182,7 +182,7 @@ internal static class PixelBlend
                 }
             }
             // 8.8 lerp times the 16.16 factor, back to 8 bits with rounding.
-            Put((byte*)canvas + i * 4L,
+            Put(canvas + i * 4L,
                 (int)((B * f + (1L << 23)) >> 24), (int)((G * f + (1L << 23)) >> 24),
                 (int)((R * f + (1L << 23)) >> 24), (int)((A * f + (1L << 23)) >> 24),
                 mode, false);

@@ -82,7 +82,7 @@ internal static class D3D11Va
             if ((nint)c == 0) return false;
             // Bit 1 of methods is the hw-device-context method; other methods for D3D11VA are not
             // accepted here.
-            if (c->device_type == AVHWDeviceType.D3d11va && ((int)c->methods & 1) != 0) return true;
+            if (c->device_type == AVHWDeviceType.D3d11va && (c->methods & 1) != 0) return true;
         }
     }
 }

@@ -430,7 +430,7 @@ public sealed class TestCardFrames : IDisposable
                 Math.Min(0.18 * r.H, r.W / 17.0),
             };
 
-            var formatted = lines.Select((line, i) => Format(line, i < 2 ? Bold : Text, sizes[i], i == 1 ? (uint)0xFFFFFFFF : 0xFFC8C8C8)).ToList();
+            var formatted = lines.Select((line, i) => Format(line, i < 2 ? Bold : Text, sizes[i], i == 1 ? 0xFFFFFFFF : 0xFFC8C8C8)).ToList();
 
             var y = r.Y + (r.H - formatted.Sum(t => t.Height)) / 2;
 

@@ -552,7 +552,7 @@ public sealed partial class MediaItemViewModel : ObservableObject
     /// What the rack card shows: the live frame when there is one, otherwise
     /// <see cref="Thumbnail"/>.
     /// </summary>
-    public ImageSource? DisplayThumbnail => LiveThumbnail ?? (ImageSource?)Thumbnail;
+    public ImageSource? DisplayThumbnail => LiveThumbnail ?? Thumbnail;
 
     /// <summary>
     /// What the Record-mode grid shows, opposite order: the saved poster leads, the live
