@@ -304,8 +304,7 @@ public partial class CompositeView : UserControl, IZoomStage
     {
         // Zoom 1 with no pan is exactly the state ApplyZoom treats as unzoomed, so the identity
         // transform is used.
-        double f = 1;
-        _zoom = f;
+        _zoom = 1;
         _panX = 0;
         _panY = 0;
         ApplyZoom();

@@ -1033,8 +1033,8 @@ public sealed class SyncEngine : IDisposable
         var extra = new List<string>();
         if (_partner is { } p && p.LastAddress is { Length: > 0 } addr)
         {
-            var i = p.LastAddress.LastIndexOf(':');
-            extra.Add(i > 0 ? p.LastAddress[..i] : p.LastAddress);
+            var i = addr.LastIndexOf(':');
+            extra.Add(i > 0 ? addr[..i] : addr);
         }
         _beacon!.Send(new BeaconBody
         {
