@@ -307,7 +307,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
     }
 
     // A saída normal + 3 extras é o cap: com 4 saídas o botão some.
-    private bool CanAddAuxOutput() => AuxOutputs.Count < 4;
+    private bool CanAddAuxOutput() => AuxOutputs.Count < MaxAuxOutputs;
 
     [RelayCommand]
     private void RemoveAuxOutput(AuxOutputViewModel? aux)

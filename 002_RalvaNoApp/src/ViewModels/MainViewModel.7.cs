@@ -181,7 +181,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
         // at once. _failoverBusy keeps a slow scan from overlapping the next one.
         if (_failoverBusy || --_failoverCountdown > 0)
             return;
-        _failoverCountdown = 5;
+        _failoverCountdown = FailoverLookSeconds;
         _failoverBusy = true;
         // Discovery runs off the UI thread because the snapshot can block; when NDI is not
         // available it returns an empty list so ApplyFailover simply finds no match.
@@ -545,7 +545,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
     /// Four aux outputs plus the LED make five outputs, matching the "Saída 5" limit in the message
     /// below.
     /// </summary>
-    bool IAdvancedOutputHost.CanAddScreen => AuxOutputs.Count < 4;
+    bool IAdvancedOutputHost.CanAddScreen => AuxOutputs.Count < MaxAuxOutputs;
     // Thread: UI
     string? IAdvancedOutputHost.AddScreen()
     {

@@ -227,7 +227,7 @@ public partial class Led3DWindow : Window
             // Columns fill the canvas width still free; for example cw 1920, CanvasX 1280 and 128
             // px per cabinet give 5. If the screen already sits past the edge the count is clamped
             // to 1, and it never goes above 400.
-            s.Columns = Math.Clamp((int)Math.Round((double)(cw - s.CanvasX) / s.PixelsW), 1, 400);
+            s.Columns = Math.Clamp((int)Math.Round((double)(cw - s.CanvasX) / s.PixelsW), 1, Led3DPanels.MaxColumns);
             s.Rows = last.Rows;
             // X values are centres: half of each width plus a 0.5 gap places the new screen just
             // right of the last one.
@@ -405,14 +405,14 @@ public partial class Led3DWindow : Window
         else if (box == MmWBox && n >= 10) s.CabinetWidthMm = n;
         else if (box == MmHBox && n >= 10) s.CabinetHeightMm = n;
         else if (box == MmDBox && n is >= 20 and <= 500) s.CabinetDepthMm = n;
-        else if (box == ColsBox && n is >= 1 and <= 400)
+        else if (box == ColsBox && n is >= 1 and <= Led3DPanels.MaxColumns)
         {
             // The shape is cleared only when the column count really changes, so retyping the same
             // number keeps it.
             if (n != s.Columns) s.ClearShape();
             s.Columns = n;
         }
-        else if (box == RowsBox && n is >= 1 and <= 200) s.Rows = n;
+        else if (box == RowsBox && n is >= 1 and <= Led3DPanels.MaxRows) s.Rows = n;
         else return false;
         return true;
     }

@@ -197,7 +197,7 @@ public static class CanvasRescale
         /// Clamping to ±2^30 keeps the cast to int in range and leaves room for a+2 without
         /// overflow.
         /// </summary>
-        private static int Edge(double v) => (int)Math.Clamp(Math.Floor(v + 0.5), -1073741824, EdgeLimit);
+        private static int Edge(double v) => (int)Math.Clamp(Math.Floor(v + 0.5), -EdgeLimit, EdgeLimit);
 
         private const double EdgeLimit = 1073741824; // 2^30
 

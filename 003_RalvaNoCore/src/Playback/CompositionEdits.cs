@@ -22,9 +22,9 @@ public static class CompositionEdits
     public static CompositionSettings Create(int layers = DefaultLayers, int columns = DefaultColumns)
     {
         var settings = new CompositionSettings();
-        for (int count = Math.Clamp(layers, MinLayers, 16); count > 0; count--)
+        for (int count = Math.Clamp(layers, MinLayers, MaxLayers); count > 0; count--)
             settings.Layers.Add(new CompositionLayer());
-        for (int count = Math.Clamp(columns, MinColumns, 100); count > 0; count--)
+        for (int count = Math.Clamp(columns, MinColumns, MaxColumns); count > 0; count--)
             settings.Columns.Add(new CompositionColumn());
         return settings;
     }

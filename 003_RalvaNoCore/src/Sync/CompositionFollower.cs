@@ -70,7 +70,7 @@ public sealed class CompositionFollower
     /// Time (ms) assumed between a seek being sent and the play head moving.
     /// It is learned from the residual measured once a seek has settled.
     /// </summary>
-    public double SeekLatencyMs { get; private set; } = 40;
+    public double SeekLatencyMs { get; private set; } = InitialSeekLatencyMs;
 
     public long? LastSeq => _lastSeq;
 

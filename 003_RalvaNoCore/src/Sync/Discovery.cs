@@ -15,7 +15,7 @@ namespace RalvaNo.Core.Sync;
 public sealed class BeaconBody
 {
     public string Magic { get; set; } = "PJTSYNC";
-    public int Protocol { get; set; } = 1;
+    public int Protocol { get; set; } = SyncProtocol.Version;
     public Guid NodeId { get; set; }
     public int Port { get; set; }
     public string MachineName { get; set; } = string.Empty;

@@ -19,7 +19,7 @@ public static class FileServer
         Func<bool> running)
     {
         var bucket = new TokenBucket(clock);
-        var buffer = new byte[256 * 1024];
+        var buffer = new byte[SyncProtocol.ChunkSize];
         while (running())
         {
             SyncEnvelope msg;

@@ -21,10 +21,10 @@ public sealed class HelloBody
     public HelloIntent Intent { get; set; }
 
     /// <summary>Protocolo que este computador fala.</summary>
-    public int Protocol { get; set; } = 1;
+    public int Protocol { get; set; } = SyncProtocol.Version;
 
     /// <summary>O mais antigo com que ele ainda fala.</summary>
-    public int MinProtocol { get; set; } = 1;
+    public int MinProtocol { get; set; } = SyncProtocol.MinVersion;
 
     /// <summary>Em aberto: vai crescendo sem mexer no <see cref="Protocol"/>.</summary>
     public List<string>? Features { get; set; }

@@ -259,8 +259,8 @@ public sealed class SyncEngine : IDisposable
     void OnBeacon(BeaconBody b, string from)
     {
         if (b.NodeId == NodeId) return;
-        var compatible = b.Protocol >= 1
-                      && b.Protocol <= 1;
+        var compatible = b.Protocol >= SyncProtocol.MinVersion
+                      && b.Protocol <= SyncProtocol.Version;
         _peers[b.NodeId] = new DiscoveredPeer
         {
             NodeId = b.NodeId, MachineName = b.MachineName, Platform = b.Platform, App = b.App,
@@ -561,7 +561,7 @@ public sealed class SyncEngine : IDisposable
         hs.Peer = peer;
         conn.Peer = peer;
 
-        if (peer.Protocol < 1 || peer.MinProtocol > 1)
+        if (peer.Protocol < SyncProtocol.MinVersion || peer.MinProtocol > SyncProtocol.Version)
         {
             Reject(conn, RejectReason.ProtocolMismatch,
                 $"Versões incompatíveis: atualize os dois computadores para a mesma versão do Peldetec Studio (este: {_identity.App}, outro: {peer.App}).");

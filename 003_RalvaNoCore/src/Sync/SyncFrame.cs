@@ -50,7 +50,7 @@ public sealed class FrameDecoder
     /// <summary>
     /// It leaves room for a 16 MiB payload plus a small header.
     /// </summary>
-    public int MaxFrame { get; init; } = 16 * 1024 * 1024 + 16;
+    public int MaxFrame { get; init; } = SyncProtocol.MaxJsonFrame + 16;
 
     private byte[] _buffer = new byte[64 * 1024];
     private int _length;

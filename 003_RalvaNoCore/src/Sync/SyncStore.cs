@@ -7,8 +7,8 @@ namespace RalvaNo.Core.Sync
     {
         public bool Enabled { get; set; } = true;
         public string MachineName { get; set; } = string.Empty;
-        public int Port { get; set; } = 48761;
-        public int DiscoveryPort { get; set; } = 48760;
+        public int Port { get; set; } = SyncProtocol.DefaultPort;
+        public int DiscoveryPort { get; set; } = SyncProtocol.DefaultDiscoveryPort;
         public string Pin { get; set; } = string.Empty;
         /// <summary>Pasta de mídia de ESTA máquina</summary>
         public string MediaFolder { get; set; } = string.Empty;
