@@ -579,7 +579,7 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
         {
             Multiselect = true,
             Title = "Adicionar vídeos, imagens e áudio",
-            Filter = "Vídeos, imagens e áudio|" + string.Join(";", VideoExtensions.Select(e => "*" + e))
+            Filter = "Vídeos, imagens e áudio|" + string.Join(";", MediaExtensions.Select(e => "*" + e))
                      + "|Áudio|" + string.Join(";", MediaItem.AudioExtensions.Select(e => "*" + e))
                      + "|Todos os arquivos|*.*"
         };
@@ -617,12 +617,12 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
             if (Directory.Exists(path))
             {
                 // Diretório: importa os arquivos suportados em ordem alfabética
-                AddPathsInto(Directory.EnumerateFiles(path).Where(IsVideoFile).OrderBy(p => p, StringComparer.OrdinalIgnoreCase), result);
+                AddPathsInto(Directory.EnumerateFiles(path).Where(IsMediaFile).OrderBy(p => p, StringComparer.OrdinalIgnoreCase), result);
                 continue;
             }
             // Paths that are missing or have an unsupported extension are skipped without a
             // message.
-            if (!File.Exists(path) || !IsVideoFile(path)) continue;
+            if (!File.Exists(path) || !IsMediaFile(path)) continue;
             var model = MediaItem.FromFile(path);
             _incomingGridItems?.Add(model.Id);
             Project.Items.Add(model);
@@ -643,8 +643,8 @@ public sealed partial class MainViewModel : ObservableObject, ICompositionHost, 
         }
     }
 
-    public static bool IsVideoFile(string path) =>
-        VideoExtensions.Contains(Path.GetExtension(path).ToLowerInvariant());
+    public static bool IsMediaFile(string path) =>
+        MediaExtensions.Contains(Path.GetExtension(path).ToLowerInvariant());
 
     /// <summary>Adiciona e seleciona uma entrada ao vivo.</summary>
     public MediaItemViewModel AddLiveInput(MediaItem item, bool place = true)
