@@ -10,7 +10,7 @@ namespace RalvaNo.Core.Tests;
 
 public class LicensingTests
 {
-    // The program's own public key (002_RalvaNoApp/src/Services/LicensePublicKey.cs).
+    // The program's own public key (RalvaNo.App/src/Services/LicensePublicKey.cs).
     private const string ProgramPem =
         "-----BEGIN PUBLIC KEY-----\r\n" +
         "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEC+CjJHeSw+DFGiXiOkPUdRbSUVzB\r\n" +
