@@ -267,15 +267,15 @@ public static class CompositionTabs
     /// <summary>Renomeia uma aba — sem nome, o nome automático.</summary>
     public static bool Rename(CompositionSettings s, System.Guid tabId, string? name)
     {
-        if (Index(s, tabId) < 0) return false;
+        var at = Index(s, tabId);
+        if (at < 0) return false;
         var n = name?.Trim() ?? "";
         // A name equal to the automatic title is stored as empty, so the title keeps following the
         // tab's position if the tab moves.
-        if (n == CompositionText.TabTitle(null, Index(s, tabId) + 1)) n = "";
+        if (n == CompositionText.TabTitle(null, at + 1)) n = "";
         // A grade de uma aba só não carrega lista: limpar o nome da aba
         // única não faz nascer abas.
         if (s.Tabs is null && n.Length == 0) return false;
-        var at = Index(s, tabId);
         var tab = Materialize(s)[at];
         if (tab.Name == n) return false;
         tab.Name = n;
