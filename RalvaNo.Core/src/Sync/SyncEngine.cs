@@ -1666,7 +1666,6 @@ public sealed class SyncEngine : IDisposable
     void SaveStoreSoon()
     {
         if (_saveAt < 0) _saveAt = _clock.NowMs + 2000;
-        Enqueue(() => { if (_saveAt >= 0 && _clock.NowMs >= _saveAt) SaveStore(); });
     }
 
     void SaveStore()
