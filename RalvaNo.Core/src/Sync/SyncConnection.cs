@@ -115,9 +115,7 @@ public sealed class SyncConnection : IDisposable
 
     public void SendData(long offset, ReadOnlySpan<byte> bytes) => Enqueue(FrameCodec.EncodeData(offset, bytes));
 
-    private void Enqueue(byte[] frame) => Enqueue(frame, false);
-
-    private void Enqueue(byte[] frame, bool control)
+    private void Enqueue(byte[] frame, bool control = false)
     {
         lock (_gate)
         {
