@@ -75,14 +75,14 @@ public static class CompositionLabels
     public static string ColumnEmptyClear => CompositionOptions.ColumnEmptyLabel("Clear");
     public static string ColumnEmptyKeep => CompositionOptions.ColumnEmptyLabel("Keep");
 
+    private static readonly string[] ColorNames =
+        ["Vermelho", "Laranja", "Amarelo", "Verde", "Ciano", "Azul", "Roxo", "Rosa"];
+
     /// <summary>
     /// Built once on first use of the class, so the brushes are created a single time and the list
     /// is Colors.Count + 1 long.
     /// </summary>
     public static IReadOnlyList<CompositionSwatch> Swatches { get; } = MakeSwatches();
-
-    private static readonly string[] ColorNames =
-        ["Vermelho", "Laranja", "Amarelo", "Verde", "Ciano", "Azul", "Roxo", "Rosa"];
 
     private static List<CompositionSwatch> MakeSwatches()
     {
