@@ -443,7 +443,7 @@ public sealed partial class CompositeRenderer : ObservableObject, IDisposable
                 case LayerSourceKind.Audio:
                     rt.Audio = new ClipAudioDecoder(def.Source, def.Loop || _loop)
                     {
-                        Gain = def.IsAudioSource && !_muted ? _inputGain * _fadeGain : 0f
+                        Gain = def.IsAudioSource && !_muted ? _inputGain * (_audioOn ? 1f : _fadeGain) : 0f
                     };
                     // The ended callback arrives off the UI thread, so it is marshalled to the
                     // dispatcher and ignored unless this layer is still the timing layer when it
@@ -486,7 +486,7 @@ public sealed partial class CompositeRenderer : ObservableObject, IDisposable
                     {
                         rt.Audio = new ClipAudioDecoder(def.Source, def.Loop || _loop)
                         {
-                            Gain = def.IsAudioSource && !_muted ? _inputGain * _fadeGain : 0f
+                            Gain = def.IsAudioSource && !_muted ? _inputGain * (_audioOn ? 1f : _fadeGain) : 0f
                         };
                         rt.Audio.Ended += () => _dispatcher.BeginInvoke(() => { if (ReferenceEquals(_timing, rt)) OnTimingEnded(); });
                         // O vídeo segue o relógio do próprio áudio.
@@ -519,7 +519,7 @@ public sealed partial class CompositeRenderer : ObservableObject, IDisposable
             rt.Ndi?.Start();
             // Áudio do NDI também mistura no programa.
             LiveAudioFeed? nAudio = rt.Ndi?.Audio;
-            if (nAudio != null) nAudio.Gain = rt.Definition.IsAudioSource && !_muted ? _inputGain * _fadeGain : 0f;
+            if (nAudio != null) nAudio.Gain = rt.Definition.IsAudioSource && !_muted ? _inputGain * (_audioOn ? 1f : _fadeGain) : 0f;
             rt.Screen?.Start();
             rt.Decoder?.Start();
         }
